@@ -1,0 +1,14 @@
+using System.Windows;
+using System.Windows.Controls;
+using Selmelia.Services;
+using WpfUserControl = System.Windows.Controls.UserControl;
+
+namespace Selmelia.Views;
+
+public partial class LocalizationAnchors : WpfUserControl
+{
+    public LocalizationAnchors()
+    {
+        InitializeComponent();
+    }
+}

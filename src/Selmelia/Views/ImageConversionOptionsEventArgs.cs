@@ -1,0 +1,14 @@
+using System;
+using Selmelia.Models;
+
+namespace Selmelia.Views
+{
+    public class ImageConversionOptionsEventArgs : EventArgs
+    {
+        public ImageConversionOptions Options { get; }
+        public ImageConversionOptionsEventArgs(ImageConversionOptions options)
+        {
+            Options = options;
+        }
+    }
+}
