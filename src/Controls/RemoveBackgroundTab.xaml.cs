@@ -175,7 +175,7 @@ namespace Selmelia.Views
 
         private void SelectionMode_Changed(object sender, RoutedEventArgs e)
         {
-            _selectionMode = rbClickMode?.IsChecked == true ? SAMSelectionMode.Click : SAMSelectionMode.DrawOnly;
+            _selectionMode = rbClickMode?.IsChecked == true ? SAMSelectionMode.Click : SAMSelectionMode.SmartBrush;
 
             if (txtModeInstructions != null)
             {
@@ -480,10 +480,177 @@ namespace Selmelia.Views
             // Default mouse cursor for click modes instead of blank/none cursor
             imgResult.Cursor = System.Windows.Input.Cursors.Arrow;
             imgOriginal.Cursor = System.Windows.Input.Cursors.Arrow;
+
+            // The original takes clicks and strokes while a manual selection mode applies (Auto Select off)
+            imgOriginal.IsHitTestVisible = chkEnableAutoMask?.IsChecked != true;
         }
 
         private void btnResetMask_Click(object sender, RoutedEventArgs e)
         {
+        }
+
+        // ---- Zoom / pan of the preview ----
+
+        private void PreviewBorder_PreviewMouseWheel(object sender, MouseWheelEventArgs e)
+        {
+            _zoomLevel = Math.Clamp(e.Delta > 0 ? _zoomLevel * ZoomStep : _zoomLevel / ZoomStep, ZoomMin, ZoomMax);
+            if (_zoomLevel <= ZoomMin)
+            {
+                panTransform.X = 0;
+                panTransform.Y = 0;
+            }
+            ApplyZoom();
+            e.Handled = true;
+        }
+
+        /// <summary>Middle-button drag pans the zoomed preview.</summary>
+        private void PreviewBorder_PreviewMouseDown(object sender, MouseButtonEventArgs e)
+        {
+            if (e.ChangedButton != MouseButton.Middle || _zoomLevel <= ZoomMin) return;
+            _isPanning = true;
+            _panStart = e.GetPosition(previewBorder);
+            previewBorder.CaptureMouse();
+            e.Handled = true;
+        }
+
+        private void PreviewBorder_MouseMove(object sender, System.Windows.Input.MouseEventArgs e)
+        {
+            if (!_isPanning) return;
+            var pos = e.GetPosition(previewBorder);
+            panTransform.X += pos.X - _panStart.X;
+            panTransform.Y += pos.Y - _panStart.Y;
+            _panStart = pos;
+        }
+
+        private void PreviewBorder_PreviewMouseUp(object sender, MouseButtonEventArgs e)
+        {
+            if (!_isPanning || e.ChangedButton != MouseButton.Middle) return;
+            _isPanning = false;
+            previewBorder.ReleaseMouseCapture();
+            e.Handled = true;
+        }
+
+        /// <summary>Resets the preview to 100% zoom with no pan.</summary>
+        public void ResetZoom()
+        {
+            _zoomLevel = ZoomMin;
+            panTransform.X = 0;
+            panTransform.Y = 0;
+            ApplyZoom();
+        }
+
+        private void ApplyZoom()
+        {
+            zoomTransform.ScaleX = _zoomLevel;
+            zoomTransform.ScaleY = _zoomLevel;
+            txtZoomLevel.Text = $"{_zoomLevel * 100:0}%";
+        }
+
+        // ---- Touch-up brush on the result ----
+
+        private void imgResult_MouseLeftButtonDown(object sender, MouseButtonEventArgs e)
+        {
+            if (_touchUpMode == TouchUpMode.None) return;
+            StartTouchUpPainting(imgResult, e);
+            e.Handled = true;
+        }
+
+        private void imgResult_MouseMove(object sender, System.Windows.Input.MouseEventArgs e)
+        {
+            if (_touchUpMode == TouchUpMode.None) return;
+            UpdateBrushCursor(e.GetPosition(imgResult), imgResult);
+            ContinueTouchUpPainting(imgResult, e);
+        }
+
+        private void imgResult_MouseLeftButtonUp(object sender, MouseButtonEventArgs e)
+        {
+            if (_isTouchUpPainting) FinishTouchUpPainting();
+        }
+
+        /// <summary>Right-click puts the active brush down.</summary>
+        private void imgResult_MouseRightButtonUp(object sender, MouseButtonEventArgs e)
+        {
+            if (_touchUpMode == TouchUpMode.None) return;
+            SetTouchUpMode(TouchUpMode.None);
+            e.Handled = true;
+        }
+
+        private void imgResult_MouseLeave(object sender, System.Windows.Input.MouseEventArgs e)
+        {
+            if (brushCursorEllipse != null) brushCursorEllipse.Visibility = Visibility.Collapsed;
+        }
+
+        private void imgResult_SizeChanged(object sender, SizeChangedEventArgs e)
+        {
+            UpdateBrushCursorSize();
+        }
+
+        // ---- Point / Smart Brush selection on the original ----
+
+        private void imgOriginal_MouseLeftButtonDown(object sender, MouseButtonEventArgs e)
+        {
+            if (_selectionMode == SAMSelectionMode.Click)
+            {
+                AddSelectionPoint(e.GetPosition(imgOriginal), isPositive: true);
+                return;
+            }
+
+            // Smart Brush: paint the stroke into the selection mask
+            _maskRepairCts?.Cancel();
+            _isDrawingLasso = true;
+            _lassoPoints.Clear();
+            if (_maskEditor != null && _originalImage != null)
+                _maskEditor.BrushSize = GetScaledBrushSize(_originalImage.PixelWidth, _originalImage.PixelHeight);
+            ContinueSmartBrushStroke(e.GetPosition(imgOriginal));
+            imgOriginal.CaptureMouse();
+        }
+
+        private void imgOriginal_MouseMove(object sender, System.Windows.Input.MouseEventArgs e)
+        {
+            if (_isDrawingLasso) ContinueSmartBrushStroke(e.GetPosition(imgOriginal));
+        }
+
+        private void imgOriginal_MouseLeftButtonUp(object sender, MouseButtonEventArgs e)
+        {
+            if (!_isDrawingLasso) return;
+            _isDrawingLasso = false;
+            _lassoPoints.Clear();
+            imgOriginal.ReleaseMouseCapture();
+            SaveMaskState("Smart Brush");
+        }
+
+        private void imgOriginal_MouseRightButtonUp(object sender, MouseButtonEventArgs e)
+        {
+            if (_selectionMode != SAMSelectionMode.Click) return;
+            AddSelectionPoint(e.GetPosition(imgOriginal), isPositive: false);
+            e.Handled = true;
+        }
+
+        /// <summary>Maps a point on imgOriginal to a pixel of the original image.</summary>
+        private Point ToOriginalPixel(Point uiPoint)
+        {
+            return new Point(uiPoint.X * _originalImage.PixelWidth / imgOriginal.ActualWidth,
+                uiPoint.Y * _originalImage.PixelHeight / imgOriginal.ActualHeight);
+        }
+
+        private async void AddSelectionPoint(Point uiPoint, bool isPositive)
+        {
+            if (_originalImage == null || imgOriginal.ActualWidth <= 0) return;
+            var pixel = ToOriginalPixel(uiPoint);
+
+            // SAM turns points into a mask only once the image is encoded
+            InitializeSAMComponents();
+            if (!_samProcessor.IsImageEncoded)
+                await _samProcessor.EncodeImageAsync(_currentInputPath);
+
+            _pointManager.AddPoint((int)pixel.X, (int)pixel.Y, isPositive);
+        }
+
+        private void ContinueSmartBrushStroke(Point uiPoint)
+        {
+            if (_maskEditor == null || _originalImage == null || imgOriginal.ActualWidth <= 0) return;
+            _lassoPoints.Add(ToOriginalPixel(uiPoint));
+            _maskEditor.ApplyBrushStroke(_lassoPoints.Skip(_lassoPoints.Count - 2), isEraser: false);
         }
 
         #endregion

@@ -29,7 +29,7 @@ namespace Selmelia.Views
                     // This prevents mismatch issues during background removal
                     _currentInputPath = loadPath;
                 }
-                else if (AvifConverter.IsAvifFormat(imagePath) && FFmpegProcessor.IsAvailable())
+                else if (AnimatedMediaInfo.IsAvifExtension(imagePath) && FFmpegProcessor.IsAvailable())
                 {
                     var convertedPath = await AvifConverter.ConvertToTempPngAsync(imagePath);
                     loadPath = convertedPath;

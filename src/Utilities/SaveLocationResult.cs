@@ -1,5 +1,7 @@
 namespace Selmelia.Utilities
 {
+    public enum SaveLocationRequestStatus { Success, Cancelled, Failed }
+
     /// <summary>
     /// Represents the outcome of requesting a folder from the user.
     /// </summary>

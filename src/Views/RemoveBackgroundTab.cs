@@ -9,10 +9,8 @@ using System.Windows.Controls;
 using System.Windows.Media;
 using System.Windows.Media.Imaging;
 using Microsoft.Win32;
-using Selmelia.Services;
 using Selmelia.Utilities;
 using Selmelia.Views.PopUpDialogs;
-using RemoveBackground.Models;
 
 namespace Selmelia.Views
 {
@@ -89,7 +87,7 @@ namespace Selmelia.Views
                         string resultPath = !string.IsNullOrEmpty(item.RawTransparentPath)
                             && File.Exists(item.RawTransparentPath)
                             ? item.RawTransparentPath : item.OutputPath;
-                        LoadResultPreview(resultPath, allowFastExtract: false);
+                        LoadResultPreview(resultPath, animate: false);
                     }
                     btnSaveAs.Visibility = Visibility.Visible;
                     btnSaveAs.IsEnabled = true;
@@ -372,6 +370,18 @@ namespace Selmelia.Views
                     chkAddReflection.IsChecked = ov.AddReflection.Value;
                 if (ov.ReflectionOpacity.HasValue && sliderReflectionOpacity != null)
                     sliderReflectionOpacity.Value = ov.ReflectionOpacity.Value;
+
+                // Echo
+                if (ov.AddEcho.HasValue && chkAddEcho != null)
+                    chkAddEcho.IsChecked = ov.AddEcho.Value;
+                if (ov.EchoCopies.HasValue && sliderEchoCopies != null)
+                    sliderEchoCopies.Value = ov.EchoCopies.Value;
+                if (ov.EchoDistance.HasValue && sliderEchoDistance != null)
+                    sliderEchoDistance.Value = ov.EchoDistance.Value;
+                if (ov.EchoOpacity.HasValue && sliderEchoOpacity != null)
+                    sliderEchoOpacity.Value = ov.EchoOpacity.Value;
+                if (ov.EchoDirection.HasValue && cmbEchoDirection != null)
+                    cmbEchoDirection.SelectedIndex = ov.EchoDirection.Value;
 
                 // Background — only override if the item had explicit background settings
                 if (ov.BackgroundType != null)

@@ -5,7 +5,6 @@ using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Media;
 using Microsoft.Win32;
-using Selmelia.Resources;
 using Selmelia.Utilities;
 using System.Windows.Input;
 using Selmelia.Views;
@@ -19,7 +18,6 @@ using SDColor = System.Drawing.Color;
 using SDBitmap = System.Drawing.Bitmap;
 using WpfColor = System.Windows.Media.Color;
 using WpfRect = System.Windows.Rect;
-using Selmelia.Models;
 
 namespace Selmelia.Views
 {
@@ -102,7 +100,7 @@ namespace Selmelia.Views
                 _shadowSliderDebounceTimer.Tick += (s, args) =>
                 {
                     _shadowSliderDebounceTimer.Stop();
-                    RunPostProcessingPipeline(runBgRemoval: false, bustCache: false, restoreZoom: true);
+                    RunPostProcessingPipeline(false, false, true);
                     if (!_isRestoringState) SaveCurrentState("Adjust Shadow");
                 };
             }
@@ -113,8 +111,6 @@ namespace Selmelia.Views
         // ========================================================
         // EVENT HANDLERS — Color Adjustment
         // ========================================================
-        private System.Windows.Threading.DispatcherTimer _adjustmentSliderDebounceTimer;
-
         private void AdjustmentSlider_ValueChanged(object sender, RoutedPropertyChangedEventArgs<double> e)
         {
             if (txtBrightness != null && sliderBrightness != null)
@@ -139,7 +135,7 @@ namespace Selmelia.Views
                     _adjustmentSliderDebounceTimer.Stop();
                     // bustCache: false ensures we don't redo the expensive background removal on every slider drag
                     // restoreZoom: true ensures the user's current view is maintained while adjusting brightness
-                    RunPostProcessingPipeline(runBgRemoval: false, bustCache: false, restoreZoom: true);
+                    RunPostProcessingPipeline(false, false, true);
                     if (!_isRestoringState) SaveCurrentState("Adjust Colors");
                 };
             }
@@ -160,7 +156,7 @@ namespace Selmelia.Views
             
             if (_rawResultImage != null)
             {
-                RunPostProcessingPipeline(runBgRemoval: false, bustCache: false, restoreZoom: true);
+                RunPostProcessingPipeline(false, false, true);
             }
             if (!_isRestoringState) SaveCurrentState("Toggle Reflection");
         }
@@ -229,7 +225,7 @@ namespace Selmelia.Views
                 _reflectionSliderDebounceTimer.Tick += (s, args) =>
                 {
                     _reflectionSliderDebounceTimer.Stop();
-                    RunPostProcessingPipeline(runBgRemoval: false, bustCache: false, restoreZoom: true);
+                    RunPostProcessingPipeline(false, false, true);
                     if (!_isRestoringState) SaveCurrentState("Adjust Reflection");
                 };
             }
@@ -250,7 +246,7 @@ namespace Selmelia.Views
             
             if (_rawResultImage != null)
             {
-                RunPostProcessingPipeline(runBgRemoval: false, bustCache: false, restoreZoom: true);
+                RunPostProcessingPipeline(false, false, true);
             }
             if (!_isRestoringState) SaveCurrentState("Toggle Outline");
         }
@@ -319,7 +315,7 @@ namespace Selmelia.Views
                 _outlineSliderDebounceTimer.Tick += (s, args) =>
                 {
                     _outlineSliderDebounceTimer.Stop();
-                    RunPostProcessingPipeline(runBgRemoval: false, bustCache: false, restoreZoom: true);
+                    RunPostProcessingPipeline(false, false, true);
                     if (!_isRestoringState) SaveCurrentState("Adjust Outline");
                 };
             }
@@ -348,7 +344,7 @@ namespace Selmelia.Views
                 
                 if (_rawResultImage != null && chkAddOutline?.IsChecked == true)
                 {
-                    RunPostProcessingPipeline(runBgRemoval: false, bustCache: false, restoreZoom: false);
+                    RunPostProcessingPipeline(false, false, false);
                     if (!_isRestoringState) SaveCurrentState("Change Outline Color");
                 }
             }
@@ -367,7 +363,7 @@ namespace Selmelia.Views
             
             if (_rawResultImage != null)
             {
-                RunPostProcessingPipeline(runBgRemoval: false, bustCache: false, restoreZoom: true);
+                RunPostProcessingPipeline(false, false, true);
             }
             if (!_isRestoringState) SaveCurrentState("Toggle Echo");
         }
@@ -437,7 +433,7 @@ namespace Selmelia.Views
                 _echoSliderDebounceTimer.Tick += (s, args) =>
                 {
                     _echoSliderDebounceTimer.Stop();
-                    RunPostProcessingPipeline(runBgRemoval: false, bustCache: false, restoreZoom: true);
+                    RunPostProcessingPipeline(false, false, true);
                     if (!_isRestoringState) SaveCurrentState("Adjust Echo");
                 };
             }
@@ -449,7 +445,7 @@ namespace Selmelia.Views
         {
             if (_rawResultImage != null && chkAddEcho?.IsChecked == true)
             {
-                RunPostProcessingPipeline(runBgRemoval: false, bustCache: false, restoreZoom: false);
+                RunPostProcessingPipeline(false, false, false);
                 if (!_isRestoringState) SaveCurrentState("Change Echo Direction");
             }
         }

@@ -12,7 +12,6 @@ using CancellationToken = System.Threading.CancellationToken;
 using SixLabors.ImageSharp;
 using SixLabors.ImageSharp.PixelFormats;
 using System.Linq;
-using SixLabors.ImageSharp.Drawing.Processing;
 using SixLabors.ImageSharp.Processing;
 using SixLabors.ImageSharp.Formats.Jpeg;
 using FontFamily = System.Windows.Media.FontFamily;
@@ -52,7 +51,7 @@ namespace Selmelia.Views
             var selectedPreset = cmbOutputPreset.SelectedItem?.ToString();
             if (!string.IsNullOrEmpty(selectedPreset) && selectedPreset != "None")
             {
-                var preset = OutputPresetManager.GetAllPresets().Find(p => p.Name == selectedPreset);
+                var preset = MarketplacePresets.GetAll().Find(p => p.Name == selectedPreset);
                 if (preset != null)
                 {
                     SaveWithPreset(preset);
@@ -142,7 +141,7 @@ namespace Selmelia.Views
 
             if (allDoneItems.Count == 0)
             {
-                ShowThemedWarning(T("No processed files to re-export."));
+                ThemedErrorDialog.ShowWarning(T("No processed files to re-export."), Window.GetWindow(this));
                 return;
             }
 
@@ -227,7 +226,7 @@ namespace Selmelia.Views
                         Directory.CreateDirectory(fileOutputDir);
 
                         string videoSavePath = Path.Combine(fileOutputDir, $"{baseName}{ext}");
-                        if (isVideo && frameSettings.BackgroundType == BackgroundType.Transparent)
+                        if (isVideo && frameSettings.BackgroundType == BackgroundCompositor.BackgroundType.Transparent)
                             videoSavePath = Path.ChangeExtension(videoSavePath, ".gif");
                         videoSavePath = FileNameFormatter.GetUniqueFilePath(videoSavePath);
 
@@ -242,10 +241,11 @@ namespace Selmelia.Views
                                 if (now - lastVideoProgressTick < ProgressThrottleMs) return;
                                 lastVideoProgressTick = now;
                                 double overallProgress = (i + p.PercentComplete / 100.0) / total * 100;
-                                UpdateProcessingProgress(overallProgress);
+                                UpdateProcessingProgress((int)overallProgress);
                             });
 
                             await reExportMediaProcessor.ProcessAllFramesAsync(mediaInfo, frameSettings, videoSavePath, videoProgress);
+                            AddSavedResultToHistory(item.FilePath, videoSavePath);
                             completed++;
                         }
 
@@ -267,23 +267,23 @@ namespace Selmelia.Views
 
                     var itemFeather = ov.FeatherRadius ?? 0;
                     if (itemFeather > 0)
-                        processed = await Task.Run(() => _processor!.ApplyGaussianBlur(processed, itemFeather));
+                        processed = await Task.Run(() => ApplyEdgeFeather(processed, itemFeather));
 
                     var itemSmooth = ov.SmoothAmount ?? 0;
                     if (itemSmooth > 0)
-                        processed = await Task.Run(() => _processor!.ApplyMorphologicalSmoothing(processed, itemSmooth));
+                        processed = await Task.Run(() => ApplyEdgeSmooth(processed, itemSmooth));
 
                     if (ov.AutoEnhance == true)
-                        processed = await Task.Run(() => ImageEnhancer.AutoEnhance(processed));
+                        processed = await Task.Run(() => ApplyAutoEnhanceBitmap(processed));
 
                     var brightness = (ov.Brightness ?? 0f) * 10f;
                     var contrast = (ov.Contrast ?? 0f) * 10f;
                     var saturation = (ov.Saturation ?? 0f) * 10f;
                     if (brightness != 0 || contrast != 0 || saturation != 0)
-                        processed = await Task.Run(() => ImageEnhancer.AdjustManual(processed, brightness, contrast, saturation));
+                        processed = await Task.Run(() => ApplySubjectAdjustments(processed, brightness, contrast, saturation));
 
                     if (ov.SmartCrop == true)
-                        processed = await Task.Run(() => SmartCropper.AutoTrim(processed, 10, SmartCropper.TrimMode.Transparent));
+                        processed = await Task.Run(() => ApplySmartCropBitmap(processed, 10));
 
                     if (ov.AddShadow == true)
                         processed = await Task.Run(() => BackgroundCompositor.AddDropShadow(processed));
@@ -351,6 +351,8 @@ namespace Selmelia.Views
                                     toSave.Save(fs, new SixLabors.ImageSharp.Formats.Png.PngEncoder());
                                     break;
                             }
+                            fs.Close();
+                            AddSavedResultToHistory(item.FilePath, savePath);
                         }
                         resultForBatch?.Dispose();
                         completed++;
@@ -398,6 +400,8 @@ namespace Selmelia.Views
                                     imageSharp.Save(fs, new SixLabors.ImageSharp.Formats.Png.PngEncoder());
                                     break;
                             }
+                            fs.Close();
+                            AddSavedResultToHistory(item.FilePath, savePath);
                         }
                         completed++;
                     }
@@ -489,7 +493,7 @@ namespace Selmelia.Views
         {
             if (_rawResultImage == null)
             {
-                ShowThemedWarning(T("No processed image to export mask from."));
+                ThemedErrorDialog.ShowWarning(T("No processed image to export mask from."), Window.GetWindow(this));
                 return;
             }
 
@@ -553,6 +557,8 @@ namespace Selmelia.Views
 
                 using var fs = File.Create(outputPath);
                 maskImage.Save(fs, new SixLabors.ImageSharp.Formats.Png.PngEncoder());
+                fs.Close();
+                AddSavedResultToHistory(_currentInputPath, outputPath);
                 txtProgress.Text = T("Mask exported!") + $" {Path.GetFileName(outputPath)}";
             }
             catch (Exception ex)
@@ -567,7 +573,7 @@ namespace Selmelia.Views
             var source = _resultImage ?? _rawResultImage;
             if (source == null)
             {
-                ShowThemedWarning(T("No processed image to export as sticker."));
+                ThemedErrorDialog.ShowWarning(T("No processed image to export as sticker."), Window.GetWindow(this));
                 return;
             }
 
@@ -601,7 +607,7 @@ namespace Selmelia.Views
         {
             if (_resultImage == null)
             {
-                ShowThemedWarning(T("No processed image to copy."));
+                ThemedErrorDialog.ShowWarning(T("No processed image to copy."), Window.GetWindow(this));
                 return;
             }
 
@@ -631,13 +637,298 @@ namespace Selmelia.Views
             }
             catch (Exception ex)
             {
-                ShowThemedError($"{T("Error copying")}: {ex.Message}");
+                ThemedErrorDialog.ShowError($"{T("Error copying")}: {ex.Message}", ex.StackTrace, Window.GetWindow(this));
             }
         }
 
         private void ShowClipboardStatus(string message)
         {
             ShowBottomBarToast(message, 2000);
+        }
+
+        /// <summary>
+        /// Asks where and how to save (CustomSaveDialog: format, resize, upscale) and writes the image there.
+        /// A given format is locked in the dialog. allowAutoApply offers the auto-saved file for overwriting.
+        /// </summary>
+        private async Task SaveImageWithDialog(Image<Rgba32> image, string name, string title,
+            CustomSaveDialog.SaveMode mode, string? format = null, bool allowAutoApply = false)
+        {
+            var saveDialog = new CustomSaveDialog
+            {
+                DefaultFileName = name,
+                DefaultExtension = format ?? "png",
+                DefaultDirectory = allowAutoApply
+                    ? (Path.GetDirectoryName(_autoSavedOutputPath) ?? "")
+                    : (Path.GetDirectoryName(_currentInputPath) ?? ""),
+                SourceImageWidth = image.Width,
+                SourceImageHeight = image.Height,
+                AllowFormatChange = format == null,
+                AllowOverwrite = allowAutoApply,
+                Title = title,
+                Mode = mode,
+                LockedFormat = format ?? ""
+            };
+
+            var saveMainWindow = Window.GetWindow(this) as MainWindow;
+            if (saveMainWindow != null) saveDialog.Owner = saveMainWindow;
+            saveMainWindow?.ApplyPopupBlur();
+            saveDialog.Closed += (_, __) => saveMainWindow?.RemovePopupBlur();
+
+            var tcs = new TaskCompletionSource<bool>();
+            saveDialog.DialogCompleted += confirmed => tcs.TrySetResult(confirmed);
+            saveDialog.Show();
+            if (!await tcs.Task || !saveDialog.Confirmed)
+                return;
+
+            string outputPath = saveDialog.SaveFilePath;
+            Image<Rgba32>? upscaled = null;
+            try
+            {
+                if (saveDialog.ResizeWidth.HasValue && saveDialog.ResizeHeight.HasValue)
+                    image.Mutate(x => x.Resize(saveDialog.ResizeWidth.Value, saveDialog.ResizeHeight.Value));
+
+                if (saveDialog.ShouldUpscale)
+                {
+                    _upscaler ??= new RealEsrganProcessor();
+                    upscaled = await _upscaler.UpscaleAsync(image, saveDialog.SelectedUpscaleModel);
+                }
+
+                int quality = saveDialog.Quality;
+                SixLabors.ImageSharp.Formats.IImageEncoder encoder = saveDialog.SelectedFormat switch
+                {
+                    "jpg" or "jpeg" => new JpegEncoder { Quality = quality },
+                    "webp" => new WebpEncoder { Quality = quality },
+                    "bmp" => new SixLabors.ImageSharp.Formats.Bmp.BmpEncoder(),
+                    "tif" or "tiff" => new SixLabors.ImageSharp.Formats.Tiff.TiffEncoder(),
+                    "gif" => new SixLabors.ImageSharp.Formats.Gif.GifEncoder(),
+                    _ => new SixLabors.ImageSharp.Formats.Png.PngEncoder()
+                };
+                await (upscaled ?? image).SaveAsync(outputPath, encoder);
+
+                AddSavedResultToHistory(_currentInputPath, outputPath);
+                ShowBottomBarToast(T("Saved to") + " " + Path.GetFileName(outputPath), 3000);
+            }
+            catch (Exception ex)
+            {
+                ThemedErrorDialog.ShowError($"{T("Error saving")}: {ex.Message}", ex.StackTrace, Window.GetWindow(this));
+            }
+            finally
+            {
+                upscaled?.Dispose();
+            }
+        }
+
+        /// <summary>Saves the result as the marketplace preset's product photo (its size, fill and background).</summary>
+        private async Task SaveWithPreset(MarketplacePreset preset)
+        {
+            using var subject = _resultImage != null
+                ? BitmapSourceToImageSharp(_resultImage)
+                : await Task.Run(() => SixLabors.ImageSharp.Image.Load<Rgba32>(_currentOutputPath));
+            using var productImage = MarketplacePresets.CreateProductImage(subject, preset,
+                preset.MinFillPercent > 0 ? preset.MinFillPercent / 100.0 : 0.85);
+
+            var defaultName = Path.GetFileNameWithoutExtension(_currentInputPath) + "_" + preset.Name.Replace(" ", "_").ToLower();
+            // Free saves PNG only (CustomSaveDialog's licence gate)
+            string format = LicenseGateHelper.IsBasicOrHigher() ? preset.Format : "png";
+            await SaveImageWithDialog(productImage, defaultName, T("Save Image"), CustomSaveDialog.SaveMode.SingleImage, format);
+        }
+
+        /// <summary>A saved result is a conversion: record it in the conversion history.</summary>
+        private static void AddSavedResultToHistory(string? inputPath, string outputPath)
+        {
+            ConversionHistory.AddHistoryItem(new ConversionHistoryItem
+            {
+                FileName = Path.GetFileName(outputPath),
+                OriginalPath = inputPath,
+                OutputPath = outputPath,
+                OriginalSize = File.Exists(inputPath) ? new FileInfo(inputPath).Length : 0,
+                NewSize = new FileInfo(outputPath).Length,
+                TimeStamp = DateTime.Now,
+                ConversionType = AnimatedMediaInfo.IsVideoExtension(outputPath) ? "Video" : "Image",
+                FromFormat = Path.GetExtension(inputPath ?? "").TrimStart('.').ToUpperInvariant(),
+                ToFormat = Path.GetExtension(outputPath).TrimStart('.').ToUpperInvariant(),
+                Status = "Success"
+            });
+        }
+
+        /// <summary>Opens the ID/passport photo dialog with the current cut-out and saves the photo it makes.</summary>
+        private void OpenPassportPhotoDialog()
+        {
+            var source = _resultImage ?? _rawResultImage;
+            if (source == null)
+            {
+                ThemedErrorDialog.ShowWarning(T("No processed image to save."), Window.GetWindow(this));
+                return;
+            }
+
+            var image = BitmapSourceToImageSharp(source);
+            var passportDialog = new PassportPhotoDialog(image);
+            var mainWindow = Window.GetWindow(this) as MainWindow;
+            passportDialog.Owner = mainWindow;
+
+            mainWindow?.ApplyPopupBlur();
+
+            passportDialog.Closed += (s, ev) =>
+            {
+                mainWindow?.RemovePopupBlur();
+                image?.Dispose();
+            };
+            passportDialog.DialogCompleted += async success =>
+            {
+                if (success && passportDialog.GeneratedPhoto != null)
+                {
+                    var defaultName = Path.GetFileNameWithoutExtension(_currentInputPath) + "_passport";
+                    await SaveImageWithDialog(passportDialog.GeneratedPhoto, defaultName,
+                        T("Save Passport Photo"), CustomSaveDialog.SaveMode.SingleImage);
+                    passportDialog.GeneratedPhoto.Dispose();
+                }
+            };
+            passportDialog.Show();
+        }
+
+        /// <summary>Opens the Product Photo Wizard with the current cut-out; it exports to the folder the user picks.</summary>
+        private void OpenProductPhotoWizard()
+        {
+            var source = _resultImage ?? _rawResultImage;
+            if (source == null)
+            {
+                ThemedErrorDialog.ShowWarning(T("No processed image to save."), Window.GetWindow(this));
+                return;
+            }
+
+            var image = BitmapSourceToImageSharp(source);
+            var wizard = new ProductPhotoWizard(image);
+            var mainWindow = Window.GetWindow(this) as MainWindow;
+            wizard.Owner = mainWindow;
+
+            mainWindow?.ApplyPopupBlur();
+
+            wizard.Closed += (s, ev) =>
+            {
+                mainWindow?.RemovePopupBlur();
+                image?.Dispose();
+            };
+            wizard.DialogCompleted += success =>
+            {
+                if (success && wizard.ExportedCount > 0)
+                    ShowBottomBarToast(T("Saved to") + " " + wizard.OutputFolder, 3000);
+            };
+            wizard.Show();
+        }
+
+        /// <summary>
+        /// Effect presets of the output preset box: a plain background (white, or the marketplace's colour)
+        /// with the subject trimmed; Product Showcase adds a shadow and a reflection.
+        /// </summary>
+        private void ApplyEffectPreset(string presetName)
+        {
+            var marketplace = MarketplacePresets.GetAll().Find(p => p.Name == presetName);
+            bool showcase = presetName == "Product Showcase";
+
+            _isRestoringState = true;
+            try
+            {
+                _backgroundColor = marketplace != null
+                    ? (WpfColor)System.Windows.Media.ColorConverter.ConvertFromString(marketplace.BackgroundHex)
+                    : System.Windows.Media.Colors.White;
+                if (colorPreview != null) colorPreview.Background = new System.Windows.Media.SolidColorBrush(_backgroundColor);
+                if (rbSolidColor != null) rbSolidColor.IsChecked = true;
+                if (chkSmartCrop != null) chkSmartCrop.IsChecked = true;
+                if (chkAddShadow != null) chkAddShadow.IsChecked = showcase;
+                if (chkAddReflection != null) chkAddReflection.IsChecked = showcase;
+                RunPostProcessingPipeline();
+            }
+            finally
+            {
+                _isRestoringState = false;
+            }
+            SaveCurrentState("Apply Preset");
+        }
+
+        /// <summary>Snapshot of the sidebar, restored when the output preset goes back to "None".</summary>
+        private SidebarState CaptureCurrentSettings()
+        {
+            return new SidebarState
+            {
+                IsTransparent = rbTransparent?.IsChecked,
+                IsSolidColor = rbSolidColor?.IsChecked,
+                IsGradient = rbGradient?.IsChecked,
+                IsImage = rbImage?.IsChecked,
+                BackgroundColor = _backgroundColor,
+                GradientStartColor = _gradientStartColor,
+                GradientEndColor = _gradientEndColor,
+                GradientAngle = _gradientAngle,
+                BackgroundImagePath = _backgroundImagePath,
+                AddShadow = chkAddShadow?.IsChecked,
+                AddOutline = chkAddOutline?.IsChecked,
+                AddReflection = chkAddReflection?.IsChecked,
+                AddEcho = chkAddEcho?.IsChecked,
+                ShadowBlur = sliderShadowBlur?.Value,
+                ShadowOpacity = sliderShadowOpacity?.Value,
+                OutlineThickness = (int?)sliderOutlineThickness?.Value,
+                OutlineOpacity = sliderOutlineOpacity?.Value,
+                ReflectionOpacity = sliderReflectionOpacity?.Value,
+                OutlineColor = _outlineColor,
+                AutoEnhance = chkAutoEnhance?.IsChecked,
+                SmartCrop = chkSmartCrop?.IsChecked,
+                Brightness = sliderBrightness?.Value,
+                Contrast = sliderContrast?.Value,
+                Saturation = sliderSaturation?.Value,
+                EdgeFeather = (int?)sliderEdgeFeather?.Value,
+                EdgeSmooth = (int?)sliderEdgeSmooth?.Value,
+                CropPadding = (int?)sliderCropPadding?.Value
+            };
+        }
+
+        /// <summary>Puts a CaptureCurrentSettings snapshot back into the sidebar.</summary>
+        private void RestoreUserSettings(SidebarState state)
+        {
+            if (state.BackgroundColor.HasValue)
+            {
+                _backgroundColor = state.BackgroundColor.Value;
+                if (colorPreview != null) colorPreview.Background = new System.Windows.Media.SolidColorBrush(_backgroundColor);
+            }
+            if (state.GradientStartColor.HasValue)
+            {
+                _gradientStartColor = state.GradientStartColor.Value;
+                if (gradientStartPreview != null) gradientStartPreview.Background = new System.Windows.Media.SolidColorBrush(_gradientStartColor);
+            }
+            if (state.GradientEndColor.HasValue)
+            {
+                _gradientEndColor = state.GradientEndColor.Value;
+                if (gradientEndPreview != null) gradientEndPreview.Background = new System.Windows.Media.SolidColorBrush(_gradientEndColor);
+            }
+            if (state.GradientAngle.HasValue) _gradientAngle = state.GradientAngle.Value;
+            _backgroundImagePath = state.BackgroundImagePath;
+            if (state.OutlineColor.HasValue)
+            {
+                _outlineColor = state.OutlineColor.Value;
+                if (outlineColorPreview != null) outlineColorPreview.Background = new System.Windows.Media.SolidColorBrush(_outlineColor);
+            }
+
+            if (state.IsTransparent == true && rbTransparent != null) rbTransparent.IsChecked = true;
+            if (state.IsSolidColor == true && rbSolidColor != null) rbSolidColor.IsChecked = true;
+            if (state.IsGradient == true && rbGradient != null) rbGradient.IsChecked = true;
+            if (state.IsImage == true && rbImage != null) rbImage.IsChecked = true;
+
+            if (chkAddShadow != null) chkAddShadow.IsChecked = state.AddShadow;
+            if (chkAddOutline != null) chkAddOutline.IsChecked = state.AddOutline;
+            if (chkAddReflection != null) chkAddReflection.IsChecked = state.AddReflection;
+            if (chkAddEcho != null) chkAddEcho.IsChecked = state.AddEcho;
+            if (chkAutoEnhance != null) chkAutoEnhance.IsChecked = state.AutoEnhance;
+            if (chkSmartCrop != null) chkSmartCrop.IsChecked = state.SmartCrop;
+
+            if (state.ShadowBlur.HasValue && sliderShadowBlur != null) sliderShadowBlur.Value = state.ShadowBlur.Value;
+            if (state.ShadowOpacity.HasValue && sliderShadowOpacity != null) sliderShadowOpacity.Value = state.ShadowOpacity.Value;
+            if (state.OutlineThickness.HasValue && sliderOutlineThickness != null) sliderOutlineThickness.Value = state.OutlineThickness.Value;
+            if (state.OutlineOpacity.HasValue && sliderOutlineOpacity != null) sliderOutlineOpacity.Value = state.OutlineOpacity.Value;
+            if (state.ReflectionOpacity.HasValue && sliderReflectionOpacity != null) sliderReflectionOpacity.Value = state.ReflectionOpacity.Value;
+            if (state.Brightness.HasValue && sliderBrightness != null) sliderBrightness.Value = state.Brightness.Value;
+            if (state.Contrast.HasValue && sliderContrast != null) sliderContrast.Value = state.Contrast.Value;
+            if (state.Saturation.HasValue && sliderSaturation != null) sliderSaturation.Value = state.Saturation.Value;
+            if (state.EdgeFeather.HasValue && sliderEdgeFeather != null) sliderEdgeFeather.Value = state.EdgeFeather.Value;
+            if (state.EdgeSmooth.HasValue && sliderEdgeSmooth != null) sliderEdgeSmooth.Value = state.EdgeSmooth.Value;
+            if (state.CropPadding.HasValue && sliderCropPadding != null) sliderCropPadding.Value = state.CropPadding.Value;
         }
 
 

@@ -15,6 +15,7 @@ namespace Selmelia.Views
         private LicenseActivationPage licenseActivationPage;
         private WelcomePage welcomePage;
         private FeaturesOverviewPage featuresOverviewPage;
+        private ThemeSelectionPage themeSelectionPage;
         private CompletionPage completionPage;
         private int currentPageIndex = 0;
         private UserControl[] pages;
@@ -35,6 +36,7 @@ namespace Selmelia.Views
             featuresOverviewPage = new FeaturesOverviewPage();
 
             licenseActivationPage = new LicenseActivationPage();
+            themeSelectionPage = new ThemeSelectionPage();
 
             completionPage = new CompletionPage();
 
@@ -43,6 +45,7 @@ namespace Selmelia.Views
                 welcomePage,
                 featuresOverviewPage,
                 licenseActivationPage,
+                themeSelectionPage,
                 completionPage
             };
 
@@ -59,6 +62,7 @@ namespace Selmelia.Views
 
         public void RefreshThemeOptions()
         {
+            themeSelectionPage.RefreshThemeOptions();
         }
 
         private void OnLoaded(object sender, RoutedEventArgs e)

@@ -1,6 +1,5 @@
 using System.Windows;
 using System.Windows.Controls;
-using Selmelia.Services;
 using WpfUserControl = System.Windows.Controls.UserControl;
 
 namespace Selmelia.Views;

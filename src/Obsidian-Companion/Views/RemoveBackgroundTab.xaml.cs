@@ -11,7 +11,6 @@ using System.Windows.Input;
 using System.Windows.Media;
 using System.Windows.Media.Animation;
 using System.Windows.Media.Effects;
-using Selmelia.Services;
 using WpfRectangle = System.Windows.Shapes.Rectangle;
 using WpfColor = System.Windows.Media.Color;
 using WpfPoint = System.Windows.Point;
@@ -55,6 +54,13 @@ public class ImageOverrideSettings
     public bool? AddReflection { get; set; }
     public float? ReflectionOpacity { get; set; }
 
+    // Echo
+    public bool? AddEcho { get; set; }
+    public int? EchoCopies { get; set; }
+    public int? EchoDistance { get; set; }
+    public float? EchoOpacity { get; set; }
+    public int? EchoDirection { get; set; }
+
     // Background
     public string? BackgroundType { get; set; }
     public Color? BackgroundColor { get; set; }
@@ -70,6 +76,14 @@ public class ImageOverrideSettings
     // Original Background
     public bool? UseOriginalBackground { get; set; }
 
+    // Background values to drop when the background type changes
+    public bool ClearBackgroundColor { get; set; }
+    public bool ClearGradientColors { get; set; }
+    public bool ClearGradientAngle { get; set; }
+    public bool ClearBackgroundImage { get; set; }
+    public bool ClearImageFitMode { get; set; }
+    public bool ClearBackgroundBlurPercent { get; set; }
+
     public bool HasBackgroundOverride => BackgroundType != null;
 
     public bool HasAnyOverride =>
@@ -79,7 +93,10 @@ public class ImageOverrideSettings
         AddShadow != null || ShadowBlur != null || ShadowOpacity != null || AddContactShadow != null ||
         AddOutline != null || OutlineThickness != null || OutlineOpacity != null ||
         AddReflection != null || ReflectionOpacity != null ||
-        BackgroundType != null;
+        AddEcho != null || EchoCopies != null || EchoDistance != null || EchoOpacity != null || EchoDirection != null ||
+        BackgroundType != null ||
+        ClearBackgroundColor || ClearGradientColors || ClearGradientAngle ||
+        ClearBackgroundImage || ClearImageFitMode || ClearBackgroundBlurPercent;
 
     public ImageOverrideSettings Clone() => (ImageOverrideSettings)MemberwiseClone();
 }
@@ -91,6 +108,14 @@ public class ImageFileItem : System.ComponentModel.INotifyPropertyChanged
     private string _fileName = string.Empty;
     private string _fileSize = string.Empty;
     private ImageOverrideSettings? _overrideSettings;
+
+    public ImageFileItem() { }
+
+    public ImageFileItem(string filePath)
+    {
+        FilePath = filePath;
+        FileName = Path.GetFileName(filePath);
+    }
 
     public string FilePath { get; set; } = string.Empty;
     public string RelativePath { get; set; } = string.Empty;
@@ -169,7 +194,7 @@ public class ImageFileItem : System.ComponentModel.INotifyPropertyChanged
 /// <summary>AI-powered background removal tab.</summary>
 public partial class RemoveBackgroundTab : WpfUserControl
 {
-    private enum SAMSelectionMode { Click, SmartBrush }
+    public enum SAMSelectionMode { Click, SmartBrush }
 
     private enum TouchUpMode
     {
@@ -183,10 +208,10 @@ public partial class RemoveBackgroundTab : WpfUserControl
     /// The previous frame can be crossfaded out while the new one is shown.
     /// </summary>
     private async void RunPostProcessingPipeline(
-        bool animate,
-        bool sliderFade,
-        bool fadeInNew,
-        int sliderFadeDurationMs)
+        bool animate = true,
+        bool fadeInNew = false,
+        bool sliderFade = false,
+        int sliderFadeDurationMs = 200)
     {
         if (_rawResultImage == null) return;
         if (_isAnimatedMedia && _animatedMediaInfo != null && _animatedMediaInfo.BackgroundRemovalComplete)
@@ -233,15 +258,15 @@ public partial class RemoveBackgroundTab : WpfUserControl
             int smoothAmount = 0;
             Dispatcher.Invoke(() =>
             {
-                featherRadius = (int)sliderFeather.Value;
-                smoothAmount = (int)sliderSmooth.Value;
+                featherRadius = (int)sliderEdgeFeather.Value;
+                smoothAmount = (int)sliderEdgeSmooth.Value;
             });
 
             // 1. Mask refinement (Feather + Smooth)
             if (featherRadius > 0)
-                src = await Task.Run(() => FeatherEdge(src, featherRadius));
+                src = await Task.Run(() => ApplyEdgeFeather(src, featherRadius));
             if (smoothAmount > 0)
-                src = await Task.Run(() => SmoothEdge(src, smoothAmount));
+                src = await Task.Run(() => ApplyEdgeSmooth(src, smoothAmount));
 
             // 2. Auto-Enhance
             if (chkAutoEnhance?.IsChecked == true)
@@ -261,37 +286,37 @@ public partial class RemoveBackgroundTab : WpfUserControl
             if (brightness != 0 || contrast != 0 || saturation != 0)
             {
                 var input = src;
-                src = await Task.Run(() => ApplyToneRendering(input, brightness, contrast, saturation));
+                src = await Task.Run(() => ApplySubjectAdjustments(input, brightness, contrast, saturation));
             }
 
             // 4. Smart crop
             if (chkSmartCrop?.IsChecked == true)
             {
                 var input = src;
-                int cropPad = 10; // Default padding
-                src = await Task.Run(() => ApplySmartCrop(input, cropPad));
+                int cropPad = (int)sliderCropPadding.Value;
+                src = await Task.Run(() => ApplySmartCropBitmap(input, cropPad));
             }
 
             // 5. Shadow Effects
             if (chkAddShadow?.IsChecked == true)
             {
                 var input = src;
-                float offsetX = 8; float offsetY = 8; float blur = 12; float opacity = 0.4f;
-                src = await Task.Run(() => GenerateShadow(input, offsetX, offsetY, blur, opacity));
+                float offsetX = 8; float offsetY = 8; float blur = (float)sliderShadowBlur.Value; float opacity = (float)(sliderShadowOpacity.Value / 100.0);
+                src = await Task.Run(() => ApplyShadowBitmap(input, offsetX, offsetY, blur, opacity));
             }
 
             if (chkAddOutline?.IsChecked == true)
             {
                 var input = src;
-                int outlineThickness = 4; float outlineOpacity = 1; var outlineColor = System.Windows.Media.Colors.White;
-                src = await Task.Run(() => GenerateOutline(input, outlineThickness, outlineOpacity, outlineColor));
+                int outlineThickness = (int)sliderOutlineThickness.Value; float outlineOpacity = (float)(sliderOutlineOpacity.Value / 100.0); var outlineColor = _outlineColor;
+                src = await Task.Run(() => ApplyOutlineBitmap(input, outlineThickness, outlineColor, outlineOpacity));
             }
 
             if (chkAddReflection?.IsChecked == true)
             {
                 var input = src;
-                float reflectionOpacity = .4f; int reflectionOffset = 0;
-                src = await Task.Run(() => GenerateReflection(input, reflectionOpacity, reflectionOffset));
+                float reflectionOpacity = (float)(sliderReflectionOpacity.Value / 100.0); int reflectionOffset = (int)sliderReflectionOffset.Value;
+                src = await Task.Run(() => ApplyReflectionBitmap(input, reflectionOpacity, reflectionOffset));
             }
 
             // 6. Echo Image
@@ -303,10 +328,10 @@ public partial class RemoveBackgroundTab : WpfUserControl
                 {
                     echoCopies = (int)sliderEchoCopies.Value;
                     echoDistance = (int)sliderEchoDistance.Value;
-                    echoOpacity = (float)sliderEchoOpacity.Value;
-                    echoDirIndex = EchoDirectionCombo.SelectedIndex;
+                    echoOpacity = (float)(sliderEchoOpacity.Value / 100.0);
+                    echoDirIndex = cmbEchoDirection.SelectedIndex;
                 });
-                src = await Task.Run(() => EchoImage(input, echoCopies, echoDistance, echoOpacity, echoDirIndex));
+                src = await Task.Run(() => ApplyEchoBitmap(input, echoCopies, echoDirIndex, echoDistance, echoOpacity));
             }
 
             // 7. Commit to UI if still relevant

@@ -385,6 +385,10 @@ public partial class MainWindow : Window, INotifyPropertyChanged
             var window = new Selmelia.Views.TutorialWindow();
             window.Owner = this;
             window.ShowDialog();
+
+            // Offer the guided tour once the first-run tutorial is done
+            if (Selmelia.Views.PopUpDialogs.WelcomeTutorialDialog.ShowWelcome(this))
+                StartGuidedTour();
             _isTutorialOpen = false;
 
             if (_deferredUpdateInfo != null)
@@ -616,6 +620,7 @@ public partial class MainWindow : Window, INotifyPropertyChanged
 
             MainContent.Content = tabToLoad;
             Topmost = settings.AlwaysOnTop;
+            InitializeNotifyIcon();
         }
         catch
         {
@@ -1017,6 +1022,11 @@ public partial class MainWindow : Window, INotifyPropertyChanged
     private void btnSupport_Click(object sender, RoutedEventArgs e)
     {
         ShowSupportPopup();
+    }
+
+    private void btnHistory_Click(object sender, RoutedEventArgs e)
+    {
+        ShowHistoryPopup(GetCurrentTabType());
     }
 
     public void RefreshLicenseDisplay()

@@ -344,7 +344,7 @@ public partial class RemoveBackgroundTab : UserControl
         if (wasPainting && _rawResultImage != null)
         {
             // Re-run post-processing on the edited result
-            RunPostProcessingPipeline(removeHalo: false, cleanHalo: false, cleanMatte: false, cacheLimit: MaxFrameBitmapCacheSize);
+            RunPostProcessingPipeline(false, false, false, MaxFrameBitmapCacheSize);
 
             // Save undo state
             bool isEraser = _touchUpMode == TouchUpMode.Eraser;
@@ -414,7 +414,7 @@ public partial class RemoveBackgroundTab : UserControl
         // Ensure BiRefNet is initialized first as the other processors use it
         if (_birefnet == null)
         {
-            _birefnet = new BiRefNetProcessor("nobg_quality.cfm", alpha_matting: false, rawAlphaOutput: false);
+            _birefnet = new BiRefNetProcessor("nobg_quality.cfm", isMatting: false, outputPreSigmoid: false);
         }
 
         if (_processor == null)
@@ -473,7 +473,7 @@ public partial class RemoveBackgroundTab : UserControl
             }
 
             // Detect faces
-            var faceResult = await _faceDetector.DetectFacesAsync(imagePath, minConfidence: 0.7f, cancellationToken);
+            var faceResult = await _faceDetector.DetectFacesAsync(imagePath, confidenceThreshold: 0.7f, cancellationToken);
 
             if (!faceResult.Success || faceResult.Faces.Count == 0)
             {

@@ -25,7 +25,7 @@ public partial class RemoveBackgroundTab : UserControl
         System.Windows.Media.Imaging.BitmapSource source, int copies, int direction, int distance, float opacity)
     {
         using var image = BitmapSourceToImageSharp(source);
-        var dir = (EchoEffectProcessor.Direction)direction;
+        var dir = GetEchoDirection(direction);
         using var result = EchoEffectProcessor.Apply(image, copies, dir, distance, opacity);
         var bitmap = ImageSharpToBitmapSource(result);
         bitmap.Freeze();
@@ -48,8 +48,8 @@ public partial class RemoveBackgroundTab : UserControl
     private void AspectRatioReset_Click(object sender, RoutedEventArgs e)
     {
         if (_rawResultImage == null) return;
-        RunPostProcessingPipeline(frameBackground: false, replaceOriginal: false,
-            forceFullRerender: true, MaxFrameBitmapCacheSize);
+        RunPostProcessingPipeline(false, false,
+            true, MaxFrameBitmapCacheSize);
         if (!_isRestoringState) SaveCurrentState("Reset Aspect Ratio");
     }
 
@@ -104,8 +104,8 @@ public partial class RemoveBackgroundTab : UserControl
 
         if (_rawResultImage != null)
         {
-            RunPostProcessingPipeline(frameBackground: false, replaceOriginal: false,
-                forceFullRerender: true, MaxFrameBitmapCacheSize);
+            RunPostProcessingPipeline(false, false,
+                true, MaxFrameBitmapCacheSize);
             if (!_isRestoringState) SaveCurrentState("Reset All Options");
         }
     }
@@ -312,8 +312,8 @@ public partial class RemoveBackgroundTab : UserControl
             _bgBlurDebounceTimer.Tick += (_, _) =>
             {
                 _bgBlurDebounceTimer.Stop();
-                RunPostProcessingPipeline(frameBackground: false, replaceOriginal: false,
-                    forceFullRerender: true, MaxFrameBitmapCacheSize);
+                RunPostProcessingPipeline(false, false,
+                    true, MaxFrameBitmapCacheSize);
                 if (!_isRestoringState) SaveCurrentState("Adjust Background Blur");
             };
         }
@@ -509,12 +509,77 @@ public partial class RemoveBackgroundTab : UserControl
         return filePath.StartsWith(tempZipDir, StringComparison.OrdinalIgnoreCase);
     }
 
+    /// <summary>Minimum time between two progress updates from a frame-processing callback.</summary>
+    private const int ProgressThrottleMs = 100;
+
+    /// <summary>Loads an item's processed result: the raw transparent output when still on disk, else the saved output.</summary>
+    private static System.Windows.Media.Imaging.BitmapSource GetOrRestitchResult(ImageFileItem item)
+    {
+        string path = !string.IsNullOrEmpty(item.RawTransparentPath) && File.Exists(item.RawTransparentPath)
+            ? item.RawTransparentPath : item.OutputPath;
+        var bitmap = new System.Windows.Media.Imaging.BitmapImage();
+        bitmap.BeginInit();
+        bitmap.CacheOption = System.Windows.Media.Imaging.BitmapCacheOption.OnLoad;
+        bitmap.StreamSource = new MemoryStream(File.ReadAllBytes(path));
+        bitmap.EndInit();
+        bitmap.Freeze();
+        return bitmap;
+    }
+
+    /// <summary>Shows a message in the status line under the options, then fades it out.</summary>
+    private void ShowBottomBarToast(string message, int durationMs)
+    {
+        txtClipboardStatus.BeginAnimation(OpacityProperty, null);
+        txtClipboardStatus.Opacity = 1;
+        txtClipboardStatus.Text = message;
+
+        var fadeOut = new System.Windows.Media.Animation.DoubleAnimation(1, 0,
+            TimeSpan.FromMilliseconds(UserSettings.LoadSettings().ReduceMotion ? 0 : 300))
+        {
+            BeginTime = TimeSpan.FromMilliseconds(durationMs),
+            EasingFunction = new System.Windows.Media.Animation.QuadraticEase { EasingMode = System.Windows.Media.Animation.EasingMode.EaseIn }
+        };
+        fadeOut.Completed += (_, _) =>
+        {
+            if (txtClipboardStatus.Text != message) return; // a newer message took over
+            txtClipboardStatus.BeginAnimation(OpacityProperty, null);
+            txtClipboardStatus.Text = string.Empty;
+            txtClipboardStatus.Opacity = 1;
+        };
+        txtClipboardStatus.BeginAnimation(OpacityProperty, fadeOut);
+    }
+
+    /// <summary>Reminds the user that a fresh result is only a preview until it is saved.</summary>
+    private void ShowSaveFirstMessage()
+    {
+        ShowBottomBarToast(T("Not saved yet. Click Save Image to keep the result."), 4000);
+    }
+
+    /// <summary>
+    /// Re-applies the licence tier to the tab's gated controls: locked features stay clickable
+    /// (their handlers show the upgrade prompt) but are dimmed.
+    /// </summary>
+    public void UpdateGatedControlStates()
+    {
+        double basicOpacity = LicenseGateHelper.IsBasicOrHigher() ? 1.0 : 0.5;
+        double proOpacity = LicenseGateHelper.IsProOrHigher() ? 1.0 : 0.5;
+        if (chkAutoEnhance != null) chkAutoEnhance.Opacity = basicOpacity;
+        if (chkAddOutline != null) chkAddOutline.Opacity = basicOpacity;
+        if (rbGradient != null) rbGradient.Opacity = basicOpacity;
+        if (rbImage != null) rbImage.Opacity = basicOpacity;
+        if (btnEraserBorder != null) btnEraserBorder.Opacity = basicOpacity;
+        if (btnRestoreBorder != null) btnRestoreBorder.Opacity = basicOpacity;
+        if (chkAddReflection != null) chkAddReflection.Opacity = proOpacity;
+        if (chkAddEcho != null) chkAddEcho.Opacity = proOpacity;
+        if (chkWatermark != null) chkWatermark.Opacity = proOpacity;
+    }
+
 
     // ===== Output Presets =====
 
     private void InitializeOutputPresets()
     {
-        var presets = OutputPresetManager.GetAllPresets();
+        var presets = MarketplacePresets.GetAll();
         cmbOutputPreset.Items.Clear();
 
         bool isBasic = LicenseGateHelper.IsBasicOrHigher();
@@ -557,8 +622,8 @@ public partial class RemoveBackgroundTab : UserControl
                 {
                     RestoreUserSettings(_userSettingsBeforePreset);
                     _userSettingsBeforePreset = null;
-                    RunPostProcessingPipeline(frameBackground: false, replaceOriginal: false,
-                        forceFullRerender: true, MaxFrameBitmapCacheSize);
+                    RunPostProcessingPipeline(false, false,
+                        true, MaxFrameBitmapCacheSize);
                 }
                 finally
                 {

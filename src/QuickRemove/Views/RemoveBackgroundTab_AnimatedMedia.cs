@@ -267,7 +267,7 @@ namespace Selmelia.Views
                     if (!string.IsNullOrEmpty(processedFramePath) && File.Exists(processedFramePath))
                     {
                         _currentOutputPath = processedFramePath;
-                        LoadResultPreview(processedFramePath, autoSwitch: true);
+                        LoadResultPreview(processedFramePath, true);
                     }
                 }
 

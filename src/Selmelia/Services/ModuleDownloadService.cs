@@ -7,6 +7,8 @@ using System.Threading.Tasks;
 
 namespace Selmelia.Utilities
 {
+    public enum ModuleDownloadStatus { Idle, Queued, Downloading, Extracting, Installed, Failed, Cancelled }
+
     /// <summary>
     /// Represents the current state of a module download operation.
     /// </summary>

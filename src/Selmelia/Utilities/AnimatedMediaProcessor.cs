@@ -97,6 +97,7 @@ public class AnimatedMediaProcessor : IDisposable
         public int TotalFrames { get; set; }
         public string? Phase { get; set; }
         public int OverallPercent { get; set; }
+        public int PercentComplete => OverallPercent;
     }
 
     public AnimatedMediaProcessor(OnnxBackgroundRemover? backgroundRemover = null)
@@ -485,12 +486,12 @@ public class AnimatedMediaProcessor : IDisposable
                         settings.UseGpu,
                         progress: null,
                         maskCombineMode: OnnxBackgroundRemover.MaskCombineMode.AIOnly,
-                        hintMask: null,
-                        cancellationToken,
+                        externalMask: null,
+                        cancellationToken: cancellationToken,
                         maxResolution: settings.MaxResolution,
                         comfortMode: settings.ComfortMode,
-                        applyRailwayQuality: applyRailwayQuality,
-                        foregroundIsRight: foregroundIsRight);
+                        returnMask: applyRailwayQuality,
+                        cachedHasFaces: foregroundIsRight);
 
                     if (!processResult.Success)
                     {
@@ -600,10 +601,10 @@ public class AnimatedMediaProcessor : IDisposable
                 compositedDir,
                 outputPath,
                 info,
-                ditheringMode: ditheringMode,
+                dithering: ditheringMode,
                 maxColors: settings.GifMaxColors,
                 loopCount: settings.GifLoopCount,
-                skipQuantize: skipQuantize,
+                hasTransparency: skipQuantize,
                 progress: stitchProgress,
                 cancellationToken);
         }

@@ -9,7 +9,6 @@ using System.Windows.Media;
 using System.Windows.Media.Animation;
 using System.Windows.Threading;
 using Selmelia.Utilities;
-using Selmelia.Ui.Views;
 
 namespace Selmelia.Utilities
 {

@@ -6,6 +6,7 @@ using Selmelia.Utilities;
 namespace Selmelia.Utilities
 {
     using PointPrompt = SAMProcessor.PointPrompt;
+    using SubjectSelectionMode = Selmelia.Views.RemoveBackgroundTab.SAMSelectionMode;
 
     /// <summary>
     /// Manages a centralized collection of click-based interaction points for SAM selection.

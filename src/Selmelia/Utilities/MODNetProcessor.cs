@@ -317,7 +317,7 @@ namespace Selmelia.Utilities
                 {
                     // Guided filtering using the original image as guide
                     softened = FastGuidedFilter.Apply(guideImage, binaryMask,
-                        radius: 20, eps: 0.01f, subsample: 4);
+                        radius: 20, epsilon: 0.01f, subsample: 4);
                 }
                 else
                 {

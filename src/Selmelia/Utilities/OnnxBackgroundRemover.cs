@@ -1320,7 +1320,7 @@ namespace Selmelia.Utilities
                 
                 var faceResult = await _faceDetector.DetectFacesAsync(
                     image,
-                    minConfidence: 0.7f,
+                    confidenceThreshold: 0.7f,
                     cancellationToken: cancellationToken);
 
                 if (!faceResult.Success || faceResult.Faces.Count == 0)
@@ -1350,7 +1350,7 @@ namespace Selmelia.Utilities
                     mask,
                     matteResult.AlphaMatte,
                     image,
-                    blurSupport: 15);
+                    edgeWidth: 15);
 
                 matteResult.AlphaMatte.Dispose();
 
@@ -1377,7 +1377,7 @@ namespace Selmelia.Utilities
                 if (!FaceDetector.IsModelAvailable()) return globalMask;
 
                 _faceDetector ??= new FaceDetector();
-                var faceResult = await _faceDetector.DetectFacesAsync(image, minConfidence: 0.7f, cancellationToken: cancellationToken);
+                var faceResult = await _faceDetector.DetectFacesAsync(image, confidenceThreshold: 0.7f, cancellationToken: cancellationToken);
 
                 if (!faceResult.Success || faceResult.Faces.Count == 0) return globalMask;
 

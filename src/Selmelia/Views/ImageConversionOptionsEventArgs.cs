@@ -1,5 +1,4 @@
 using System;
-using Selmelia.Models;
 
 namespace Selmelia.Views
 {

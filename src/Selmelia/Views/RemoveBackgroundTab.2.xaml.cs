@@ -216,7 +216,7 @@ namespace Selmelia.Views
         }
 
         /// <summary>Drop shadow using ShadowProcessor with the given offset, blur and opacity.</summary>
-        private static BitmapSource ApplyShadowBitmap(BitmapSource source, float offsetX, float offsetY, float blur, float opacity)
+        internal static BitmapSource ApplyShadowBitmap(BitmapSource source, float offsetX, float offsetY, float blur, float opacity)
         {
             using var image = BitmapSourceToImageSharp(source);
             using var alphaMask = new Image<L8>(image.Width, image.Height);
@@ -292,7 +292,7 @@ namespace Selmelia.Views
         }
 
         /// <summary>Reflection using ReflectionProcessor with the given opacity and offset.</summary>
-        private static BitmapSource ApplyReflectionBitmap(BitmapSource source, float opacity, int offset = 0)
+        internal static BitmapSource ApplyReflectionBitmap(BitmapSource source, float opacity, int offset = 0)
         {
             using var image = BitmapSourceToImageSharp(source);
             using var reflected = ReflectionProcessor.ApplyReflection(image, opacity, 0.30f, offset);
@@ -308,7 +308,7 @@ namespace Selmelia.Views
         }
 
         /// <summary>Outline using OutlineProcessor with the given thickness, color and opacity.</summary>
-        private static BitmapSource ApplyOutlineBitmap(BitmapSource source, int thickness, MediaColor wpfColor, float opacity, int smoothRadius = 0)
+        internal static BitmapSource ApplyOutlineBitmap(BitmapSource source, int thickness, MediaColor wpfColor, float opacity, int smoothRadius = 0)
         {
             using var image = BitmapSourceToImageSharp(source);
             var color = SixLabors.ImageSharp.Color.FromRgba(wpfColor.R, wpfColor.G, wpfColor.B, wpfColor.A);
@@ -325,7 +325,7 @@ namespace Selmelia.Views
         }
 
         /// <summary>Convert a WPF BitmapSource (converted to BGRA32) to an ImageSharp Image&lt;Rgba32&gt;.</summary>
-        private static Image<Rgba32> BitmapSourceToImageSharp(BitmapSource source)
+        internal static Image<Rgba32> BitmapSourceToImageSharp(BitmapSource source)
         {
             var converted = new FormatConvertedBitmap(source, System.Windows.Media.PixelFormats.Bgra32, null, 0);
             int w = converted.PixelWidth, h = converted.PixelHeight;
@@ -340,7 +340,7 @@ namespace Selmelia.Views
         }
 
         /// <summary>Convert an ImageSharp Image&lt;Rgba32&gt; back to a WPF BitmapSource (BGRA32).</summary>
-        private static BitmapSource ImageSharpToBitmapSource(Image<Rgba32> image)
+        internal static BitmapSource ImageSharpToBitmapSource(Image<Rgba32> image)
         {
             int width = image.Width;
             int height = image.Height;

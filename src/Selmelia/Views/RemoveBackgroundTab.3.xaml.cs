@@ -45,9 +45,9 @@ namespace Selmelia.Views
 
         private int GetCurrentImageFitMode()
         {
-            if (rbFitContain?.IsChecked == true) return (int)ImageFitMode.Contain;
-            if (rbFitStretch?.IsChecked == true) return (int)ImageFitMode.Stretch;
-            return (int)ImageFitMode.Cover;
+            if (rbFitContain?.IsChecked == true) return (int)BackgroundCompositor.ImageFitMode.Fit;
+            if (rbFitStretch?.IsChecked == true) return (int)BackgroundCompositor.ImageFitMode.Stretch;
+            return (int)BackgroundCompositor.ImageFitMode.Fill;
         }
 
         private void SaveInitialState()

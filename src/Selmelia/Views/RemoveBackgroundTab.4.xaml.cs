@@ -1,4 +1,5 @@
 using System;
+using System.IO;
 using System.Threading.Tasks;
 using System.Windows;
 using System.Windows.Controls;
@@ -15,30 +16,16 @@ namespace Selmelia.Views
     {
         #region Core AI Processing Methods
 
-        private async Task RunRemoveBackgroundAsync()
+        private async Task<OnnxBackgroundRemover.ProcessResult> RunRemoveBackgroundAsync(OnnxBackgroundRemover.Model model)
         {
-            var model = cmbModelSelect.SelectedIndex switch
-            {
-                0 => OnnxBackgroundRemover.Model.ISnetGeneralUse,
-                1 => OnnxBackgroundRemover.Model.ISNetAnime,
-                2 => OnnxBackgroundRemover.Model.MODNet,
-                3 => OnnxBackgroundRemover.Model.UxUDisIStyle,
-                4 => OnnxBackgroundRemover.Model.RMBG14,
-                5 => OnnxBackgroundRemover.Model.InSPyReNet,
-                6 => OnnxBackgroundRemover.Model.IsNetDIS,
-                7 => OnnxBackgroundRemover.Model.SAM,
-                8 => OnnxBackgroundRemover.Model.SAM20,
-                _ => OnnxBackgroundRemover.Model.ISnetGeneralUse
-            };
-
             StartProcessingTimer();
             var inputPath = !string.IsNullOrEmpty(_currentInputPath) ? _currentInputPath : _imageFiles[0].FilePath;
             var outputPath = GetTempOutputPath(inputPath);
             
             var progress = new Progress<int>(value =>
             {
-                if (Dispatcher.CheckAccess()) SetProgressValue(value);
-                else Dispatcher.Invoke(() => SetProgressValue(value));
+                if (Dispatcher.CheckAccess()) UpdateProcessingProgress(value);
+                else Dispatcher.Invoke(() => UpdateProcessingProgress(value));
             });
 
             var edgeSettings = GetEdgeSettingsFromUI();
@@ -67,7 +54,7 @@ namespace Selmelia.Views
 
             try 
             {
-                var result = await Task.Run(() => OnnxBackgroundRemover.ProcessImage(inputPath, outputPath, model, progress, edgeSettings, useGpu, externalMask, maskCombineMode, allowHighResOutput: !_isFreeResolutionLimited), _cancellationTokenSource.Token);
+                var result = await Task.Run(() => _processor.ProcessImageAsync(inputPath, outputPath, model, edgeSettings, useGpu, externalMask, maskCombineMode, progress, _cancellationTokenSource.Token), _cancellationTokenSource.Token);
                 
                 if (result.Success)
                 {
@@ -168,6 +155,8 @@ namespace Selmelia.Views
                     txtProgress.Text = ErrorReportService.GetFriendlyErrorMessage(result.ErrorMessage);
                     HideProgressAfterDelay();
                 }
+
+                return result;
             }
             finally
             {
@@ -177,6 +166,34 @@ namespace Selmelia.Views
                 // Let the GC reclaim the disposed mask
                 GC.Collect(GC.MaxGeneration, GCCollectionMode.Optimized, blocking: false);
             }
+        }
+
+        /// <summary>
+        /// Saves the cut-out beside the input file, named by the output file pattern, and remembers where
+        /// (Save As then offers that file), as AutoSaveAnimatedMediaAsync does for animated media.
+        /// </summary>
+        private void AutoSaveImageResult()
+        {
+            if (string.IsNullOrEmpty(_currentOutputPath) || !File.Exists(_currentOutputPath))
+                return;
+
+            string outputPath;
+            if (!string.IsNullOrEmpty(_autoSavedOutputPath) && File.Exists(_autoSavedOutputPath))
+            {
+                outputPath = _autoSavedOutputPath;
+            }
+            else
+            {
+                var settings = UserSettings.LoadSettings();
+                var inputPath = !string.IsNullOrEmpty(_currentInputPath) ? _currentInputPath : _imageFiles[0].FilePath;
+                string outputDirectory = Path.GetDirectoryName(inputPath) ?? "";
+                string pattern = FileNameFormatter.Format(settings.OutputFilePattern, inputPath, 1);
+                outputPath = FileNameFormatter.GetUniqueFilePath(Path.Combine(outputDirectory, pattern + ".png"));
+            }
+
+            File.Copy(_currentOutputPath, outputPath, true);
+            _autoSavedOutputPath = outputPath;
+            ShowBottomBarToast(T("Saved to") + " " + Path.GetFileName(outputPath), 3000);
         }
 
         #endregion

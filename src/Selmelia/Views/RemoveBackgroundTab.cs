@@ -16,8 +16,6 @@ using WpfMedia = System.Windows.Media;
 using SysColor = System.Windows.Media.Color;
 using SharpCompress.Archives;
 using SharpCompress.Common;
-using static Selmelia.Utilities.TranslationManager;
-using static Selmelia.Views.GifVideoDialogs;
 using SixLabors.ImageSharp;
 using SixLabors.ImageSharp.PixelFormats;
 using SixLabors.ImageSharp.Processing;
@@ -167,37 +165,28 @@ namespace Selmelia.Views
         private async Task ProcessSingleImage(OnnxBackgroundRemover.Model model)
         {
             _currentOutputPath = null;
-            _workflowResult = null;
-            var finalResult = await BackgroundRemovalWorkflow.ProcessImageAsync(
-                _imageFiles[0],
-                GetWorkflowRequest(model),
-                new Progress<int>(p => Dispatcher.Invoke(() => UpdateProgress(p))),
-                _cancellationTokenSource.Token);
-            _workflowResult = finalResult;
+            var finalResult = await RunRemoveBackgroundAsync(model);
 
             if (finalResult.Success)
             {
-                _currentOutputPath = finalResult.AlphaOutputPath ?? finalResult.OutputPath;
+                _currentOutputPath = finalResult.OutputPath;
                 txtProgress.Text = T("Completed") + $" ({finalResult.ProcessingTime.TotalSeconds:F1}s)";
-                btnDownloadFirst.Visibility = Visibility.Visible;
-                btnDownloadAll.Visibility = Visibility.Visible;
+                btnSaveAs.Visibility = Visibility.Visible;
+                btnSaveAllImages.Visibility = Visibility.Visible;
 
                 // Hide inline GIF export progress (keep GIF summary visible for reference)
                 if (_isAnimatedMedia)
                 {
                     pnlGifExportProgressOverlay.Visibility = Visibility.Collapsed;
-                    RefreshUIState();
+                    UpdateUIForFileCount();
                 }
 
-                // Show before/after comparison
-                _rawResultImage = null;
-                LoadResultPreview(finalResult.OutputPath, !_isAnimatedMedia);
+                // The before/after comparison is already loaded by RunRemoveBackgroundAsync
                 if (!_isAnimatedMedia) ShowSaveFirstMessage();
                 else
                 {
                     _displayResultImage = null;
                     _resultImage = null;
-                    _isPlayingResultCrossfade = false;
                     ((ScaleTransform)imgGifHighlight.RenderTransform).ScaleX = 1.0;
                     ((ScaleTransform)imgGifHighlight.RenderTransform).ScaleY = 1.0;
                     ((ScaleTransform)imgGifHighlight.RenderTransform).CenterX = 0.5;
@@ -208,8 +197,7 @@ namespace Selmelia.Views
             {
                 ErrorReportService.SendErrorReport(
                     "Background removal",
-                    finalResult.ErrorMessage ?? T("Unknown error"),
-                    isUserError: true);
+                    finalResult.ErrorMessage ?? T("Unknown error"));
                 txtProgress.Text = $"{T("Error")}: {finalResult.ErrorMessage}";
             }
         }
@@ -368,13 +356,13 @@ namespace Selmelia.Views
         private async Task ProcessBatch(OnnxBackgroundRemover.Model model)
         {
             _currentOutputPath = null;
-            var request = GetWorkflowRequest(model);
-            var outputFormat = request.OutputFormat;
+            var edgeSettings = GetEdgeSettingsFromUI();
+            var useGpu = UserSettings.LoadSettings().EnableGPUAcceleration;
             var results = new ConcurrentBag<(string original, string output, bool success, string error)>();
 
             // Determine output directory
-            var outputDirectory = settingsManager.Settings.OutputToInputFolder ? null : outputDirectoryManager.CurrentOutputDirectory;
-            var autoSave = settingsManager.Settings.AutoSave || settingsManager.Settings.OutputToInputFolder;
+            var outputDirectory = GetBatchOutputDirectory();
+            _batchOutputDirectory = outputDirectory;
 
             await Dispatcher.Invoke(async () =>
             {
@@ -388,50 +376,35 @@ namespace Selmelia.Views
                         _cancellationTokenSource.Token.ThrowIfCancellationRequested();
 
                         var file = _imageFiles[i];
-                        var outputFilePath = workflowService.BuildAlphaOutputPath(
-                            file,
-                            outputFormat,
-                            outputDirectory,
-                            autoSave);
+                        var outputFilePath = OnnxBackgroundRemover.GenerateOutputPath(file.FilePath, outputDirectory);
 
-                        request.OutputPath = outputFilePath;
-                        var result = await BackgroundRemovalWorkflow.ProcessImageAsync(
-                            file,
-                            request,
-                            new Progress<int>(p => { }),
-                            _cancellationTokenSource.Token);
+                        var result = await _processor.ProcessImageAsync(
+                            file.FilePath,
+                            outputFilePath,
+                            model,
+                            edgeSettings,
+                            useGpu,
+                            progress: new Progress<int>(p => { }),
+                            cancellationToken: _cancellationTokenSource.Token);
 
-                        results.Add((file, outputFilePath, result.Success, result.ErrorMessage));
+                        results.Add((file.FilePath, outputFilePath, result.Success, result.ErrorMessage));
+                        file.OutputPath = outputFilePath;
+                        file.Status = result.Success ? "Done" : "Failed";
 
                         completed++;
-                        var fileName = IOPath.GetFileName(file);
+                        var fileName = IOPath.GetFileName(file.FilePath);
                         Dispatcher.Invoke(() =>
                         {
-                            UpdateProgress((int)((completed / (double)total) * 100));
+                            UpdateProcessingProgress((int)((completed / (double)total) * 100));
                             txtProgress.Text = $"{T("Processing")} ({completed}/{total}) - {fileName}";
                         });
                     }
                 }, _cancellationTokenSource.Token);
 
                 var successResults = results.Where(r => r.success).Select(r => r.output).ToList();
-                var completeProgress = new Progress<BatchProcessingProgress>(p =>
-                    txtProgress.Text = $"{p.StatusLabel} ({p.SuccessCount}/{p.Total}) - {IOPath.GetFileName(p.CurrentItem)}");
-
-                await BatchProcessingController.SaveResultPaths(
-                    AnimatedMediaMode.None,
-                    _selectedOutputFormat,
-                    successResults,
-                    null,
-                    null,
-                    false,
-                    null,
-                    completeProgress,
-                    outputDirectory);
-
-                _exportedFiles = successResults;
                 txtProgress.Text = $"{T("Completed")} - {successResults.Count}/{total} {T("files")}";
-                btnDownloadFirst.Visibility = successResults.Any() ? Visibility.Visible : Visibility.Collapsed;
-                btnDownloadAll.Visibility = successResults.Count > 1 ? Visibility.Visible : Visibility.Collapsed;
+                btnSaveAs.Visibility = successResults.Any() ? Visibility.Visible : Visibility.Collapsed;
+                btnSaveAllImages.Visibility = successResults.Count > 1 ? Visibility.Visible : Visibility.Collapsed;
             });
         }
 
@@ -608,59 +581,6 @@ namespace Selmelia.Views
             _displayResultImage = CreateDisplayProxy(compositedImage);
             imgResult.Source = _displayResultImage ?? _resultImage;
         }
-        private async void RunPostProcessingPipeline(bool animate = true, bool fadeInNew = false, bool sliderFade = false, int sliderFadeDurationMs = 200)
-        {
-            if (_rawResultImage == null) return;
-            if (_isAnimatedMedia) return; // No post-processing for GIF
-            _cachedComposited = null; // new base → invalidate composite cache
-            _wasSmallForEdgeEffects = _isSmallForEdgeEffects;
-
-            var oldSource = imgResult.Source;
-            int gen = ++_postProcessGeneration;
-
-            // Track slider processing start time for flash prevention
-            _sliderProcessStart = DateTime.UtcNow;
-
-            // Ensure settle timer is not running while we process
-            _postProcessSettleTimer?.Stop();
-            _pendingPostProcessSettle = false;
-            _animatedMaskCache.Clear();
-
-            var bgRequest = GetWorkflowRequest(
-                OnnxBackgroundRemover.Model.U2Net,
-                outputFormat: _selectedOutputFormat,
-                edgeSettings: new OnnxBackgroundRemover.EdgeSettings(),
-                aiRefinement: new OnnxBackgroundRemover.AiRefinementSettings
-                {
-                    EdgeMaskRadius = settingsManager.Settings.EdgeMaskRadius
-                });
-
-            var result = await BackgroundRemovalWorkflow.ApplyPipelineAsync(
-                _rawResultImage,
-                settingsManager.Settings.Physical,
-                bgRequest);
-
-            _postProcessedImage = result.AlphaBitmap;
-            _backgroundProcessedImage = result.FinalBitmap;
-
-            txtPostProcessStatus.Text = result.StatusText;
-
-            // Update force fade visibility based on edge snap state
-            chkForceFadeEdges.IsEnabled = !settingsManager.Settings.EdgeMask?.SnapToStrongestEdge ?? true;
-
-            // Stale check: if another generation was started, abort
-            if (gen != _postProcessGeneration) return;
-
-            ApplyBackgroundToResult();
-            RebuildFrameCacheWithPostProcess(gen, maxFrameBitmapCacheSize: animate ? 24 : MaxFrameBitmapCacheSize);
-
-            if (sliderFade)
-                AnimateSliderCrossfade(oldSource, sliderFadeDurationMs);
-            else
-                AnimateCrossfade(oldSource, fadeInNew);
-            _tiffDoubleClick.UpdateImage(_displayResultImage ?? _resultImage);
-        }
-
         // --- Crossfade / transition animation helpers ---
 
         /// <summary>

@@ -1,6 +1,3 @@
-using Selmelia.Controls;
-using Selmelia.Dialogs;
-using Selmelia.Services;
 using Selmelia.Utilities;
 using Microsoft.Win32;
 using SixLabors.ImageSharp;
@@ -42,7 +39,7 @@ namespace Selmelia.Views
                 if (Directory.Exists(path))
                 {
                     // Folder: scan recursively for supported image files
-                    if (!CanAddMultipleFiles()) { ShowTierLimitMessage("Folder Processing", "Basic"); return; }
+                    if (!CanAddMultipleFiles()) { LicenseGateHelper.ShowUpgradePrompt("Folder Processing", "Basic"); return; }
                     var imageFiles = Directory.GetFiles(path, "*.*", SearchOption.AllDirectories)
                         .Where(f => SupportedExtensions.Contains(Path.GetExtension(f).ToLowerInvariant()))
                         .ToList();
@@ -58,7 +55,7 @@ namespace Selmelia.Views
                     if (IsArchiveFile(path))
                     {
                         // Archive: extract and add
-                        if (!CanAddMultipleFiles()) { ShowTierLimitMessage("Archive Processing", "Basic"); return; }
+                        if (!CanAddMultipleFiles()) { LicenseGateHelper.ShowUpgradePrompt("Archive Processing", "Basic"); return; }
                         try
                         {
                             var extractDir = Path.Combine(Path.GetTempPath(), "QuickRemove_Zip", $"{Path.GetFileNameWithoutExtension(path)}_{Guid.NewGuid().ToString("N")[..8]}");
@@ -101,7 +98,7 @@ namespace Selmelia.Views
             bool firstIsVideo = AnimatedMediaInfo.IsVideoExtension(firstPath);
             bool firstIsAnimatedGif = AnimatedMediaInfo.IsGifExtension(firstPath) && GifFrameProcessor.IsAnimatedGif(firstPath);
             bool firstIsAnimatedWebP = AnimatedMediaInfo.IsAnimatedWebP(firstPath);
-            bool firstIsAvif = AvifConverter.IsAvifFormat(firstPath);
+            bool firstIsAvif = AnimatedMediaInfo.IsAvifExtension(firstPath);
 
             bool anyVideoOrAnimated = firstIsVideo || firstIsAnimatedGif || firstIsAnimatedWebP;
 
@@ -181,14 +178,14 @@ namespace Selmelia.Views
             if (filesToAdd.Count > slotsAvailable && maxAllowed > 1)
             {
                 // Batch limit for Basic tier
-                ShowTierLimitMessage("Unlimited Batch Processing", "Pro");
+                LicenseGateHelper.ShowUpgradePrompt("Unlimited Batch Processing", "Pro");
                 filesToAdd = filesToAdd.Take(slotsAvailable).ToList();
             }
             else if (!CanAddMultipleFiles())
             {
                 // Free tier: 1 file at a time
                 if (filesToAdd.Count > 1)
-                    ShowTierLimitMessage("Batch Processing", "Basic");
+                    LicenseGateHelper.ShowUpgradePrompt("Batch Processing", "Basic");
                 filesToAdd = filesToAdd.Take(1).ToList();
                 _imageFiles.Clear();
             }
@@ -225,7 +222,7 @@ namespace Selmelia.Views
             {
                 _ = Dispatcher.InvokeAsync(() =>
                 {
-                    ShowTierLimitMessage("Higher Resolution Images", "Basic");
+                    LicenseGateHelper.ShowUpgradePrompt("Higher Resolution Images", "Basic");
                 }, System.Windows.Threading.DispatcherPriority.Background);
             }
         }
@@ -455,7 +452,7 @@ namespace Selmelia.Views
                     const int basicMaxHeight = 2160;
                     if (frame.PixelWidth > basicMaxWidth || frame.PixelHeight > basicMaxHeight)
                     {
-                        ShowTierLimitMessage("Unlimited Resolution", "Pro");
+                        LicenseGateHelper.ShowUpgradePrompt("Unlimited Resolution", "Pro");
                         return false;
                     }
                     _isFreeResolutionLimited = false;
@@ -605,7 +602,7 @@ namespace Selmelia.Views
                 if (singleItem.Status == "Done" && !string.IsNullOrEmpty(singleItem.OutputPath)
                     && File.Exists(singleItem.OutputPath))
                 {
-                    LoadResultPreview(singleItem.OutputPath, animateWipe: false);
+                    LoadResultPreview(singleItem.OutputPath, false);
                     btnSaveAs.Visibility = Visibility.Visible;
                     btnSaveAs.IsEnabled = true;
                     btnExportMask.Visibility = Visibility.Visible;
@@ -642,7 +639,7 @@ namespace Selmelia.Views
                 if (firstItem.Status == "Done" && !string.IsNullOrEmpty(firstItem.OutputPath)
                     && File.Exists(firstItem.OutputPath))
                 {
-                    LoadResultPreview(firstItem.OutputPath, animateWipe: false);
+                    LoadResultPreview(firstItem.OutputPath, false);
                     btnSaveAs.Visibility = Visibility.Visible;
                     btnSaveAs.IsEnabled = true;
                     btnExportMask.Visibility = Visibility.Visible;
@@ -696,7 +693,7 @@ namespace Selmelia.Views
                     return;
                 }
 
-                UpdateAnimatedMediaUI(show: true);
+                UpdateAnimatedMediaUI(true);
 
                 sliderFrameScrubber.Minimum = 0;
                 sliderFrameScrubber.Maximum = _animatedMediaInfo.FrameCount - 1;
@@ -726,7 +723,7 @@ namespace Selmelia.Views
                     if (!string.IsNullOrEmpty(outputFrame) && File.Exists(outputFrame))
                     {
                         _currentOutputPath = outputFrame;
-                        LoadResultPreview(outputFrame, animateWipe: false);
+                        LoadResultPreview(outputFrame, false);
                         btnSaveFrame.Visibility = Visibility.Visible;
                         btnSaveFrame.IsEnabled = true;
                         _rawResultImage = _resultImage as BitmapSource ?? imgResult.Source as BitmapSource;
@@ -754,7 +751,7 @@ namespace Selmelia.Views
                 ThemedErrorDialog.ShowError(T("Error loading media") + ": " + ex.Message, ex.StackTrace, Window.GetWindow(this));
                 _isAnimatedMedia = false;
                 CleanupAnimatedMedia();
-                UpdateAnimatedMediaUI(show: false);
+                UpdateAnimatedMediaUI(false);
             }
         }
     }

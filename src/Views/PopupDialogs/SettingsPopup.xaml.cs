@@ -57,7 +57,8 @@ namespace Selmelia.Views
 
         private void InitializeControls()
         {
-            // Language
+            // Language: the list of the first-run tutorial's WelcomePage
+            TutorialPages.WelcomePage.PopulateLanguages(cmbLanguage);
             foreach (System.Windows.Controls.ComboBoxItem item in cmbLanguage.Items)
             {
                 if (item.Tag is string tag && string.Equals(tag, _currentLanguageCode, StringComparison.OrdinalIgnoreCase))
@@ -67,7 +68,11 @@ namespace Selmelia.Views
                 }
             }
 
-            // Theme
+            // Theme: the themes of ThemeSelectionPage, each with its tier
+            foreach (var theme in TutorialPages.ThemeSelectionPage.ThemeRequirements)
+            {
+                cmbTheme.Items.Add(new System.Windows.Controls.ComboBoxItem { Uid = theme.Key, Content = LocalizationManager.Instance.Translate(theme.Key), Tag = theme.Value });
+            }
             foreach (System.Windows.Controls.ComboBoxItem item in cmbTheme.Items)
             {
                 var itemValue = item.Uid ?? item.Content?.ToString();

@@ -7,13 +7,11 @@ using System.Windows;
 using System.Windows.Media.Imaging;
 using Microsoft.Win32;
 using Selmelia.Utilities;
-using Selmelia.ViewModels;
 using Selmelia.Views;
 using SixLabors.ImageSharp;
 using SixLabors.ImageSharp.PixelFormats;
 using ImageSharpImage = SixLabors.ImageSharp.Image;
 using ImageSharpImageFormatException = SixLabors.ImageSharp.ImageFormatException;
-using ImageSharpImageSharpException = SixLabors.ImageSharp.ImageSharpException;
 
 namespace Selmelia.Views;
 
@@ -286,7 +284,7 @@ public partial class RemoveBackgroundTab
                 else
                 {
                     imgOriginal.Visibility = Visibility.Collapsed;
-                    LoadResultPreview(outputFramePath!, isAnimatedPreview: false);
+                    LoadResultPreview(outputFramePath!, animate: false);
                 }
                 return true;
             }
@@ -371,7 +369,7 @@ public partial class RemoveBackgroundTab
                 {
                     _currentOutputPath = outputFrame;
                     LoadAnimatedFramePreview(_previewFramePath);
-                    LoadResultPreview(outputFrame, isAnimatedPreview: false);
+                    LoadResultPreview(outputFrame, animate: false);
                     return;
                 }
             }
@@ -381,7 +379,7 @@ public partial class RemoveBackgroundTab
             {
                 _currentOutputPath = cachedResult;
                 LoadAnimatedFramePreview(_previewFramePath);
-                LoadResultPreview(cachedResult, isAnimatedPreview: false);
+                LoadResultPreview(cachedResult, animate: false);
                 return;
             }
 
@@ -718,9 +716,9 @@ public partial class RemoveBackgroundTab
             }
 
             // 1a: Apply brightness, contrast, and saturation adjustments
-            float brightness = (float)((sliderBrightness?.Value ?? 0.0) * 10);
-            float contrast = (float)((sliderContrast?.Value ?? 0.0) * 10);
-            float saturation = (float)((sliderSaturation?.Value ?? 0.0) * 10);
+            float brightness = (float)(sliderBrightness?.Value ?? 0.0);
+            float contrast = (float)(sliderContrast?.Value ?? 0.0);
+            float saturation = (float)(sliderSaturation?.Value ?? 0.0);
             if (brightness != 0 || contrast != 0 || saturation != 0)
             {
                 result = ApplySubjectAdjustments(result, brightness, contrast, saturation);

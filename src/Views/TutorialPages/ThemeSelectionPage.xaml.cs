@@ -14,7 +14,7 @@ namespace Selmelia.Views.TutorialPages
     public partial class ThemeSelectionPage : UserControl
     {
         // Holds the license requirements for each theme
-        private readonly Dictionary<string, string> _themeRequirements = new Dictionary<string, string>
+        internal static readonly Dictionary<string, string> ThemeRequirements = new Dictionary<string, string>
         {
             // Free themes
             { "Dark", "Free" },
@@ -109,7 +109,7 @@ namespace Selmelia.Views.TutorialPages
             }
             
             // Add all theme options with indication of license requirement
-            foreach (var theme in _themeRequirements)
+            foreach (var theme in ThemeRequirements)
             {
                 var item = new ComboBoxItem();
                 item.Uid = theme.Key; // Store the internal theme name as UID

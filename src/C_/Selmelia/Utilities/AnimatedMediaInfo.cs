@@ -7,6 +7,8 @@ using System.Text;
 
 namespace Selmelia.Utilities
 {
+	public enum AnimatedMediaType { Gif, Video }
+
 	public class AnimatedMediaInfo : IDisposable
 	{
 		public string FilePath { get; set; }

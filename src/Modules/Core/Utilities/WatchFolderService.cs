@@ -216,16 +216,15 @@ namespace Selmelia.Utilities
                 using var remover = new OnnxBackgroundRemover();
                 var settings = UserSettings.LoadSettings();
                 var result = await remover.ProcessImageAsync(
-                    inputFilePath: inputPath,
-                    outputFilePath: outputPath,
+                    inputPath: inputPath,
+                    outputPath: outputPath,
                     model: OnnxBackgroundRemover.Model.Quality, // Default to Quality model
-                    settings: null,
-                    useGPU: settings.EnableGPUAcceleration,
-                    onProgress: null,
+                    edgeSettings: null,
+                    useGpu: settings.EnableGPUAcceleration,
+                    progress: null,
                     maskCombineMode: OnnxBackgroundRemover.MaskCombineMode.AIOnly,
-                    referenceOutputPath: null,
-                    token: token,
-                    birefNetMaxResolution: settings.BiRefNetMaxResolution,
+                    cancellationToken: token,
+                    maxResolution: settings.BiRefNetMaxResolution,
                     comfortMode: settings.ComfortMode);
 
                 if (result != null && result.Success)

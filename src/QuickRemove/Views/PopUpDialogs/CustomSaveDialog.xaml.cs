@@ -286,7 +286,7 @@ namespace Selmelia.Views.PopUpDialogs
 
             // Auto-select default based on mode
             var defaultModel = _mode == SaveMode.AnimatedMedia
-                ? RealEsrganProcessor.UpscaleModel.AnimationFast
+                ? RealEsrganProcessor.UpscaleModel.Fast
                 : RealEsrganProcessor.UpscaleModel.Quality;
 
             bool modelFound = false;

@@ -168,7 +168,7 @@ namespace Selmelia.Views.PopUpDialogs
 
             // Auto-detect best output size from the subject image
             int maxDim = Math.Max(_subject.Width, _subject.Height);
-            GeneratedSticker = StickerExporter.CreateStickerCustom(_subject, thicknessPercent, outlineColor, maxDim, cornerRadius: 0);
+            GeneratedSticker = StickerExporter.CreateStickerCustom(_subject, thicknessPercent, outlineColor, maxDim, 0);
 
             CloseWithAnimation(true);
         }

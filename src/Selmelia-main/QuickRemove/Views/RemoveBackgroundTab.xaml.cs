@@ -9,7 +9,7 @@ namespace Selmelia.Views
         private void ShadowSliderDebounceTimer_Tick(object s, EventArgs args)
         {
             _shadowSliderDebounceTimer.Stop();
-            RunPostProcessingPipeline(promptSave: false, blockIfInProgress: false, savePersistedSettings: true);
+            RunPostProcessingPipeline(false, false, true);
             if (!_isRestoringState) { SaveCurrentState("Adjust Shadow"); }
         }
 
@@ -17,35 +17,35 @@ namespace Selmelia.Views
         {
             _cropPaddingDebounceTimer.Stop();
             // Re-apply crop + the rest with freshly-adjusted padding.
-            RunPostProcessingPipeline(promptSave: false, blockIfInProgress: false, savePersistedSettings: true);
+            RunPostProcessingPipeline(false, false, true);
             if (!_isRestoringState) SaveCurrentState("Adjust Crop Padding");
         }
 
         private void ReflectionSliderDebounceTimer_Tick(object s, EventArgs args)
         {
             _reflectionSliderDebounceTimer.Stop();
-            RunPostProcessingPipeline(promptSave: false, blockIfInProgress: false, savePersistedSettings: true);
+            RunPostProcessingPipeline(false, false, true);
             if (!_isRestoringState) { SaveCurrentState("Adjust Reflection"); }
         }
 
         private void OutlineSliderDebounceTimer_Tick(object s, EventArgs args)
         {
             _outlineSliderDebounceTimer.Stop();
-            RunPostProcessingPipeline(promptSave: false, blockIfInProgress: false, savePersistedSettings: true);
+            RunPostProcessingPipeline(false, false, true);
             if (!_isRestoringState) { SaveCurrentState("Adjust Outline"); }
         }
 
         private void EchoSliderDebounceTimer_Tick(object s, EventArgs args)
         {
             _echoSliderDebounceTimer.Stop();
-            RunPostProcessingPipeline(promptSave: false, blockIfInProgress: false, savePersistedSettings: true);
+            RunPostProcessingPipeline(false, false, true);
             if (!_isRestoringState) { SaveCurrentState("Adjust Echo"); }
         }
 
         private void BgBlurDebounceTimer_Tick(object s, EventArgs args)
         {
             _bgBlurDebounceTimer.Stop();
-            RunPostProcessingPipeline(promptSave: false, blockIfInProgress: false, savePersistedSettings: true);
+            RunPostProcessingPipeline(false, false, true);
             if (!_isRestoringState) { SaveCurrentState("Adjust Background Blur"); }
         }
 

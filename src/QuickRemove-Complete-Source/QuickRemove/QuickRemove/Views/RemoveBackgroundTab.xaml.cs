@@ -56,7 +56,7 @@ public partial class RemoveBackgroundTab : System.Windows.Controls.UserControl
     private System.Windows.Media.Color _outlineColor = System.Windows.Media.Colors.White;
 
     // Undo system
-    private readonly UndoManager<ImageEditState> _undoManager = new(maxHistory: 20);
+    private readonly UndoManager<ImageEditState> _undoManager = new(maxHistorySize: 20);
     private BitmapSource _rawResultImage;
     private BitmapSource _postProcessedImage;
     private BitmapSource _displayResultImage;   // Downscaled for display in ImgResult
@@ -145,7 +145,7 @@ public partial class RemoveBackgroundTab : System.Windows.Controls.UserControl
     private Point _panStart;
 
     // Selection mode: Click to include/exclude vs. Smart Brush
-    private SAMSelectionMode _selectionMode = SAMSelectionMode.ClickMode;
+    private SAMSelectionMode _selectionMode = SAMSelectionMode.Click;
 
     // Lasso / Polygon selection state
     private bool _isDrawingLasso;

@@ -13,11 +13,11 @@ namespace Selmelia.Views.TutorialPages
         public WelcomePage()
         {
             InitializeComponent();
-            PopulateLanguages();
+            PopulateLanguages(cmbLanguage);
             DetectAndSelectSystemLanguage();
         }
 
-        private void PopulateLanguages()
+        internal static void PopulateLanguages(ComboBox cmbLanguage)
         {
             // Supported languages with their BCP-47 codes
 
