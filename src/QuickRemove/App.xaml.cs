@@ -21,6 +21,7 @@ namespace Selmelia
         public static event Action PreviewSettingsChanged;
 
         public static void RaisePreviewSettingsChanged() => PreviewSettingsChanged?.Invoke();
+        public static void RaiseGPUSettingChanged() => GPUSettingChanged?.Invoke(null, EventArgs.Empty);
 
         protected override async void OnStartup(StartupEventArgs e)
         {

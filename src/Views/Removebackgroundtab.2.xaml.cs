@@ -276,9 +276,9 @@ namespace Selmelia.Views
                     if (ov.AutoEnhance == true)
                         processed = await Task.Run(() => ApplyAutoEnhanceBitmap(processed));
 
-                    var brightness = (ov.Brightness ?? 0f) * 10f;
-                    var contrast = (ov.Contrast ?? 0f) * 10f;
-                    var saturation = (ov.Saturation ?? 0f) * 10f;
+                    var brightness = ov.Brightness ?? 0f;
+                    var contrast = ov.Contrast ?? 0f;
+                    var saturation = ov.Saturation ?? 0f;
                     if (brightness != 0 || contrast != 0 || saturation != 0)
                         processed = await Task.Run(() => ApplySubjectAdjustments(processed, brightness, contrast, saturation));
 

@@ -250,6 +250,7 @@ namespace Selmelia.Views
                     outputPath,
                     progress,
                     _cancellationTokenSource.Token);
+                AddSavedResultToHistory(_animatedMediaInfo!.FilePath, outputPath);
 
                 StopProcessingTimer();
                 UpdateProcessingProgress(100, T("Saved!") + " " + Path.GetFileName(outputPath));
@@ -435,9 +436,9 @@ namespace Selmelia.Views
                 FeatherRadius = (int)(sliderEdgeFeather?.Value ?? 0),
                 SmoothAmount = (int)(sliderEdgeSmooth?.Value ?? 0),
                 AutoEnhance = chkAutoEnhance?.IsChecked ?? false,
-                Brightness = (float)(sliderBrightness?.Value ?? 0) * 10f,
-                Contrast = (float)(sliderContrast?.Value ?? 0) * 10f,
-                Saturation = (float)(sliderSaturation?.Value ?? 0) * 10f,
+                Brightness = (float)(sliderBrightness?.Value ?? 0),
+                Contrast = (float)(sliderContrast?.Value ?? 0),
+                Saturation = (float)(sliderSaturation?.Value ?? 0),
                 AddShadow = chkAddShadow?.IsChecked ?? false,
                 ShadowBlur = (float)(sliderShadowBlur?.Value ?? 12),
                 ShadowOpacity = (float)((sliderShadowOpacity?.Value ?? 40) / 100.0),
@@ -512,7 +513,7 @@ namespace Selmelia.Views
                 processingSettings.BackgroundType = BackgroundCompositor.BackgroundType.Transparent;
             }
 
-            processingSettings.EchoDirection = cmbEchoDirection?.SelectedIndex ?? 1;
+            processingSettings.EchoDirection = (int)GetEchoDirection(cmbEchoDirection?.SelectedIndex ?? 0);
 
             return processingSettings;
         }

@@ -966,7 +966,7 @@ public class AnimatedMediaProcessor : IDisposable
                         using var bgImage = Image.Load<Rgba32>(bgImagePath);
 
                         // Resize to match frame
-                        bgImage.Mutate(ctx => ctx.Resize(width, height));
+                        BackgroundCompositor.FitToCanvas(bgImage, width, height, settings.ImageFitMode);
 
                         // Apply blur if specified
                         if (settings.BackgroundBlurPercent > 0)
@@ -1039,26 +1039,7 @@ public class AnimatedMediaProcessor : IDisposable
 
         var startRgba = new Rgba32(startColor.R, startColor.G, startColor.B, startColor.A);
         var endRgba = new Rgba32(endColor.R, endColor.G, endColor.B, endColor.A);
-        canvas.ProcessPixelRows(accessor =>
-        {
-            for (int y = 0; y < accessor.Height; y++)
-            {
-                var row = accessor.GetRowSpan(y);
-                float ratio = (float)y / Math.Max(1, accessor.Height - 1);
-
-                byte r = (byte)(startRgba.R + (endRgba.R - startRgba.R) * ratio);
-                byte g = (byte)(startRgba.G + (endRgba.G - startRgba.G) * ratio);
-                byte b = (byte)(startRgba.B + (endRgba.B - startRgba.B) * ratio);
-                byte a = (byte)(startRgba.A + (endRgba.A - startRgba.A) * ratio);
-
-                var pixel = new Rgba32(r, g, b, a);
-
-                for (int x = 0; x < row.Length; x++)
-                {
-                    row[x] = pixel;
-                }
-            }
-        });
+        BackgroundCompositor.FillGradient(canvas, startRgba, endRgba, gradientSettings.Angle);
     }
 
     private static string GetAudioExtension(string? videoExtension)

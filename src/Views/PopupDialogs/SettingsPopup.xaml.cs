@@ -404,6 +404,7 @@ namespace Selmelia.Views
             // GPU acceleration is a performance feature available to all independent of license
             settings.EnableGPUAcceleration = chkGPUAcceleration.IsChecked == true;
             UserSettings.SaveSettings(settings);
+            App.RaiseGPUSettingChanged();
         }
 
         private void chkDisableAllPreviews_Changed(object sender, RoutedEventArgs e)
