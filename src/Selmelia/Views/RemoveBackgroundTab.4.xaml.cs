@@ -177,6 +177,7 @@ namespace Selmelia.Views
             if (string.IsNullOrEmpty(_currentOutputPath) || !File.Exists(_currentOutputPath))
                 return;
 
+            var inputPath = !string.IsNullOrEmpty(_currentInputPath) ? _currentInputPath : _imageFiles[0].FilePath;
             string outputPath;
             if (!string.IsNullOrEmpty(_autoSavedOutputPath) && File.Exists(_autoSavedOutputPath))
             {
@@ -185,13 +186,13 @@ namespace Selmelia.Views
             else
             {
                 var settings = UserSettings.LoadSettings();
-                var inputPath = !string.IsNullOrEmpty(_currentInputPath) ? _currentInputPath : _imageFiles[0].FilePath;
                 string outputDirectory = Path.GetDirectoryName(inputPath) ?? "";
                 string pattern = FileNameFormatter.Format(settings.OutputFilePattern, inputPath, 1);
                 outputPath = FileNameFormatter.GetUniqueFilePath(Path.Combine(outputDirectory, pattern + ".png"));
             }
 
             File.Copy(_currentOutputPath, outputPath, true);
+            AddSavedResultToHistory(inputPath, outputPath);
             _autoSavedOutputPath = outputPath;
             ShowBottomBarToast(T("Saved to") + " " + Path.GetFileName(outputPath), 3000);
         }

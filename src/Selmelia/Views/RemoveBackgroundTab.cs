@@ -390,6 +390,7 @@ namespace Selmelia.Views
                         results.Add((file.FilePath, outputFilePath, result.Success, result.ErrorMessage));
                         file.OutputPath = outputFilePath;
                         file.Status = result.Success ? "Done" : "Failed";
+                        if (result.Success) AddSavedResultToHistory(file.FilePath, outputFilePath);
 
                         completed++;
                         var fileName = IOPath.GetFileName(file.FilePath);

@@ -24,11 +24,12 @@ namespace Selmelia.Utilities.AppUpdater
     {
         private static readonly HttpClient _httpClient = new HttpClient();
 
-        // Update server address - built-in default (overridable via environment variable)
-        private static string ServerUrl => (Environment.GetEnvironmentVariable("UPDATE_SERVER_URL") ?? "https://updates.sampleapps.example").TrimEnd('/');
+        // Update server address (the code names none): without it there is no update check
+        private static string? ServerUrl => Environment.GetEnvironmentVariable("UPDATE_SERVER_URL")?.TrimEnd('/');
 
         public static async Task<UpdateInfo> CheckForUpdatesAsync()
         {
+            if (ServerUrl == null) return new UpdateInfo();
             try
             {
                 string latestVersion = (await _httpClient.GetStringAsync(ServerUrl + "/version.txt")).Trim();
