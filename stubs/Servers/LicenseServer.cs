@@ -5,39 +5,18 @@
 using System;
 using System.IO;
 using System.Net;
-using System.Net.Sockets;
 using System.Text;
 
 namespace Selmelia.Stubs.Servers
 {
-    public sealed class LicenseServer : IDisposable
+    public sealed class LicenseServer : LoopbackHttpServer
     {
         public const string RefusalMessage = "This license key is not valid.";
 
-        private readonly HttpListener _listener = new HttpListener();
-
-        public string Url { get; }
         public string? LastRequestBody { get; private set; }
 
-        public LicenseServer()
+        protected override void Answer(HttpListenerContext context)
         {
-            var probe = new TcpListener(IPAddress.Loopback, 0);
-            probe.Start();
-            int port = ((IPEndPoint)probe.LocalEndpoint).Port;
-            probe.Stop();
-
-            Url = $"http://127.0.0.1:{port}/";
-            _listener.Prefixes.Add(Url);
-            _listener.Start();
-            _listener.BeginGetContext(OnRequest, null);
-        }
-
-        private void OnRequest(IAsyncResult ar)
-        {
-            HttpListenerContext context;
-            try { context = _listener.EndGetContext(ar); _listener.BeginGetContext(OnRequest, null); }
-            catch (Exception) { return; } // listener stopped
-
             using (var reader = new StreamReader(context.Request.InputStream))
                 LastRequestBody = reader.ReadToEnd();
 
@@ -45,9 +24,6 @@ namespace Selmelia.Stubs.Servers
             context.Response.ContentType = "application/json";
             context.Response.ContentLength64 = body.Length;
             context.Response.OutputStream.Write(body, 0, body.Length);
-            context.Response.Close();
         }
-
-        public void Dispose() => _listener.Close();
     }
 }

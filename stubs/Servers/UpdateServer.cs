@@ -4,37 +4,17 @@
 using System;
 using System.IO;
 using System.Net;
-using System.Net.Sockets;
 
 namespace Selmelia.Stubs.Servers
 {
-    public sealed class UpdateServer : IDisposable
+    public sealed class UpdateServer : LoopbackHttpServer
     {
-        private readonly HttpListener _listener = new HttpListener();
         private readonly string _folder;
 
-        public string Url { get; }
+        public UpdateServer(string folder) => _folder = folder;
 
-        public UpdateServer(string folder)
+        protected override void Answer(HttpListenerContext context)
         {
-            _folder = folder;
-            var probe = new TcpListener(IPAddress.Loopback, 0);
-            probe.Start();
-            int port = ((IPEndPoint)probe.LocalEndpoint).Port;
-            probe.Stop();
-
-            Url = $"http://127.0.0.1:{port}/";
-            _listener.Prefixes.Add(Url);
-            _listener.Start();
-            _listener.BeginGetContext(OnRequest, null);
-        }
-
-        private void OnRequest(IAsyncResult ar)
-        {
-            HttpListenerContext context;
-            try { context = _listener.EndGetContext(ar); _listener.BeginGetContext(OnRequest, null); }
-            catch (Exception) { return; } // listener stopped
-
             string path = Path.Combine(_folder, Path.GetFileName(context.Request.Url.AbsolutePath));
             if (File.Exists(path))
             {
@@ -46,9 +26,6 @@ namespace Selmelia.Stubs.Servers
             {
                 context.Response.StatusCode = 404;
             }
-            context.Response.Close();
         }
-
-        public void Dispose() => _listener.Close();
     }
 }
