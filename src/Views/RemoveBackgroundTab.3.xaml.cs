@@ -517,6 +517,11 @@ namespace Selmelia.Views
 
         private void gradientStartPreview_Click(object sender, MouseButtonEventArgs e)
         {
+            if (!LicenseGateHelper.IsBasicOrHigher())
+            {
+                LicenseGateHelper.ShowUpgradePrompt("Gradient Background", "Basic", Window.GetWindow(this));
+                return;
+            }
             var colors = new[] { Colors.White, Colors.Black, Colors.Red, Colors.Green, Colors.Blue, Colors.Gray };
             int currentIndex = Array.IndexOf(colors, _gradientStartColor);
             int nextIndex = (currentIndex + 1) % colors.Length;
@@ -536,6 +541,11 @@ namespace Selmelia.Views
 
         private void gradientEndPreview_Click(object sender, MouseButtonEventArgs e)
         {
+            if (!LicenseGateHelper.IsBasicOrHigher())
+            {
+                LicenseGateHelper.ShowUpgradePrompt("Gradient Background", "Basic", Window.GetWindow(this));
+                return;
+            }
             var colors = new[] { Colors.White, Colors.Black, Colors.Red, Colors.Green, Colors.Blue, Colors.Gray };
             int currentIndex = Array.IndexOf(colors, _gradientEndColor);
             int nextIndex = (currentIndex + 1) % colors.Length;

@@ -835,7 +835,7 @@ namespace Selmelia.Views
                 if (rbSolidColor != null) rbSolidColor.IsChecked = true;
                 if (chkSmartCrop != null) chkSmartCrop.IsChecked = true;
                 if (chkAddShadow != null) chkAddShadow.IsChecked = showcase;
-                if (chkAddReflection != null) chkAddReflection.IsChecked = showcase;
+                if (chkAddReflection != null) chkAddReflection.IsChecked = showcase && LicenseGateHelper.IsProOrHigher();
                 RunPostProcessingPipeline();
             }
             finally

@@ -1,4 +1,3 @@
-using System.Reflection;
 using Selmelia.Stubs.Servers;
 using Selmelia.Utilities.AppUpdater;
 using Xunit;
@@ -40,10 +39,9 @@ public class UpdateTests : IDisposable
     }
 
     [Fact]
-    public async Task SameVersion_GivesNoUpdate()
+    public async Task TheVersionTheProgramShows_GivesNoUpdate()
     {
-        string runningVersion = typeof(UpdateChecker).Assembly.GetCustomAttribute<AssemblyFileVersionAttribute>()!.Version;
-        File.WriteAllText(Path.Combine(_folder, "version.txt"), runningVersion);
+        File.WriteAllText(Path.Combine(_folder, "version.txt"), "1.2.2");
 
         Assert.False((await UpdateChecker.CheckForUpdatesAsync()).UpdateAvailable);
     }

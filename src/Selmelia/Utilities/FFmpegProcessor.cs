@@ -23,16 +23,16 @@ public class FFmpegProcessor
         : "ffprobe";
 
     /// <summary>
-    /// Checks whether the FFmpeg executable can be found.
+    /// Checks whether the FFmpeg and FFprobe executables can be found.
     /// </summary>
     public static bool IsAvailable()
     {
         if (OperatingSystem.IsWindows())
-            return File.Exists(FFmpegPath);
+            return File.Exists(FFmpegPath) && File.Exists(FFprobePath);
 
-        return (Environment.GetEnvironmentVariable("PATH") ?? "")
-            .Split(Path.PathSeparator, StringSplitOptions.RemoveEmptyEntries)
-            .Any(dir => File.Exists(Path.Combine(dir, FFmpegPath)));
+        var dirs = (Environment.GetEnvironmentVariable("PATH") ?? "")
+            .Split(Path.PathSeparator, StringSplitOptions.RemoveEmptyEntries);
+        return new[] { FFmpegPath, FFprobePath }.All(exe => dirs.Any(dir => File.Exists(Path.Combine(dir, exe))));
     }
 
     /// <summary>
