@@ -47,6 +47,9 @@ namespace Selmelia.Views
                         case "Image":
                             if (rbImage != null) rbImage.IsChecked = true;
                             break;
+                        case "GreenScreen":
+                            if (rbGreenScreen != null) rbGreenScreen.IsChecked = true;
+                            break;
                     }
                 }
 

@@ -75,8 +75,8 @@ namespace Selmelia.Views
 
                 defaultName = Selmelia.Utilities.FileNameFormatter.Format(
                     settings.OutputFilePattern,
-                    _currentInputPath,
-                    1, 0, 0);
+                    (lvImageFiles.SelectedItem as ImageFileItem ?? _imageFiles[0]).FilePath,
+                    1);
             }
 
             if (_resultImage != null)
@@ -500,9 +500,9 @@ namespace Selmelia.Views
             var maskMainWindow = Window.GetWindow(this) as MainWindow;
             var saveDialog = new CustomSaveDialog
             {
-                DefaultFileName = Path.GetFileNameWithoutExtension(_currentInputPath) + "_mask",
+                DefaultFileName = Path.GetFileNameWithoutExtension((lvImageFiles.SelectedItem as ImageFileItem ?? _imageFiles[0]).FilePath) + "_mask",
                 DefaultExtension = "png",
-                DefaultDirectory = Path.GetDirectoryName(_currentInputPath) ?? "",
+                DefaultDirectory = Path.GetDirectoryName((lvImageFiles.SelectedItem as ImageFileItem ?? _imageFiles[0]).FilePath) ?? "",
                 SourceImageWidth = _rawResultImage.PixelWidth,
                 SourceImageHeight = _rawResultImage.PixelHeight,
                 AllowFormatChange = false,
@@ -558,7 +558,7 @@ namespace Selmelia.Views
                 using var fs = File.Create(outputPath);
                 maskImage.Save(fs, new SixLabors.ImageSharp.Formats.Png.PngEncoder());
                 fs.Close();
-                AddSavedResultToHistory(_currentInputPath, outputPath);
+                AddSavedResultToHistory((lvImageFiles.SelectedItem as ImageFileItem ?? _imageFiles[0]).FilePath, outputPath);
                 txtProgress.Text = T("Mask exported!") + $" {Path.GetFileName(outputPath)}";
             }
             catch (Exception ex)
@@ -659,7 +659,7 @@ namespace Selmelia.Views
                 DefaultExtension = format ?? "png",
                 DefaultDirectory = allowAutoApply
                     ? (Path.GetDirectoryName(_autoSavedOutputPath) ?? "")
-                    : (Path.GetDirectoryName(_currentInputPath) ?? ""),
+                    : (Path.GetDirectoryName((lvImageFiles.SelectedItem as ImageFileItem ?? _imageFiles[0]).FilePath) ?? ""),
                 SourceImageWidth = image.Width,
                 SourceImageHeight = image.Height,
                 AllowFormatChange = format == null,
@@ -705,7 +705,7 @@ namespace Selmelia.Views
                 };
                 await (upscaled ?? image).SaveAsync(outputPath, encoder);
 
-                AddSavedResultToHistory(_currentInputPath, outputPath);
+                AddSavedResultToHistory((lvImageFiles.SelectedItem as ImageFileItem ?? _imageFiles[0]).FilePath, outputPath);
                 ShowBottomBarToast(T("Saved to") + " " + Path.GetFileName(outputPath), 3000);
             }
             catch (Exception ex)
@@ -727,7 +727,7 @@ namespace Selmelia.Views
             using var productImage = MarketplacePresets.CreateProductImage(subject, preset,
                 preset.MinFillPercent > 0 ? preset.MinFillPercent / 100.0 : 0.85);
 
-            var defaultName = Path.GetFileNameWithoutExtension(_currentInputPath) + "_" + preset.Name.Replace(" ", "_").ToLower();
+            var defaultName = Path.GetFileNameWithoutExtension((lvImageFiles.SelectedItem as ImageFileItem ?? _imageFiles[0]).FilePath) + "_" + preset.Name.Replace(" ", "_").ToLower();
             // Free saves PNG only (CustomSaveDialog's licence gate)
             string format = LicenseGateHelper.IsBasicOrHigher() ? preset.Format : "png";
             await SaveImageWithDialog(productImage, defaultName, T("Save Image"), CustomSaveDialog.SaveMode.SingleImage, format);

@@ -31,7 +31,7 @@ public class ExportTests : IDisposable
     public void FileNameFormatter_FillsThePattern_PreviewsIt_AndNeverOverwrites()
     {
         Assert.Equal("photo_nobg", FileNameFormatter.Format(null, Path.Combine(_dir, "photo.jpg"), 1));
-        Assert.Equal("photo_3_640x480", FileNameFormatter.Format("{original}_{index}_{width}x{height}", "photo.jpg", 3, 640, 480));
+        Assert.Equal("photo_3", FileNameFormatter.Format("{original}_{index}", "photo.jpg", 3));
         Assert.Equal("photo_cut.png", FileNameFormatter.Preview("{original}_cut"));
 
         string path = Path.Combine(_dir, "a.png");

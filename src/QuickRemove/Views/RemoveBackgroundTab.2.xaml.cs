@@ -324,7 +324,7 @@ public partial class RemoveBackgroundTab : UserControl
         System.Windows.Input.Mouse.Capture(null);
 
         // Bake the edited pixel buffer (1024 max) back into persistent raw cache
-        if (wasPainting && _touchUpPixelBuffer != null && _touchUpDisplayBuffer != null)
+        if (wasPainting && _touchUpPixelBuffer != null)
         {
             var editedRawBmp = BitmapSource.Create(
                 _touchUpBufferW, _touchUpBufferH,

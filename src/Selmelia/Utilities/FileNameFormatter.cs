@@ -4,29 +4,27 @@ namespace Selmelia.Utilities
 {
     /// <summary>
     /// Builds output file names from the Settings "Output File Name Pattern".
-    /// Tokens: {original}, {index}, {width}, {height}.
+    /// Tokens: {original}, {index}.
     /// </summary>
     public static class FileNameFormatter
     {
         public const string DefaultPattern = "{original}_nobg";
 
         /// <summary>Returns the output base name (no extension) for an input file.</summary>
-        public static string Format(string? pattern, string inputPath, int index, int width = 0, int height = 0)
+        public static string Format(string? pattern, string inputPath, int index)
         {
             if (string.IsNullOrWhiteSpace(pattern))
                 pattern = DefaultPattern;
 
             return pattern
                 .Replace("{original}", Path.GetFileNameWithoutExtension(inputPath))
-                .Replace("{index}", index.ToString())
-                .Replace("{width}", width.ToString())
-                .Replace("{height}", height.ToString());
+                .Replace("{index}", index.ToString());
         }
 
         /// <summary>Sample file name shown under the pattern field in Settings.</summary>
         public static string Preview(string? pattern)
         {
-            return Format(pattern, "photo.jpg", 1, 1920, 1080) + ".png";
+            return Format(pattern, "photo.jpg", 1) + ".png";
         }
 
         /// <summary>Appends _1, _2, ... to the file name while the file exists.</summary>

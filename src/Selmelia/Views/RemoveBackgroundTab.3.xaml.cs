@@ -33,6 +33,7 @@ namespace Selmelia.Views
             if (rbSolidColor?.IsChecked == true) return "SolidColor";
             if (rbGradient?.IsChecked == true) return "Gradient";
             if (rbImage?.IsChecked == true) return "Image";
+            if (rbGreenScreen?.IsChecked == true) return "GreenScreen";
             return "Transparent";
         }
 
@@ -57,7 +58,7 @@ namespace Selmelia.Views
         }
         private void SaveMaskState(string description = "Selection")
         {
-            var state = new ImageEditState { ResultImagePath = _currentOutputPath, EdgeSettings = null, Timestamp = DateTime.Now, Description = description, HasMaskState = true };
+            var state = new ImageEditState { ResultImagePath = _currentOutputPath, EdgeSettings = new EdgeRefinementState { FeatherRadius = (int)(sliderEdgeFeather?.Value ?? 0), SmoothAmount = (int)(sliderEdgeSmooth?.Value ?? 0), SharpenAmount = 0 }, Timestamp = DateTime.Now, Description = description, BackgroundType = GetCurrentBackgroundTypeName(), BackgroundColor = _backgroundColor, IsEnhanceEnabled = chkAutoEnhance?.IsChecked == true, IsSmartCropEnabled = chkSmartCrop?.IsChecked == true, IsShadowEnabled = chkAddShadow?.IsChecked == true, ShadowBlur = (float)(sliderShadowBlur?.Value ?? 12), ShadowOpacity = (float)(sliderShadowOpacity?.Value ?? 40), IsReflectionEnabled = chkAddReflection?.IsChecked == true, ReflectionOpacity = (float)(sliderReflectionOpacity?.Value ?? 40), ReflectionOffset = (float)(sliderReflectionOffset?.Value ?? 0), IsOutlineEnabled = chkAddOutline?.IsChecked == true, OutlineThickness = (float)(sliderOutlineThickness?.Value ?? 3), OutlineOpacity = (float)(sliderOutlineOpacity?.Value ?? 100), OutlineColor = _outlineColor, IsEchoEnabled = chkAddEcho?.IsChecked == true, EchoCopies = (int)(sliderEchoCopies?.Value ?? 3), EchoDistance = (int)(sliderEchoDistance?.Value ?? 20), EchoOpacity = (float)(sliderEchoOpacity?.Value ?? 40), EchoDirection = cmbEchoDirection?.SelectedIndex ?? 0, Brightness = (float)(sliderBrightness?.Value ?? 0), Contrast = (float)(sliderContrast?.Value ?? 0), Saturation = (float)(sliderSaturation?.Value ?? 0), CropPadding = (float)(sliderCropPadding?.Value ?? 5), GradientStartColor = _gradientStartColor, GradientEndColor = _gradientEndColor, GradientAngle = _gradientAngle, BackgroundImagePath = _backgroundImagePath, BackgroundBlur = (float)(sliderBackgroundBlur?.Value ?? 0), ImageFitMode = GetCurrentImageFitMode(), UseOriginalBackground = _libraryBackgroundIndex == -1 && string.IsNullOrEmpty(_userBrowsedBackgroundPath), RawResultSnapshot = _rawResultImage != null ? CloneBitmapSource(_rawResultImage) : null, HasMaskState = true };
 
             if (_maskEditor?.CurrentMask != null)
             {

@@ -77,6 +77,7 @@ namespace Selmelia.Views
 
                     _currentOutputPath = result.OutputPath;
                     _imageFiles[0].Status = "Done";
+                    if (!_isAnimatedMedia) _imageFiles[0].OutputPath = result.OutputPath;
                     LoadResultPreview(result.OutputPath, true);
 
                     // Reinitialize eraser mask from the AI output so Eraser can be used
@@ -177,7 +178,7 @@ namespace Selmelia.Views
             if (string.IsNullOrEmpty(_currentOutputPath) || !File.Exists(_currentOutputPath))
                 return;
 
-            var inputPath = !string.IsNullOrEmpty(_currentInputPath) ? _currentInputPath : _imageFiles[0].FilePath;
+            var inputPath = _imageFiles[0].FilePath;
             string outputPath;
             if (!string.IsNullOrEmpty(_autoSavedOutputPath) && File.Exists(_autoSavedOutputPath))
             {

@@ -586,6 +586,11 @@ namespace Selmelia.Views
                 dropZone.Visibility = Visibility.Collapsed;
                 previewBorder.Visibility = Visibility.Visible;
                 HideMultiFilePanel();
+                if (_imageFiles[0].Status == "Pending")
+                {
+                    _currentOutputPath = null;
+                    _autoSavedOutputPath = null;
+                }
                 _currentInputPath = _imageFiles[0].FilePath;
 
                 // The "Original" canvas shows the untouched image, so load it.

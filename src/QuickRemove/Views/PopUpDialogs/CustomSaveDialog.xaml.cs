@@ -70,9 +70,9 @@ namespace Selmelia.Views.PopUpDialogs
         private void OnLoaded(object sender, RoutedEventArgs e)
         {
             _isInitializing = true;
+            PopulateUpscaleModels();
             ApplyMode();
             PopulateDefaults();
-            PopulateUpscaleModels();
             UpdateOutputInfo();
 
             // Set initial panel visibility without animation
@@ -121,6 +121,7 @@ namespace Selmelia.Views.PopUpDialogs
                     cmbFormatApng.Visibility = Visibility.Visible;
                     cmbFormatAnimWebp.Visibility = Visibility.Visible;
                     cmbFormatAvif.Visibility = Visibility.Visible;
+                    cmbFormatGif.Visibility = Visibility.Visible;
                     // Hide still image formats
                     foreach (var item in cmbFormat.Items)
                     {
@@ -326,6 +327,8 @@ namespace Selmelia.Views.PopUpDialogs
 
         private string GetSelectedFormat()
         {
+            if (_mode == SaveMode.TextFile)
+                return LockedFormat;
             if (cmbFormat.SelectedItem is ComboBoxItem item)
                 return item.Tag?.ToString() ?? "png";
             return "png";
