@@ -25,6 +25,9 @@ namespace Selmelia.Views
 {
     public partial class RemoveBackgroundTab : UserControl
     {
+        /// <summary>The user's own file behind the result (not the temporary PNG of a HEIC/AVIF file).</summary>
+        private string SourceFilePath => (lvImageFiles.SelectedItem as ImageFileItem ?? _imageFiles[0]).FilePath;
+
         private async void btnSaveAs_Click(object sender, RoutedEventArgs e)
         {
             if (_isExportingAnimatedMedia)
@@ -75,7 +78,7 @@ namespace Selmelia.Views
 
                 defaultName = Selmelia.Utilities.FileNameFormatter.Format(
                     settings.OutputFilePattern,
-                    (lvImageFiles.SelectedItem as ImageFileItem ?? _imageFiles[0]).FilePath,
+                    SourceFilePath,
                     1);
             }
 
@@ -500,9 +503,9 @@ namespace Selmelia.Views
             var maskMainWindow = Window.GetWindow(this) as MainWindow;
             var saveDialog = new CustomSaveDialog
             {
-                DefaultFileName = Path.GetFileNameWithoutExtension((lvImageFiles.SelectedItem as ImageFileItem ?? _imageFiles[0]).FilePath) + "_mask",
+                DefaultFileName = Path.GetFileNameWithoutExtension(SourceFilePath) + "_mask",
                 DefaultExtension = "png",
-                DefaultDirectory = Path.GetDirectoryName((lvImageFiles.SelectedItem as ImageFileItem ?? _imageFiles[0]).FilePath) ?? "",
+                DefaultDirectory = Path.GetDirectoryName(SourceFilePath) ?? "",
                 SourceImageWidth = _rawResultImage.PixelWidth,
                 SourceImageHeight = _rawResultImage.PixelHeight,
                 AllowFormatChange = false,
@@ -558,7 +561,7 @@ namespace Selmelia.Views
                 using var fs = File.Create(outputPath);
                 maskImage.Save(fs, new SixLabors.ImageSharp.Formats.Png.PngEncoder());
                 fs.Close();
-                AddSavedResultToHistory((lvImageFiles.SelectedItem as ImageFileItem ?? _imageFiles[0]).FilePath, outputPath);
+                AddSavedResultToHistory(SourceFilePath, outputPath);
                 txtProgress.Text = T("Mask exported!") + $" {Path.GetFileName(outputPath)}";
             }
             catch (Exception ex)
@@ -659,7 +662,7 @@ namespace Selmelia.Views
                 DefaultExtension = format ?? "png",
                 DefaultDirectory = allowAutoApply
                     ? (Path.GetDirectoryName(_autoSavedOutputPath) ?? "")
-                    : (Path.GetDirectoryName((lvImageFiles.SelectedItem as ImageFileItem ?? _imageFiles[0]).FilePath) ?? ""),
+                    : (Path.GetDirectoryName(SourceFilePath) ?? ""),
                 SourceImageWidth = image.Width,
                 SourceImageHeight = image.Height,
                 AllowFormatChange = format == null,
@@ -705,7 +708,7 @@ namespace Selmelia.Views
                 };
                 await (upscaled ?? image).SaveAsync(outputPath, encoder);
 
-                AddSavedResultToHistory((lvImageFiles.SelectedItem as ImageFileItem ?? _imageFiles[0]).FilePath, outputPath);
+                AddSavedResultToHistory(SourceFilePath, outputPath);
                 ShowBottomBarToast(T("Saved to") + " " + Path.GetFileName(outputPath), 3000);
             }
             catch (Exception ex)
@@ -727,7 +730,7 @@ namespace Selmelia.Views
             using var productImage = MarketplacePresets.CreateProductImage(subject, preset,
                 preset.MinFillPercent > 0 ? preset.MinFillPercent / 100.0 : 0.85);
 
-            var defaultName = Path.GetFileNameWithoutExtension((lvImageFiles.SelectedItem as ImageFileItem ?? _imageFiles[0]).FilePath) + "_" + preset.Name.Replace(" ", "_").ToLower();
+            var defaultName = Path.GetFileNameWithoutExtension(SourceFilePath) + "_" + preset.Name.Replace(" ", "_").ToLower();
             // Free saves PNG only (CustomSaveDialog's licence gate)
             string format = LicenseGateHelper.IsBasicOrHigher() ? preset.Format : "png";
             await SaveImageWithDialog(productImage, defaultName, T("Save Image"), CustomSaveDialog.SaveMode.SingleImage, format);
