@@ -251,8 +251,9 @@ namespace Selmelia.Views
         /// </summary>
         private void ShowPreRemovalTools()
         {
-            if (samToolsSection != null) samToolsSection.Visibility = Visibility.Collapsed;
-            if (samToolsSeparator != null) samToolsSeparator.Visibility = Visibility.Collapsed;
+            if (samToolsSection != null) samToolsSection.Visibility = Visibility.Visible;
+            if (samToolsSeparator != null) samToolsSeparator.Visibility = Visibility.Visible;
+            if (preRemovalTools != null) preRemovalTools.Visibility = Visibility.Visible;
             if (postRemovalTools != null) postRemovalTools.Visibility = Visibility.Collapsed;
 
             DeactivateTouchUpTool();

@@ -218,6 +218,8 @@ namespace Selmelia.Views
             {
                 btnExportMask.Visibility = Visibility.Visible;
                 btnExportMask.IsEnabled = true;
+                btnExportSticker.Visibility = Visibility.Visible;
+                btnExportSticker.IsEnabled = true;
                 btnCopyClipboard.Visibility = Visibility.Visible;
                 btnCopyClipboard.IsEnabled = true;
                 cmbOutputPreset.Visibility = Visibility.Visible;

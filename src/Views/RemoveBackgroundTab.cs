@@ -93,6 +93,8 @@ namespace Selmelia.Views
                     btnSaveAs.IsEnabled = true;
                     btnExportMask.Visibility = isAnimatedMedia ? Visibility.Collapsed : Visibility.Visible;
                     btnExportMask.IsEnabled = true;
+                    btnExportSticker.Visibility = isAnimatedMedia ? Visibility.Collapsed : Visibility.Visible;
+                    btnExportSticker.IsEnabled = true;
                     btnCopyClipboard.Visibility = isAnimatedMedia ? Visibility.Collapsed : Visibility.Visible;
                     btnCopyClipboard.IsEnabled = true;
                     cmbOutputPreset.Visibility = isAnimatedMedia ? Visibility.Collapsed : Visibility.Visible;

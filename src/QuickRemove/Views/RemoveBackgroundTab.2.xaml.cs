@@ -519,6 +519,22 @@ public partial class RemoveBackgroundTab : UserControl
 
     private async void PointManager_PointsChanged(object? sender, EventArgs e)
     {
+        // Draw the selected points over the original
+        selectionCanvas.Children.Clear();
+        if (_pointManager!.HasPoints && _overlayRenderer != null && _originalImage != null)
+        {
+            var pointsDrawing = new DrawingGroup();
+            using (var dc = pointsDrawing.Open())
+                _overlayRenderer.RenderPoints(dc, _pointManager.Points, new Rect(imgOriginal.RenderSize), _originalImage.PixelWidth, _originalImage.PixelHeight);
+            var pointsMarks = new System.Windows.Shapes.Rectangle { Width = imgOriginal.ActualWidth, Height = imgOriginal.ActualHeight,
+                Fill = new DrawingBrush(pointsDrawing) { ViewboxUnits = BrushMappingMode.Absolute, Viewbox = new Rect(imgOriginal.RenderSize) } };
+            var imageOffset = imgOriginal.TranslatePoint(new Point(), selectionCanvas);
+            Canvas.SetLeft(pointsMarks, imageOffset.X);
+            Canvas.SetTop(pointsMarks, imageOffset.Y);
+            selectionCanvas.Children.Add(pointsMarks);
+            selectionCanvas.Visibility = Visibility.Visible;
+        }
+
         if (_restoringMaskState)
         {
             return;

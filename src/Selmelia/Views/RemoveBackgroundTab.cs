@@ -48,6 +48,8 @@ namespace Selmelia.Views
             btnRemoveBackground.Content = T("Cancel");
             ShowProgressSection(true);
             txtProgress.Text = T("Processing...");
+            processingOverlay.Visibility = Visibility.Visible;
+            StartSpinnerAnimation();
 
             try
             {
@@ -76,6 +78,10 @@ namespace Selmelia.Views
                 _isProcessing = false;
                 btnRemoveBackground.IsEnabled = true;
                 btnRemoveBackground.Content = T("Remove Background");
+                processingOverlay.Visibility = Visibility.Collapsed;
+                StopSpinnerAnimation();
+                btnCancelProcessing.IsEnabled = true;
+                btnCancelProcessing.Content = T("✕ Stop");
                 _cancellationTokenSource?.Dispose();
                 _cancellationTokenSource = null;
                 
@@ -112,6 +118,8 @@ namespace Selmelia.Views
             btnProcessAnimated.IsEnabled = false;
             ShowProgressSection(true);
             txtProgress.Text = T("Processing...");
+            processingOverlay.Visibility = Visibility.Visible;
+            StartSpinnerAnimation();
             FadeOutNotice(txtVideoExperimental);
 
             try
@@ -140,6 +148,10 @@ namespace Selmelia.Views
                 btnPreviewFrame.IsEnabled = true;
                 btnProcessAnimated.IsEnabled = true;
                 txtPreviewFrameContent.Text = T("Preview Frame");
+                processingOverlay.Visibility = Visibility.Collapsed;
+                StopSpinnerAnimation();
+                btnCancelProcessing.IsEnabled = true;
+                btnCancelProcessing.Content = T("✕ Stop");
                 _cancellationTokenSource?.Dispose();
                 _cancellationTokenSource = null;
             }
@@ -406,6 +418,11 @@ namespace Selmelia.Views
                 txtProgress.Text = $"{T("Completed")} - {successResults.Count}/{total} {T("files")}";
                 btnSaveAs.Visibility = successResults.Any() ? Visibility.Visible : Visibility.Collapsed;
                 btnSaveAllImages.Visibility = successResults.Count > 1 ? Visibility.Visible : Visibility.Collapsed;
+
+                // Show the selected item's result and enable saving, as selecting it does
+                if (lvImageFiles.SelectedItem is ImageFileItem selectedItem)
+                    lvImageFiles_SelectionChanged(lvImageFiles, new SelectionChangedEventArgs(
+                        System.Windows.Controls.Primitives.Selector.SelectionChangedEvent, new[] { selectedItem }, new[] { selectedItem }));
             });
         }
 

@@ -607,6 +607,8 @@ namespace Selmelia.Views
                     btnSaveAs.IsEnabled = true;
                     btnExportMask.Visibility = Visibility.Visible;
                     btnExportMask.IsEnabled = true;
+                    btnExportSticker.Visibility = Visibility.Visible;
+                    btnExportSticker.IsEnabled = true;
                     btnCopyClipboard.Visibility = Visibility.Visible;
                     btnCopyClipboard.IsEnabled = true;
                     cmbOutputPreset.Visibility = Visibility.Visible;
@@ -617,7 +619,7 @@ namespace Selmelia.Views
                 dropZone.Visibility = Visibility.Collapsed;
                 previewBorder.Visibility = Visibility.Visible;
 
-                txtFileCount.Text = $"{count} {T("files")}";
+                txtFileCount.Text = count.ToString();
                 lvImageFiles.Visibility = Visibility.Visible;
                 txtCollapseIcon.Text = "\uE70E";
 
@@ -644,6 +646,8 @@ namespace Selmelia.Views
                     btnSaveAs.IsEnabled = true;
                     btnExportMask.Visibility = Visibility.Visible;
                     btnExportMask.IsEnabled = true;
+                    btnExportSticker.Visibility = Visibility.Visible;
+                    btnExportSticker.IsEnabled = true;
                     btnCopyClipboard.Visibility = Visibility.Visible;
                     btnCopyClipboard.IsEnabled = true;
                     cmbOutputPreset.Visibility = Visibility.Visible;

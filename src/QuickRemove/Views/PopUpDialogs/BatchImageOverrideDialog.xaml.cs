@@ -120,7 +120,7 @@ namespace Selmelia.Views.PopUpDialogs
 
             if (settings.ShadowOpacity.HasValue)
             {
-                sliderOverrideShadowOpacity.Value = settings.ShadowOpacity.Value * 100;
+                sliderOverrideShadowOpacity.Value = settings.ShadowOpacity.Value;
             }
 
             if (settings.AddContactShadow.HasValue)
@@ -153,7 +153,7 @@ namespace Selmelia.Views.PopUpDialogs
 
             if (settings.ReflectionOpacity.HasValue)
             {
-                sliderOverrideReflectionOpacity.Value = settings.ReflectionOpacity.Value * 100;
+                sliderOverrideReflectionOpacity.Value = settings.ReflectionOpacity.Value;
             }
 
             _isLoading = false;
@@ -192,7 +192,7 @@ namespace Selmelia.Views.PopUpDialogs
             {
                 settings.AddShadow = chkShadowValue.IsChecked == true;
                 settings.ShadowBlur = (float)sliderOverrideShadowBlur.Value;
-                settings.ShadowOpacity = (float)(sliderOverrideShadowOpacity.Value / 100.0);
+                settings.ShadowOpacity = (float)sliderOverrideShadowOpacity.Value;
             }
 
             if (chkOverrideContactShadow.IsChecked == true)
@@ -202,13 +202,13 @@ namespace Selmelia.Views.PopUpDialogs
             {
                 settings.AddOutline = chkOutlineValue.IsChecked == true;
                 settings.OutlineThickness = (int)sliderOverrideOutlineThickness.Value;
-                settings.OutlineOpacity = 1.0f;
+                settings.OutlineOpacity = 100f;
             }
 
             if (chkOverrideReflection.IsChecked == true)
             {
                 settings.AddReflection = chkReflectionValue.IsChecked == true;
-                settings.ReflectionOpacity = (float)(sliderOverrideReflectionOpacity.Value / 100.0);
+                settings.ReflectionOpacity = (float)sliderOverrideReflectionOpacity.Value;
             }
 
             return settings;

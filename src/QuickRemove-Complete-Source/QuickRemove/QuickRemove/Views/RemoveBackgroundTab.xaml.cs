@@ -44,9 +44,9 @@ public partial class RemoveBackgroundTab : System.Windows.Controls.UserControl
     private string _batchOutputDirectory = null;
     private string _backgroundImagePath = null;
     private string _userBrowsedBackgroundPath = null;
-    private System.Windows.Media.Color _backgroundColor = System.Windows.Media.Colors.White;
-    private System.Windows.Media.Color _gradientStartColor = System.Windows.Media.Colors.White;
-    private System.Windows.Media.Color _gradientEndColor = System.Windows.Media.Colors.Black;
+    private System.Windows.Media.Color _backgroundColor = System.Windows.Media.Colors.Red;
+    private System.Windows.Media.Color _gradientStartColor = System.Windows.Media.Color.FromRgb(0xEE, 0x09, 0x79);
+    private System.Windows.Media.Color _gradientEndColor = System.Windows.Media.Color.FromRgb(0xFF, 0x6A, 0x00);
     private double _gradientAngle = 45;
 
     // Image library management
