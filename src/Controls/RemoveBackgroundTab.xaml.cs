@@ -256,8 +256,7 @@ namespace Selmelia.Views
         #region Tools Panel Visibility
 
         /// <summary>
-        /// Hides the post-removal editing sections before a background removal has run.
-        /// Keeps the section hidden until an active result requires mask editing.
+        /// Shows the selection tools and hides the post-removal editing sections before a background removal has run.
         /// </summary>
         private void ShowPreRemovalTools()
         {
