@@ -20,11 +20,7 @@ namespace Selmelia.Views
     {
         private void btnBrowseBackground_Click(object sender, RoutedEventArgs e)
         {
-            if (!LicenseGateHelper.IsBasicOrHigher())
-            {
-                LicenseGateHelper.ShowUpgradePrompt("Custom Image Background", "Basic", Window.GetWindow(this));
-                return;
-            }
+            if (!LicenseGateHelper.GateFeature("Custom Image Background", "Basic", Window.GetWindow(this))) return;
             var openFileDialog = new OpenFileDialog
             {
                 Filter = "Image Files|*.png;*.jpg;*.jpeg;*.webp;*.bmp|All Files|*.*",
@@ -137,11 +133,7 @@ namespace Selmelia.Views
         /// </summary>
         private void imageLibraryPreview_Click(object sender, MouseButtonEventArgs e)
         {
-            if (!LicenseGateHelper.IsBasicOrHigher())
-            {
-                LicenseGateHelper.ShowUpgradePrompt("Custom Image Background", "Basic", Window.GetWindow(this));
-                return;
-            }
+            if (!LicenseGateHelper.GateFeature("Custom Image Background", "Basic", Window.GetWindow(this))) return;
             if (_libraryBackgroundPaths.Count == 0) return;
 
             _libraryBackgroundIndex++;

@@ -522,11 +522,7 @@ namespace Selmelia.Views
 
         private void gradientStartPreview_Click(object sender, MouseButtonEventArgs e)
         {
-            if (!LicenseGateHelper.IsBasicOrHigher())
-            {
-                LicenseGateHelper.ShowUpgradePrompt("Gradient Background", "Basic", Window.GetWindow(this));
-                return;
-            }
+            if (!LicenseGateHelper.GateFeature("Gradient Background", "Basic", Window.GetWindow(this))) return;
             var colors = new[] { Colors.White, Colors.Black, Colors.Red, Colors.Green, Colors.Blue, Colors.Gray };
             int currentIndex = Array.IndexOf(colors, _gradientStartColor);
             int nextIndex = (currentIndex + 1) % colors.Length;
@@ -546,11 +542,7 @@ namespace Selmelia.Views
 
         private void gradientEndPreview_Click(object sender, MouseButtonEventArgs e)
         {
-            if (!LicenseGateHelper.IsBasicOrHigher())
-            {
-                LicenseGateHelper.ShowUpgradePrompt("Gradient Background", "Basic", Window.GetWindow(this));
-                return;
-            }
+            if (!LicenseGateHelper.GateFeature("Gradient Background", "Basic", Window.GetWindow(this))) return;
             var colors = new[] { Colors.White, Colors.Black, Colors.Red, Colors.Green, Colors.Blue, Colors.Gray };
             int currentIndex = Array.IndexOf(colors, _gradientEndColor);
             int nextIndex = (currentIndex + 1) % colors.Length;
