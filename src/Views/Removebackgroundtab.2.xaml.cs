@@ -573,25 +573,8 @@ namespace Selmelia.Views
 
         private void btnExportSticker_Click(object sender, RoutedEventArgs e)
         {
-            var source = _resultImage ?? _rawResultImage;
-            if (source == null)
-            {
-                ThemedErrorDialog.ShowWarning(T("No processed image to export as sticker."), Window.GetWindow(this));
-                return;
-            }
-
-            var image = BitmapSourceToImageSharp(source);
-            var stickerDialog = new StickerExportDialog(image);
-            var mainWindow = Window.GetWindow(this) as MainWindow;
-            stickerDialog.Owner = mainWindow;
-
-            mainWindow?.ApplyPopupBlur();
-
-            stickerDialog.Closed += (s, ev) =>
-            {
-                mainWindow?.RemovePopupBlur();
-                image?.Dispose();
-            };
+            var stickerDialog = CreateCutoutDialog(image => new StickerExportDialog(image), "No processed image to export as sticker.");
+            if (stickerDialog == null) return;
             stickerDialog.DialogCompleted += async success =>
             {
                 if (success && stickerDialog.GeneratedSticker != null)
@@ -754,28 +737,39 @@ namespace Selmelia.Views
             });
         }
 
-        /// <summary>Opens the ID/passport photo dialog with the current cut-out and saves the photo it makes.</summary>
-        private void OpenPassportPhotoDialog()
+        /// <summary>
+        /// Makes a dialog over the current cut-out (an ImageSharp copy, disposed when the dialog closes),
+        /// with the main window blurred meanwhile; null, after a warning, when there is no result.
+        /// </summary>
+        private TDialog? CreateCutoutDialog<TDialog>(Func<Image<Rgba32>, TDialog> create, string noImageMessage) where TDialog : Window
         {
             var source = _resultImage ?? _rawResultImage;
             if (source == null)
             {
-                ThemedErrorDialog.ShowWarning(T("No processed image to save."), Window.GetWindow(this));
-                return;
+                ThemedErrorDialog.ShowWarning(T(noImageMessage), Window.GetWindow(this));
+                return null;
             }
 
             var image = BitmapSourceToImageSharp(source);
-            var passportDialog = new PassportPhotoDialog(image);
+            var dialog = create(image);
             var mainWindow = Window.GetWindow(this) as MainWindow;
-            passportDialog.Owner = mainWindow;
+            dialog.Owner = mainWindow;
 
             mainWindow?.ApplyPopupBlur();
 
-            passportDialog.Closed += (s, ev) =>
+            dialog.Closed += (s, ev) =>
             {
                 mainWindow?.RemovePopupBlur();
                 image?.Dispose();
             };
+            return dialog;
+        }
+
+        /// <summary>Opens the ID/passport photo dialog with the current cut-out and saves the photo it makes.</summary>
+        private void OpenPassportPhotoDialog()
+        {
+            var passportDialog = CreateCutoutDialog(image => new PassportPhotoDialog(image), "No processed image to save.");
+            if (passportDialog == null) return;
             passportDialog.DialogCompleted += async success =>
             {
                 if (success && passportDialog.GeneratedPhoto != null)
@@ -792,25 +786,8 @@ namespace Selmelia.Views
         /// <summary>Opens the Product Photo Wizard with the current cut-out; it exports to the folder the user picks.</summary>
         private void OpenProductPhotoWizard()
         {
-            var source = _resultImage ?? _rawResultImage;
-            if (source == null)
-            {
-                ThemedErrorDialog.ShowWarning(T("No processed image to save."), Window.GetWindow(this));
-                return;
-            }
-
-            var image = BitmapSourceToImageSharp(source);
-            var wizard = new ProductPhotoWizard(image);
-            var mainWindow = Window.GetWindow(this) as MainWindow;
-            wizard.Owner = mainWindow;
-
-            mainWindow?.ApplyPopupBlur();
-
-            wizard.Closed += (s, ev) =>
-            {
-                mainWindow?.RemovePopupBlur();
-                image?.Dispose();
-            };
+            var wizard = CreateCutoutDialog(image => new ProductPhotoWizard(image), "No processed image to save.");
+            if (wizard == null) return;
             wizard.DialogCompleted += success =>
             {
                 if (success && wizard.ExportedCount > 0)
