@@ -1,4 +1,8 @@
 using System;
+using System.Diagnostics;
+using System.Linq;
+using System.Runtime.InteropServices;
+using System.Text;
 using System.Threading;
 using System.Windows;
 using System.Windows.Media;
@@ -30,6 +34,7 @@ namespace Selmelia
             _singleInstanceMutex = new Mutex(true, "QuickRemove_SingleInstance", out bool createdNew);
             if (!createdNew)
             {
+                BringRunningInstanceBack();
                 Shutdown();
                 return;
             }
@@ -47,6 +52,48 @@ namespace Selmelia
 
             MainWindow = new MainWindow();
             MainWindow.Show();
+        }
+
+        private const int WM_RESTORE_FROM_TRAY = 0x0400 + 1; // WM_USER + 1, handled by MainWindow.WndProc
+
+        private delegate bool EnumWindowsProc(IntPtr hWnd, IntPtr lParam);
+
+        [DllImport("user32.dll")]
+        private static extern bool EnumWindows(EnumWindowsProc callback, IntPtr lParam);
+
+        [DllImport("user32.dll")]
+        private static extern uint GetWindowThreadProcessId(IntPtr hWnd, out uint processId);
+
+        [DllImport("user32.dll", CharSet = CharSet.Unicode)]
+        private static extern int GetWindowText(IntPtr hWnd, StringBuilder text, int maxCount);
+
+        [DllImport("user32.dll")]
+        private static extern bool PostMessage(IntPtr hWnd, int msg, IntPtr wParam, IntPtr lParam);
+
+        [DllImport("user32.dll")]
+        private static extern bool AllowSetForegroundWindow(int processId);
+
+        /// <summary>
+        /// Asks the running instance to show its window, also from the tray. A hidden window has no
+        /// Process.MainWindowHandle, so the main window is found among that process's windows by its title,
+        /// which begins with QuickRemove whatever the tier.
+        /// </summary>
+        private static void BringRunningInstanceBack()
+        {
+            var current = Process.GetCurrentProcess();
+            var running = Process.GetProcessesByName(current.ProcessName).Where(p => p.Id != current.Id).Select(p => p.Id).ToList();
+            var title = new StringBuilder(256);
+            EnumWindows((hWnd, _) =>
+            {
+                GetWindowThreadProcessId(hWnd, out uint processId);
+                if (running.Contains((int)processId) && GetWindowText(hWnd, title, title.Capacity) > 0
+                    && title.ToString().StartsWith("QuickRemove", StringComparison.Ordinal))
+                {
+                    AllowSetForegroundWindow((int)processId);
+                    PostMessage(hWnd, WM_RESTORE_FROM_TRAY, IntPtr.Zero, IntPtr.Zero);
+                }
+                return true;
+            }, IntPtr.Zero);
         }
 
         public void ReleaseMutex()

@@ -102,7 +102,7 @@ namespace Selmelia.Views
                 return;
             }
 
-            var baseName = Path.GetFileNameWithoutExtension(_currentInputPath ?? "frame");
+            var baseName = Path.GetFileNameWithoutExtension(SourceFilePath);
             var frameNumber = _animatedMediaInfo != null ? _currentPreviewFrameIndex + 1 : 1;
             var suggestedName = $"{baseName}_frame{frameNumber}";
 
@@ -579,7 +579,7 @@ namespace Selmelia.Views
             {
                 if (success && stickerDialog.GeneratedSticker != null)
                 {
-                    var defaultName = Path.GetFileNameWithoutExtension(_currentInputPath) + "_sticker";
+                    var defaultName = Path.GetFileNameWithoutExtension(SourceFilePath) + "_sticker";
                     await SaveImageWithDialog(stickerDialog.GeneratedSticker, defaultName,
                         T("Export as Sticker"), CustomSaveDialog.SaveMode.SingleImage, "png");
                     stickerDialog.GeneratedSticker.Dispose();
@@ -774,7 +774,7 @@ namespace Selmelia.Views
             {
                 if (success && passportDialog.GeneratedPhoto != null)
                 {
-                    var defaultName = Path.GetFileNameWithoutExtension(_currentInputPath) + "_passport";
+                    var defaultName = Path.GetFileNameWithoutExtension(SourceFilePath) + "_passport";
                     await SaveImageWithDialog(passportDialog.GeneratedPhoto, defaultName,
                         T("Save Passport Photo"), CustomSaveDialog.SaveMode.SingleImage);
                     passportDialog.GeneratedPhoto.Dispose();

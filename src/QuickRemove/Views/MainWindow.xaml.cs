@@ -398,6 +398,24 @@ public partial class MainWindow : Window, INotifyPropertyChanged
                 ShowUpdateNotification(deferred);
             }
         }
+        else
+        {
+            ShowUpdateHighlights(settings);
+        }
+    }
+
+    /// <summary>
+    /// Shows What's New once for each highlights version, or at every start when ForceShowUpdateHighlights is on.
+    /// </summary>
+    private void ShowUpdateHighlights(SettingsData settings)
+    {
+        string version = UpdateHighlightsProvider.GetCurrentHighlights().Version;
+        if (!settings.ForceShowUpdateHighlights && settings.LastShownUpdateVersion == version)
+            return;
+
+        settings.LastShownUpdateVersion = version;
+        UserSettings.SaveSettings(settings);
+        new Selmelia.Views.PopUpDialogs.UpdateHighlightsWindow { Owner = this }.Show();
     }
 
     private void btnPin_Click(object sender, RoutedEventArgs e)
@@ -2016,6 +2034,11 @@ public partial class MainWindow : Window, INotifyPropertyChanged
         if (WindowState == WindowState.Minimized)
         {
             _isMinimized = true;
+            if (_notifyIcon != null && UserSettings.LoadSettings().MinimizeToSystemTray)
+            {
+                Hide();
+                _notifyIcon.Visible = true;
+            }
         }
         else if (WindowState == WindowState.Maximized)
         {
