@@ -352,7 +352,7 @@ public partial class RemoveBackgroundTab : WpfUserControl
         finally
         {
             _pipelineRunning = false;
-            if (_pipelineDirty && generation == _pipelineGeneration)
+            if (_pipelineDirty)
             {
                 _pipelineDirty = false;
                 RunPostProcessingPipeline(false, false, false, MaxFrameBitmapCacheSize);
