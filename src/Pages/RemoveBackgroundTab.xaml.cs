@@ -934,10 +934,20 @@ public partial class RemoveBackgroundTab : UserControl
                 string baseOutputName = FileNameFormatter.Format(settings.OutputFilePattern, item.FilePath, i + 1);
                 var batchSubDir = GetRelativeSubdirectory(item);
                 var batchOutputDir = string.IsNullOrEmpty(batchSubDir) ? baseOutDir : Path.Combine(baseOutDir, batchSubDir);
-                Directory.CreateDirectory(batchOutputDir);
+                try
+                {
+                    Directory.CreateDirectory(batchOutputDir);
+                }
+                catch (Exception)
+                {
+                    item.Status = "Failed";
+                    batchFailed++;
+                    _batchFailed = batchFailed;
+                    continue;
+                }
                 string outputPath2 = Path.Combine(batchOutputDir, baseOutputName + ".png");
 
-                var result = await Task.Run(() =>
+                var processTask = Task.Run(() =>
                     _processor.ProcessImageAsync(
                         item.FilePath,
                         outputPath2,
@@ -946,6 +956,25 @@ public partial class RemoveBackgroundTab : UserControl
                         useGpu,
                         _cancellationTokenSource.Token),
                     _cancellationTokenSource.Token);
+                try
+                {
+                    await processTask;
+                }
+                catch (Exception)
+                {
+                    if (_cancellationTokenSource.Token.IsCancellationRequested)
+                    {
+                        item.Status = "Cancelled";
+                    }
+                    else
+                    {
+                        item.Status = "Failed";
+                        batchFailed++;
+                        _batchFailed = batchFailed;
+                    }
+                    continue;
+                }
+                var result = await processTask;
 
                 if (result.Success)
                 {
