@@ -177,10 +177,10 @@ namespace Selmelia.Views.TutorialPages
                 // Try to match UI culture first, then system culture
                 if (TrySelectLanguageByExactMatch(uiCulture.Name) ||
                     TrySelectLanguageByExactMatch(systemCulture.Name) ||
-                    TrySelectLanguageByLanguageOnly(uiCulture.TwoLetterISOLanguageName) ||
-                    TrySelectLanguageByLanguageOnly(systemCulture.TwoLetterISOLanguageName) ||
                     TrySelectLanguageBySpecialCases(uiCulture.Name) ||
-                    TrySelectLanguageBySpecialCases(systemCulture.Name))
+                    TrySelectLanguageByLanguageOnly(uiCulture.TwoLetterISOLanguageName) ||
+                    TrySelectLanguageBySpecialCases(systemCulture.Name) ||
+                    TrySelectLanguageByLanguageOnly(systemCulture.TwoLetterISOLanguageName))
                 {
                     return;
                 }
