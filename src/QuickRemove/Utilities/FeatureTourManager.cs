@@ -270,6 +270,7 @@ namespace Selmelia.Utilities
             var coordinateReferenceElement = _rootGrid ?? (FrameworkElement)_mainWindow;
             Point targetPosition = targetElement.TranslatePoint(new Point(0, 0), coordinateReferenceElement);
 
+            _tooltipBorder.UpdateLayout();
             double left = 0, top = 0;
 
             switch (position)
