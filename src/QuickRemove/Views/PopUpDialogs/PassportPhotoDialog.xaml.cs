@@ -72,12 +72,14 @@ namespace Selmelia.Views.PopUpDialogs
                 if (Owner is MainWindow mainWindow)
                 {
                     // Check if click was inside the main window bounds
-                    var mousePos = System.Windows.Forms.Control.MousePosition;
-                    var rect = new System.Drawing.Rectangle(
-                        (int)mainWindow.Left,
-                        (int)mainWindow.Top,
-                        (int)mainWindow.ActualWidth,
-                        (int)mainWindow.ActualHeight);
+                    var screenPos = System.Windows.Forms.Control.MousePosition;
+                    var fromDevice = PresentationSource.FromVisual(mainWindow)?.CompositionTarget?.TransformFromDevice ?? Matrix.Identity;
+                    var mousePos = fromDevice.Transform(new Point(screenPos.X, screenPos.Y));
+                    var rect = new Rect(
+                        mainWindow.Left,
+                        mainWindow.Top,
+                        mainWindow.ActualWidth,
+                        mainWindow.ActualHeight);
                     
                     if (rect.Contains(mousePos))
                     {
