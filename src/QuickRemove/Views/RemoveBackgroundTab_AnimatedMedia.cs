@@ -196,14 +196,20 @@ namespace Selmelia.Views
             _videoIsPaused = false;
         }
 
-        private async Task<bool> ProcessAndSaveAnimatedMediaAsync(string outputPath, AnimatedMediaProcessor.FrameProcessingSettings processingSettings)
+        private static string GetEffectiveOutputPath(string outputPath, AnimatedMediaProcessor.FrameProcessingSettings processingSettings)
         {
             string extension = Path.GetExtension(outputPath)?.ToLowerInvariant() ?? "";
             if (extension != ".gif" && extension != "" && processingSettings.BackgroundType == BackgroundCompositor.BackgroundType.Transparent)
             {
-                outputPath = Path.ChangeExtension(outputPath, ".gif");
-                extension = ".gif";
+                return Path.ChangeExtension(outputPath, ".gif");
             }
+            return outputPath;
+        }
+
+        private async Task<bool> ProcessAndSaveAnimatedMediaAsync(string outputPath, AnimatedMediaProcessor.FrameProcessingSettings processingSettings)
+        {
+            outputPath = GetEffectiveOutputPath(outputPath, processingSettings);
+            string extension = Path.GetExtension(outputPath)?.ToLowerInvariant() ?? "";
 
             if (extension != ".gif" && !FFmpegProcessor.IsAvailable())
             {
@@ -349,7 +355,7 @@ namespace Selmelia.Views
                 return;
             }
 
-            string outputPath = saveDialog.SaveFilePath;
+            string outputPath = GetEffectiveOutputPath(saveDialog.SaveFilePath, processingSettings);
             string saveLabel = _animatedMediaInfo.MediaType == AnimatedMediaType.Gif ? T("Save GIF") : T("Save Video");
             btnSaveAs.Content = T("Cancel");
             btnSaveAs.IsEnabled = true;
@@ -391,9 +397,10 @@ namespace Selmelia.Views
                 string pattern = FileNameFormatter.Format(settings.OutputFilePattern, _animatedMediaInfo.FilePath, 1);
                 string extension = _animatedMediaInfo.OriginalExtension ?? ".mp4";
                 outputPath = Path.Combine(outputDirectory, pattern + extension);
-                outputPath = FileNameFormatter.GetUniqueFilePath(outputPath);
+                outputPath = FileNameFormatter.GetUniqueFilePath(GetEffectiveOutputPath(outputPath, processingSettings));
             }
 
+            outputPath = GetEffectiveOutputPath(outputPath, processingSettings);
             bool success = await ProcessAndSaveAnimatedMediaAsync(outputPath, processingSettings);
             if (success)
             {
