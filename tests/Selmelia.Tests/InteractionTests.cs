@@ -89,6 +89,11 @@ public class InteractionTests
         Assert.Equal(0, editor.CurrentMask[0, 0].PackedValue);
         Assert.Equal(180, editor.CurrentMask[1, 0].PackedValue);
         Assert.Equal(90, editor.CurrentMask[2, 0].PackedValue);
+
+        // Undo puts a saved selection back as it was (SAMOnly), not refined through the AI mask again
+        using var saved = Mask(3, 1, (x, y) => 100);
+        editor.SetSAMMask(saved, MaskEditor.MaskCombineMode.SAMOnly);
+        Assert.Equal(100, editor.CurrentMask[1, 0].PackedValue);
     }
 
     [Fact]

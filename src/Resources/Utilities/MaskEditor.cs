@@ -129,7 +129,10 @@ namespace Selmelia.Utilities
         {
             if (mask == null) return;
 
-            if (_baseMask != null && combineMode != MaskCombineMode.AIOnly)
+            if (_baseMask != null && (combineMode == MaskCombineMode.SAMRefinement ||
+                                      combineMode == MaskCombineMode.SAMGuidedKeep ||
+                                      combineMode == MaskCombineMode.SAMGuidedRemove ||
+                                      combineMode == MaskCombineMode.SAMBoundaryAIAlpha))
             {
                 // For SAM refinement modes, apply SAM to refine AI mask
                 _currentMask?.Dispose();
