@@ -35,6 +35,7 @@ public class RealEsrganProcessor : IDisposable
     private bool _loadedWithComfortMode = false;
     private bool _gpuOomOccurred = false;
     private bool _disposed = false;
+    private int _activeUpscales = 0;
 
     /// <summary>Gets the directory containing bundled models</summary>
     private static readonly string BundledModelsDir = Path.Combine(
@@ -211,10 +212,14 @@ public class RealEsrganProcessor : IDisposable
         bool wantGpu = settings.EnableGPUAcceleration;
         bool comfortMode = settings.ComfortMode;
         bool gpu = wantGpu && !_gpuOomOccurred;
+        Interlocked.Increment(ref _activeUpscales);
         if (!IsReady || _loadedWithGpu != gpu || _loadedWithComfortMode != comfortMode || _loadedModel != model)
         {
             if (!await LoadModelAsync(model, gpu, cancellationToken, comfortMode))
+            {
+                Interlocked.Decrement(ref _activeUpscales);
                 throw new InvalidOperationException("Failed to load Upscaler model");
+            }
         }
 
         int tileSize = _modelInputWidth;
@@ -263,6 +268,10 @@ public class RealEsrganProcessor : IDisposable
             }
             await LoadModelAsync(model, false, cancellationToken, settings.ComfortMode);
             return await UpscaleAsync(input, model, cancellationToken, progress);
+        }
+        finally
+        {
+            Interlocked.Decrement(ref _activeUpscales);
         }
     }
 
@@ -527,6 +536,8 @@ public class RealEsrganProcessor : IDisposable
     {
         lock (_sessionLock)
         {
+            if (Volatile.Read(ref _activeUpscales) > 0)
+                return;
             if (_session != null)
             {
                 _session.Dispose();
