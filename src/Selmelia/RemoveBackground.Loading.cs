@@ -27,7 +27,8 @@ namespace Selmelia.Views
                     _tempHeicFiles.Add(loadPath);
                     // Ensure _currentInputPath is synchronized with the converted temp file
                     // This prevents mismatch issues during background removal
-                    _currentInputPath = loadPath;
+                    if (_currentInputPath == imagePath)
+                        _currentInputPath = loadPath;
                 }
                 else if (AnimatedMediaInfo.IsAvifExtension(imagePath) && FFmpegProcessor.IsAvailable())
                 {
@@ -35,7 +36,8 @@ namespace Selmelia.Views
                     loadPath = convertedPath;
                     _tempHeicFiles.Add(loadPath);
                     // Ensure _currentInputPath is synchronized with the converted temp file
-                    _currentInputPath = loadPath;
+                    if (_currentInputPath == imagePath)
+                        _currentInputPath = loadPath;
                 }
 
                 // Decode on a background worker and freeze the bitmap
