@@ -20,6 +20,7 @@ public class AnimatedMediaProcessor : IDisposable
     private readonly GifFrameProcessor _gifProcessor = new();
     private readonly FFmpegProcessor _ffmpegProcessor = new();
     private OnnxBackgroundRemover? _backgroundRemover;
+    private bool _ownsBackgroundRemover;
     private bool _disposed;
     private static readonly object _logoLock = new();
     private static Image<Rgba32>? _cachedLogo;
@@ -233,7 +234,7 @@ public class AnimatedMediaProcessor : IDisposable
 
         // Invalidate stale output frames if the AI model changed since last run
         string modelKey = settings.Model.ToString();
-        if (info.BackgroundRemovalComplete && !string.IsNullOrEmpty(info.LastProcessedModel) &&
+        if (!string.IsNullOrEmpty(info.LastProcessedModel) &&
             !string.Equals(info.LastProcessedModel, modelKey, StringComparison.OrdinalIgnoreCase))
         {
             info.InvalidateOutputFrames();
@@ -244,7 +245,12 @@ public class AnimatedMediaProcessor : IDisposable
         // Only load the ONNX model when background removal is actually needed
         if (needsBackgroundRemoval)
         {
-            _backgroundRemover ??= new OnnxBackgroundRemover();
+            info.LastProcessedModel = modelKey;
+            if (_backgroundRemover == null)
+            {
+                _backgroundRemover = new OnnxBackgroundRemover();
+                _ownsBackgroundRemover = true;
+            }
             await _backgroundRemover.LoadModelAsync(
                 settings.Model, settings.UseGpu,
                 progress: null, CancellationToken.None,
@@ -1076,7 +1082,11 @@ public class AnimatedMediaProcessor : IDisposable
     {
         if (!_disposed)
         {
-
+            if (_ownsBackgroundRemover)
+            {
+                _backgroundRemover?.Dispose();
+                _backgroundRemover = null;
+            }
             _disposed = true;
         }
     }
