@@ -31,6 +31,15 @@ namespace Selmelia.Utilities
                 ownsMask = true;
             }
 
+            // Detect whether the mask carries any transparency
+            bool hasAlpha = false;
+            resizedMask.ProcessPixelRows(accessor =>
+            {
+                for (int y = 0; y < accessor.Height && !hasAlpha; y++)
+                    foreach (var p in accessor.GetRowSpan(y))
+                        if (p.A < 255) { hasAlpha = true; break; }
+            });
+
             // Create result image
             var result = original.Clone();
 
@@ -46,9 +55,9 @@ namespace Selmelia.Utilities
                         var origPixel = origRow[x];
                         var maskPixel = maskRow[x];
 
-                        // Use alpha channel as primary mask signal.
-                        // If alpha is 0 (no alpha channel), fall back to R channel.
-                        float maskValue = (maskPixel.A > 0 ? maskPixel.A : maskPixel.R) / 255f;
+                        // Use alpha channel as primary mask signal when the mask has transparency.
+                        // If the mask is fully opaque or alpha is 0, fall back to R channel.
+                        float maskValue = (hasAlpha && maskPixel.A > 0 ? maskPixel.A : maskPixel.R) / 255f;
 
                         // Invert mask if requested
                         if (invert)
