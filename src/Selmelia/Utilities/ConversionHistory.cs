@@ -148,7 +148,7 @@ namespace Selmelia.Utilities
                     return 0;
 
                 // Extract the numeric part 
-                string numericPart = new string(sizeString.Where(c => char.IsDigit(c) || c == '.').ToArray());
+                string numericPart = new string(sizeString.Where(c => char.IsDigit(c) || c == '.' || c == ',').ToArray());
                 if (!double.TryParse(numericPart, out double size))
                     return 0;
 
