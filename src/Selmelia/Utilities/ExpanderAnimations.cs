@@ -150,6 +150,7 @@ namespace Selmelia.Utilities
                         };
                         heightAnim.Completed += (s, args) =>
                         {
+                            content.BeginAnimation(FrameworkElement.MaxHeightProperty, null);
                             content.ClearValue(FrameworkElement.MaxHeightProperty);
                             content.CacheMode = previousCache;
                         };
