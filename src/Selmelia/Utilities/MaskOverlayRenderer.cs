@@ -325,6 +325,8 @@ namespace Selmelia.Utilities
             }
 
             var brush = new DrawingBrush(drawingGroup);
+            brush.Viewbox = new Rect(0, 0, imageWidth, imageHeight);
+            brush.ViewboxUnits = BrushMappingMode.Absolute;
             brush.Stretch = Stretch.Fill;
             brush.Freeze();
 
