@@ -64,6 +64,7 @@ namespace Selmelia.Views.Controls
             {
                 control._isUpdatingSelection = true;
                 control.lvFiles.SelectedItem = e.NewValue;
+                control.SelectedIndex = control.lvFiles.SelectedIndex;
                 control._isUpdatingSelection = false;
             }
         }
@@ -74,6 +75,7 @@ namespace Selmelia.Views.Controls
             {
                 control._isUpdatingSelection = true;
                 control.lvFiles.SelectedIndex = (int)e.NewValue;
+                control.SelectedItem = control.lvFiles.SelectedItem;
                 control._isUpdatingSelection = false;
             }
         }
