@@ -52,6 +52,8 @@ namespace Selmelia.Utilities
         private void StartAnimation()
         {
             StopAnimation();
+            this.Children.Clear();
+            _animationElements.Clear();
 
             switch (_currentEffect)
             {
