@@ -16,10 +16,11 @@ public sealed class TestModels : IDisposable
 
     /// <summary>BiRefNet (nobg_quality.cfm): input [1,3,size,size] ImageNet-normalised, output logits [1,1,size,size].
     /// Red pixels are subject, blue ones background.</summary>
-    public string BiRefNet(string fileName = "nobg_quality.cfm", int size = 32) => Save(fileName, Segmenter(size, sigmoid: false));
+    public string BiRefNet(string fileName = "nobg_quality.cfm", int size = 32) => Save(fileName, Segmenter(size, sigmoid: false, gain: 4f));
 
-    /// <summary>BEN2 (nobg_fast.cfm): as BiRefNet but the output is already a probability.</summary>
-    public string Ben2(string fileName = "nobg_fast.cfm", int size = 32) => Save(fileName, Segmenter(size, sigmoid: true));
+    /// <summary>BEN2 (nobg_fast.cfm): as BiRefNet, but the input is not normalised (0..1) and the output is already
+    /// a probability.</summary>
+    public string Ben2(string fileName = "nobg_fast.cfm", int size = 32) => Save(fileName, Segmenter(size, sigmoid: true, gain: 16f));
 
     /// <summary>Face detector (face_detection.cfm): input [1,3,480,640], outputs scores [1,N,2] (background, face)
     /// and boxes [1,N,4] (normalised x1,y1,x2,y2), here the given candidates whatever the image.</summary>
@@ -55,12 +56,12 @@ public sealed class TestModels : IDisposable
             File.Delete(path);
     }
 
-    // 1×1 convolution: logit = 4·(R − B) on the normalised planes, optionally through a sigmoid.
-    private static byte[] Segmenter(int size, bool sigmoid)
+    // 1×1 convolution: logit = gain·(R − B) on the input planes, optionally through a sigmoid.
+    private static byte[] Segmenter(int size, bool sigmoid, float gain)
     {
         var graph = new OnnxGraph()
             .Input("input", 1, 3, size, size)
-            .Initializer("weight", new long[] { 1, 3, 1, 1 }, new[] { 4f, 0f, -4f })
+            .Initializer("weight", new long[] { 1, 3, 1, 1 }, new[] { gain, 0f, -gain })
             .Initializer("bias", new long[] { 1 }, new[] { 0f })
             .Node("Conv", new[] { "input", "weight", "bias" }, new[] { sigmoid ? "logits" : "output" });
         if (sigmoid)

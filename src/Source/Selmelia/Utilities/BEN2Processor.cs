@@ -379,8 +379,8 @@ public class BEN2Processor : IDisposable
             // Per-model normalization constants from config
             var cfg = KnownModelConfig.TryGetValue(_modelFilename,
                 out var moduleConfig) ? moduleConfig : null;
-            float[] mean = cfg?.InputMean ?? Mean;
-            float[] std = cfg?.InputStd ?? Std;
+            float[] mean = cfg is { NeedsNormalization: false } ? new float[] { 0f, 0f, 0f } : cfg?.InputMean ?? Mean;
+            float[] std = cfg is { NeedsNormalization: false } ? new float[] { 1f, 1f, 1f } : cfg?.InputStd ?? Std;
 
             int planeSize = inputH * inputW;
             resized.ProcessPixelRows(accessor =>
@@ -673,62 +673,67 @@ public class BEN2Processor : IDisposable
     private (float[] data, int height, int width) ExecuteInference(
         DenseTensor<float> inputTensor, int fallbackHeight, int fallbackWidth)
     {
-        string inputName = _session!.InputMetadata.Keys.First();
-        var inputs = new List<NamedOnnxValue>
+        lock (_sessionLock)
         {
-            NamedOnnxValue.CreateFromTensor<float>(inputName, inputTensor)
-        };
+            if (_session == null)
+                throw new InvalidOperationException($"{_modelFilename}: Model not loaded");
+            string inputName = _session.InputMetadata.Keys.First();
+            var inputs = new List<NamedOnnxValue>
+            {
+                NamedOnnxValue.CreateFromTensor<float>(inputName, inputTensor)
+            };
 
-        using var results = _session.Run(inputs);
-        if (results == null)
-            throw new InvalidOperationException($"{_modelFilename}: Model produced null results");
+            using var results = _session.Run(inputs);
+            if (results == null)
+                throw new InvalidOperationException($"{_modelFilename}: Model produced null results");
 
-        var firstOutput = results.FirstOrDefault();
-        if (firstOutput == null)
-            throw new InvalidOperationException($"{_modelFilename}: Model produced no output tensors");
+            var firstOutput = results.FirstOrDefault();
+            if (firstOutput == null)
+                throw new InvalidOperationException($"{_modelFilename}: Model produced no output tensors");
 
-        // Handle multiple output tensor formats:
-        // Primary: float32
-        var tensor32 = firstOutput.AsTensor<float>();
-        if (tensor32 != null)
-        {
-            var data = tensor32.ToArray();
-            var dims = tensor32.Dimensions.ToArray();
-            int h, w;
-            if (dims.Length == 4) { h = dims[2]; w = dims[3]; }
-            else if (dims.Length == 3) { h = dims[1]; w = dims[2]; }
-            else { h = fallbackHeight; w = fallbackWidth; }
-            return (data, h, w);
+            // Handle multiple output tensor formats:
+            // Primary: float32
+            var tensor32 = firstOutput.AsTensor<float>();
+            if (tensor32 != null)
+            {
+                var data = tensor32.ToArray();
+                var dims = tensor32.Dimensions.ToArray();
+                int h, w;
+                if (dims.Length == 4) { h = dims[2]; w = dims[3]; }
+                else if (dims.Length == 3) { h = dims[1]; w = dims[2]; }
+                else { h = fallbackHeight; w = fallbackWidth; }
+                return (data, h, w);
+            }
+
+            // Fallback: float16 (some GPU models output FP16 tensors)
+            var tensor16 = firstOutput.AsTensor<Float16>();
+            if (tensor16 != null)
+            {
+                var dims = tensor16.Dimensions.ToArray();
+                int h, w;
+                if (dims.Length == 4) { h = dims[2]; w = dims[3]; }
+                else if (dims.Length == 3) { h = dims[1]; w = dims[2]; }
+                else { h = fallbackHeight; w = fallbackWidth; }
+
+                // Convert FP16 → FP32 element-by-element
+                var data = new float[tensor16.Length];
+                int idx = 0;
+                foreach (var v in tensor16)
+                    data[idx++] = (float)v;
+
+                return (data, h, w);
+            }
+
+            var modelMeta = _session.OutputMetadata.Values.FirstOrDefault();
+            var elemTypeInfo = modelMeta != null
+                ? $" (element type: {modelMeta.ElementType})"
+                : "";
+            string actualType = firstOutput.Value != null
+                ? $" (value type: {firstOutput.Value.GetType().Name})"
+                : " (value is null)";
+            throw new InvalidOperationException(
+                $"{_modelFilename}: Unsupported output tensor type{elemTypeInfo}{actualType}. Expected float32 or float16.");
         }
-
-        // Fallback: float16 (some GPU models output FP16 tensors)
-        var tensor16 = firstOutput.AsTensor<Float16>();
-        if (tensor16 != null)
-        {
-            var dims = tensor16.Dimensions.ToArray();
-            int h, w;
-            if (dims.Length == 4) { h = dims[2]; w = dims[3]; }
-            else if (dims.Length == 3) { h = dims[1]; w = dims[2]; }
-            else { h = fallbackHeight; w = fallbackWidth; }
-
-            // Convert FP16 → FP32 element-by-element
-            var data = new float[tensor16.Length];
-            int idx = 0;
-            foreach (var v in tensor16)
-                data[idx++] = (float)v;
-
-            return (data, h, w);
-        }
-
-        var modelMeta = _session.OutputMetadata.Values.FirstOrDefault();
-        var elemTypeInfo = modelMeta != null
-            ? $" (element type: {modelMeta.ElementType})"
-            : "";
-        string actualType = firstOutput.Value != null
-            ? $" (value type: {firstOutput.Value.GetType().Name})"
-            : " (value is null)";
-        throw new InvalidOperationException(
-            $"{_modelFilename}: Unsupported output tensor type{elemTypeInfo}{actualType}. Expected float32 or float16.");
     }
 
     /// <summary>
