@@ -240,7 +240,7 @@ namespace Selmelia.Utilities
             float downsampleRatio = 0.25f,
             CancellationToken cancellationToken = default)
         {
-            if (!await LoadModelAsync(useGpu: true, cancellationToken))
+            if (!await LoadModelAsync(useGpu: !_gpuFallbackTriggered, cancellationToken))
                 return new RvmResult { Success = false, ErrorMessage = "Failed to load RVM model" };
 
             try
