@@ -160,6 +160,10 @@ public static class ShadowProcessor
         int w = original.Width;
         int h = original.Height;
 
+        // Ensure mask matches image dimensions
+        using var sizedMask = (subjectMask.Width != w || subjectMask.Height != h) ? subjectMask.Clone(x => x.Resize(w, h)) : null;
+        if (sizedMask != null) subjectMask = sizedMask;
+
         // Step 1: Compute average background brightness (where subject mask is low)
         byte[] subjMaskData = new byte[w * h];
         subjectMask.ProcessPixelRows(accessor =>
