@@ -42,7 +42,7 @@ namespace Selmelia.Utilities
         /// </summary>
         public async Task InitializeAsync(bool useGpu, float smoothingStrength = 0.5f, CancellationToken cancellationToken = default)
         {
-            _alpha = Math.Clamp(smoothingStrength, 0.1f, 0.9f);
+            _alpha = Math.Clamp(1f - smoothingStrength, 0.1f, 0.9f);
 
             if (NeuFlowProcessor.IsModelAvailable())
             {
