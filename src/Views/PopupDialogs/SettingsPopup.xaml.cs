@@ -187,13 +187,13 @@ namespace Selmelia.Views
                 if (Owner is MainWindow ownerWindow)
                 {
                     var mousePos = System.Windows.Forms.Control.MousePosition;
-                    var ownerRect = new System.Drawing.Rectangle(
-                        (int)ownerWindow.Left,
-                        (int)ownerWindow.Top,
-                        (int)ownerWindow.ActualWidth,
-                        (int)ownerWindow.ActualHeight);
+                    var ownerRect = new System.Windows.Rect(
+                        0,
+                        0,
+                        ownerWindow.ActualWidth,
+                        ownerWindow.ActualHeight);
 
-                    if (ownerRect.Contains(mousePos))
+                    if (ownerRect.Contains(ownerWindow.PointFromScreen(new System.Windows.Point(mousePos.X, mousePos.Y))))
                     {
                         CloseWithAnimation();
                     }
