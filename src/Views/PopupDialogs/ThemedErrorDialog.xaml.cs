@@ -283,7 +283,7 @@ namespace Selmelia.Views
             if (UserSettings.LoadSettings().ReduceMotion)
             {
                 _allowImmediateClose = true;
-                Close();
+                Dispatcher.BeginInvoke(new Action(Close));
                 return;
             }
 
