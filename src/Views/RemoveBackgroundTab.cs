@@ -3,6 +3,8 @@ using System.Diagnostics;
 using System.IO;
 using System.Linq;
 using System.Runtime.InteropServices;
+using System.Security.Cryptography;
+using System.Text;
 using System.Threading.Tasks;
 using System.Windows;
 using System.Windows.Controls;
@@ -138,7 +140,7 @@ namespace Selmelia.Views
                 string tempDir = System.IO.Path.Combine(System.IO.Path.GetTempPath(), "QuickRemove", "previews");
                 Directory.CreateDirectory(tempDir);
                 string previewPath = System.IO.Path.Combine(tempDir,
-                    $"preview_{System.IO.Path.GetFileNameWithoutExtension(filePath)}.png");
+                    $"preview_{System.IO.Path.GetFileNameWithoutExtension(filePath)}_{GetPreviewPathKey(filePath)}.png");
 
                 if (!File.Exists(previewPath))
                 {
@@ -185,6 +187,15 @@ namespace Selmelia.Views
             }
             catch (Exception)
             {
+            }
+        }
+
+        private static string GetPreviewPathKey(string filePath)
+        {
+            using (var sha = SHA256.Create())
+            {
+                byte[] hash = sha.ComputeHash(Encoding.UTF8.GetBytes(System.IO.Path.GetFullPath(filePath)));
+                return BitConverter.ToString(hash).Replace("-", "");
             }
         }
 
