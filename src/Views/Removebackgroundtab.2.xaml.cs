@@ -200,6 +200,7 @@ namespace Selmelia.Views
 
             int total = allDoneItems.Count;
             int completed = 0;
+            int failed = 0;
 
 
             AnimatedMediaProcessor.FrameProcessingSettings? reExportFrameSettings = null;
@@ -255,7 +256,7 @@ namespace Selmelia.Views
 
                         continue;
                     }
-                    catch (Exception) { continue; }
+                    catch (Exception) { failed++; continue; }
                 }
 
                 try
@@ -411,13 +412,16 @@ namespace Selmelia.Views
                 }
                 catch (Exception)
                 {
-
+                    failed++;
                 }
             }
 
             UpdateProcessingProgress(100, T("Complete!"));
             HideProgressAfterDelay();
             btnSaveAllImages.IsEnabled = true;
+
+            if (failed > 0)
+                ThemedErrorDialog.ShowWarning($"{failed} {T("file(s) could not be exported.")}", Window.GetWindow(this));
 
             if (completed > 0)
             {
