@@ -724,10 +724,12 @@ public partial class MainWindow : Window, INotifyPropertyChanged
             Dispatcher.BeginInvoke(new System.Action(() =>
             {
                 var mousePos = System.Windows.Forms.Control.MousePosition;
+                var devicePos = new System.Windows.Point(mousePos.X, mousePos.Y);
+                var dipPos = PresentationSource.FromVisual(this)?.CompositionTarget?.TransformFromDevice.Transform(devicePos) ?? devicePos;
                 var mainWindowRect = new System.Drawing.Rectangle(
                     (int)Left, (int)Top,
                     (int)ActualWidth, (int)ActualHeight);
-                if (!mainWindowRect.Contains(mousePos))
+                if (!mainWindowRect.Contains((int)dipPos.X, (int)dipPos.Y))
                     return;
                 foreach (Window win in OwnedWindows)
                 {
@@ -736,7 +738,7 @@ public partial class MainWindow : Window, INotifyPropertyChanged
                         var winRect = new System.Drawing.Rectangle(
                             (int)win.Left, (int)win.Top,
                             (int)win.ActualWidth, (int)win.ActualHeight);
-                        if (!winRect.Contains(mousePos))
+                        if (!winRect.Contains((int)dipPos.X, (int)dipPos.Y))
                             win.Close();
                     }
                 }
@@ -1093,8 +1095,10 @@ public partial class MainWindow : Window, INotifyPropertyChanged
             if (!isClosing && !window.IsActive)
             {
                 var mousePos = System.Windows.Forms.Control.MousePosition;
+                var devicePos = new System.Windows.Point(mousePos.X, mousePos.Y);
+                var dipPos = PresentationSource.FromVisual(this)?.CompositionTarget?.TransformFromDevice.Transform(devicePos) ?? devicePos;
                 var mainWindowRect = new System.Drawing.Rectangle((int)Left, (int)Top, (int)ActualWidth, (int)ActualHeight);
-                if (mainWindowRect.Contains(mousePos))
+                if (mainWindowRect.Contains((int)dipPos.X, (int)dipPos.Y))
                     closeWithAnimation();
             }
         });

@@ -199,11 +199,13 @@ namespace Selmelia.Views
                 if (mainWindow != null)
                 {
                     System.Drawing.Point cursorPosition = System.Windows.Forms.Control.MousePosition;
+                    var devicePos = new System.Windows.Point(cursorPosition.X, cursorPosition.Y);
+                    var dipPos = PresentationSource.FromVisual(mainWindow)?.CompositionTarget?.TransformFromDevice.Transform(devicePos) ?? devicePos;
                     var mainRect = new System.Drawing.Rectangle(
                         (int)mainWindow.Left, (int)mainWindow.Top,
                         (int)mainWindow.ActualWidth, (int)mainWindow.ActualHeight);
                     
-                    if (mainRect.Contains(cursorPosition))
+                    if (mainRect.Contains((int)dipPos.X, (int)dipPos.Y))
                     {
                         CloseWithAnimation();
                         return;

@@ -100,6 +100,8 @@ namespace Selmelia.Views
             {
                 // Get the current mouse position
                 var mousePos = System.Windows.Forms.Control.MousePosition;
+                var devicePos = new System.Windows.Point(mousePos.X, mousePos.Y);
+                var dipPos = PresentationSource.FromVisual(owner)?.CompositionTarget?.TransformFromDevice.Transform(devicePos) ?? devicePos;
                 
                 // Get the owner window bounds in screen coordinates
                 var ownerBounds = new System.Drawing.Rectangle(
@@ -110,7 +112,7 @@ namespace Selmelia.Views
                 );
                 
                 // Mouse is within the main window, so the user clicked back into it
-                if (ownerBounds.Contains(mousePos))
+                if (ownerBounds.Contains((int)dipPos.X, (int)dipPos.Y))
                 {
                     CloseWithAnimation(false);
                 }

@@ -743,13 +743,15 @@ namespace Selmelia.Views.PopUpDialogs
             if (Owner is MainWindow owner)
             {
                 var pos = System.Windows.Forms.Control.MousePosition;
+                var devicePos = new System.Windows.Point(pos.X, pos.Y);
+                var dipPos = PresentationSource.FromVisual(owner)?.CompositionTarget?.TransformFromDevice.Transform(devicePos) ?? devicePos;
                 var ownerRect = new System.Drawing.Rectangle(
                     (int)owner.Left,
                     (int)owner.Top,
                     (int)owner.ActualWidth,
                     (int)owner.ActualHeight);
 
-                if (ownerRect.Contains(pos))
+                if (ownerRect.Contains((int)dipPos.X, (int)dipPos.Y))
                 {
                     Confirmed = false;
                     CloseWithAnimation(false);

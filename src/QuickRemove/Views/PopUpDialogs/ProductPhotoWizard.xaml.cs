@@ -67,8 +67,10 @@ namespace Selmelia.Views.PopUpDialogs
                 if (mainWin != null)
                 {
                     var mousePos = System.Windows.Forms.Control.MousePosition;
+                    var devicePos = new System.Windows.Point(mousePos.X, mousePos.Y);
+                    var dipPos = PresentationSource.FromVisual(mainWin)?.CompositionTarget?.TransformFromDevice.Transform(devicePos) ?? devicePos;
                     var bounds = new System.Drawing.Rectangle((int)mainWin.Left, (int)mainWin.Top, (int)mainWin.ActualWidth, (int)mainWin.ActualHeight);
-                    if (bounds.Contains(mousePos))
+                    if (bounds.Contains((int)dipPos.X, (int)dipPos.Y))
                     {
                         CloseWithAnimation();
                     }
