@@ -237,7 +237,7 @@ namespace Selmelia.Views
             if (settings.ReduceMotion)
             {
                 _allowImmediateClose = true;
-                Close();
+                Dispatcher.BeginInvoke(new Action(Close));
                 return;
             }
 

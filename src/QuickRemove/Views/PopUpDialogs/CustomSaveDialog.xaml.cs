@@ -777,7 +777,7 @@ namespace Selmelia.Views.PopUpDialogs
             {
                 _allowImmediateClose = true;
                 DialogCompleted?.Invoke(confirmed);
-                Close();
+                Dispatcher.BeginInvoke(new Action(Close));
                 return;
             }
 

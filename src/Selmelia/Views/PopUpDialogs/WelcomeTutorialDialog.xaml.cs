@@ -57,7 +57,7 @@ namespace Selmelia.Views.PopUpDialogs
             if (Selmelia.Utilities.UserSettings.LoadSettings().ReduceMotion)
             {
                 _allowImmediateClose = true;
-                Close();
+                Dispatcher.BeginInvoke(new Action(Close));
                 return;
             }
 
