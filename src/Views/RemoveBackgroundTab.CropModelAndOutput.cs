@@ -48,8 +48,7 @@ public partial class RemoveBackgroundTab : UserControl
     private void AspectRatioReset_Click(object sender, RoutedEventArgs e)
     {
         if (_rawResultImage == null) return;
-        RunPostProcessingPipeline(false, false,
-            true, MaxFrameBitmapCacheSize);
+        RunPostProcessingPipeline(false, false, true);
         if (!_isRestoringState) SaveCurrentState("Reset Aspect Ratio");
     }
 
@@ -105,7 +104,7 @@ public partial class RemoveBackgroundTab : UserControl
         if (_rawResultImage != null)
         {
             RunPostProcessingPipeline(false, false,
-                true, MaxFrameBitmapCacheSize);
+                true);
             if (!_isRestoringState) SaveCurrentState("Reset All Options");
         }
     }
@@ -313,7 +312,7 @@ public partial class RemoveBackgroundTab : UserControl
             {
                 _bgBlurDebounceTimer.Stop();
                 RunPostProcessingPipeline(false, false,
-                    true, MaxFrameBitmapCacheSize);
+                    true);
                 if (!_isRestoringState) SaveCurrentState("Adjust Background Blur");
             };
         }
@@ -623,7 +622,7 @@ public partial class RemoveBackgroundTab : UserControl
                     RestoreUserSettings(_userSettingsBeforePreset);
                     _userSettingsBeforePreset = null;
                     RunPostProcessingPipeline(false, false,
-                        true, MaxFrameBitmapCacheSize);
+                        true);
                 }
                 finally
                 {

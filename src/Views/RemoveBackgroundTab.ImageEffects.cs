@@ -390,7 +390,7 @@ namespace Selmelia.Views
             }
 
             if (_rawResultImage != null)
-                RunPostProcessingPipeline(false, false, true, MaxFrameBitmapCacheSize);
+                RunPostProcessingPipeline(false, false, true);
             if (!_isRestoringState) SaveCurrentState("Toggle Enhance");
         }
 
@@ -408,7 +408,7 @@ namespace Selmelia.Views
             AnimateCropPaddingSliders(show);
 
             if (_rawResultImage != null)
-                RunPostProcessingPipeline(false, false, true, MaxFrameBitmapCacheSize);
+                RunPostProcessingPipeline(false, false, true);
             if (!_isRestoringState) SaveCurrentState("Toggle Smart Crop");
         }
 
@@ -502,7 +502,7 @@ namespace Selmelia.Views
                 _cropPaddingDebounceTimer.Tick += (s, args) =>
                 {
                     _cropPaddingDebounceTimer.Stop();
-                    RunPostProcessingPipeline(false, false, true, MaxFrameBitmapCacheSize);
+                    RunPostProcessingPipeline(false, false, true);
                     if (!_isRestoringState) SaveCurrentState("Adjust Crop Padding");
                 };
             }
@@ -516,7 +516,7 @@ namespace Selmelia.Views
             AnimateShadowSliders(show);
 
             if (_rawResultImage != null)
-                RunPostProcessingPipeline(false, false, true, MaxFrameBitmapCacheSize);
+                RunPostProcessingPipeline(false, false, true);
             if (!_isRestoringState) SaveCurrentState("Toggle Shadow");
         }
     }

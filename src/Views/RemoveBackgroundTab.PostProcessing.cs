@@ -355,7 +355,7 @@ public partial class RemoveBackgroundTab : WpfUserControl
             if (_pipelineDirty)
             {
                 _pipelineDirty = false;
-                RunPostProcessingPipeline(false, false, false, MaxFrameBitmapCacheSize);
+                RunPostProcessingPipeline(false, false, false);
             }
         }
     }

@@ -306,7 +306,7 @@ namespace Selmelia.Views
                 _edgeRefinementDebounceTimer.Tick += (s, ea) =>
                 {
                     _edgeRefinementDebounceTimer.Stop();
-                    RunPostProcessingPipeline(false, false, true, MaxFrameBitmapCacheSize);
+                    RunPostProcessingPipeline(false, false, true);
                     if (!_isRestoringState) SaveCurrentState("Adjust Edge");
                 };
             }

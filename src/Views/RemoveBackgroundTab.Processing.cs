@@ -482,8 +482,7 @@ namespace Selmelia.Views
                 RunPostProcessingPipeline(
                     animate: false,
                     fadeInNew: false,
-                    sliderFade: !animate,
-                    sliderFadeDurationMs: MaxFrameBitmapCacheSize);
+                    sliderFade: !animate);
 
                 // Show compare button when an original image is loaded
                 if (_originalImage != null)

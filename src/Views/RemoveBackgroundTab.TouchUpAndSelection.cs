@@ -344,7 +344,7 @@ public partial class RemoveBackgroundTab : UserControl
         if (wasPainting && _rawResultImage != null)
         {
             // Re-run post-processing on the edited result
-            RunPostProcessingPipeline(false, false, false, MaxFrameBitmapCacheSize);
+            RunPostProcessingPipeline(false, false, false);
 
             // Save undo state
             bool isEraser = _touchUpMode == TouchUpMode.Eraser;
