@@ -429,17 +429,17 @@ namespace Selmelia.Utilities
         private static float[] ComputeFlowMagnitudes(NeuFlowProcessor.FlowResult flow)
         {
             int fw = flow.FlowWidth;
-            int ph = flow.FlowHeight * fw;
-            bool isNCHW = flow.FlowData.Length == 2 * ph;
-            var magnitudes = new float[ph];
+            int planeSize = flow.FlowHeight * fw;
+            bool isNCHW = flow.FlowData.Length == 2 * planeSize;
+            var magnitudes = new float[planeSize];
 
-            for (int i = 0; i < ph; i++)
+            for (int i = 0; i < planeSize; i++)
             {
                 float dx, dy;
                 if (isNCHW)
                 {
                     dx = flow.FlowData[i];
-                    dy = flow.FlowData[ph + i];
+                    dy = flow.FlowData[planeSize + i];
                 }
                 else
                 {

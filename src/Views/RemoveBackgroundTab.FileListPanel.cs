@@ -13,8 +13,8 @@ namespace Selmelia.Views
         private void btnToggleFileList_Click(object sender, RoutedEventArgs e)
         {
             // Toggle file list visibility
-            var isCollapsed = lvImageFiles.Visibility == Visibility.Visible;
-            AnimateFileListPanel(!isCollapsed);
+            var isExpanded = lvImageFiles.Visibility == Visibility.Visible;
+            AnimateFileListPanel(!isExpanded);
         }
 
         private void AnimateFileListPanel(bool expand)

@@ -132,8 +132,8 @@ public partial class RemoveBackgroundTab
         if (rbTransparent != null && rbGreenScreen != null)
         {
             bool isVideo = isAnimated && _animatedMediaInfo?.MediaType == AnimatedMediaType.Video;
-            bool isAnimatedOut = isAnimated && _animatedMediaInfo?.MediaType == AnimatedMediaType.Gif;
-            if (isVideo || isAnimatedOut)
+            bool isGif = isAnimated && _animatedMediaInfo?.MediaType == AnimatedMediaType.Gif;
+            if (isVideo || isGif)
             {
                 rbTransparent.Visibility = Visibility.Visible;
                 rbGreenScreen.Visibility = Visibility.Visible;

@@ -351,15 +351,15 @@ namespace Selmelia.Views
             {
                 for (int x = 0; x < width; x++)
                 {
-                    byte maxA = 255;
+                    byte minA = 255;
                     for (int dx = -adjustedRadius; dx <= adjustedRadius; dx++)
                     {
                         int nx = x + dx;
                         if (nx < 0 || nx >= width) continue;
                         byte v = alphaChannel[y * width + nx];
-                        if (v < maxA) maxA = v;
+                        if (v < minA) minA = v;
                     }
-                    tmp1[y * width + x] = maxA;
+                    tmp1[y * width + x] = minA;
                 }
             }
 
@@ -369,15 +369,15 @@ namespace Selmelia.Views
             {
                 for (int y = 0; y < height; y++)
                 {
-                    byte maxA = 255;
+                    byte minA = 255;
                     for (int dy = -adjustedRadius; dy <= adjustedRadius; dy++)
                     {
                         int ny = y + dy;
                         if (ny < 0 || ny >= height) continue;
                         byte v = tmp1[ny * width + x];
-                        if (v < maxA) maxA = v;
+                        if (v < minA) minA = v;
                     }
-                    tmp2[y * width + x] = maxA;
+                    tmp2[y * width + x] = minA;
                 }
             }
 

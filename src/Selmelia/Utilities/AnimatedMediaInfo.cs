@@ -93,10 +93,10 @@ namespace Selmelia.Utilities
 		{
 			if (string.IsNullOrEmpty(TempFramesDirectory))
 			{
-				string text = Path.Combine(Path.GetTempPath(), "QuickRemove_AnimatedMedia");
-				string text2 = ComputeFileSessionId(FilePath);
-				TempFramesDirectory = Path.Combine(text, text2, "input_frames");
-				TempOutputFramesDirectory = Path.Combine(text, text2, "output_frames");
+				string tempRoot = Path.Combine(Path.GetTempPath(), "QuickRemove_AnimatedMedia");
+				string sessionId = ComputeFileSessionId(FilePath);
+				TempFramesDirectory = Path.Combine(tempRoot, sessionId, "input_frames");
+				TempOutputFramesDirectory = Path.Combine(tempRoot, sessionId, "output_frames");
 			}
 			if (!Directory.Exists(TempFramesDirectory))
 			{
@@ -144,10 +144,10 @@ namespace Selmelia.Utilities
 			{
 				return Guid.NewGuid().ToString("N").Substring(0, 12);
 			}
-			string s = Path.GetFullPath(filePath).ToLowerInvariant();
-			using SHA256 sHA = SHA256.Create();
-			byte[] array = sHA.ComputeHash(Encoding.UTF8.GetBytes(s));
-			return string.Concat(from b in array.Take(6)
+			string normalizedPath = Path.GetFullPath(filePath).ToLowerInvariant();
+			using SHA256 sha256 = SHA256.Create();
+			byte[] hash = sha256.ComputeHash(Encoding.UTF8.GetBytes(normalizedPath));
+			return string.Concat(from b in hash.Take(6)
 				select b.ToString("x2"));
 		}
 
@@ -225,10 +225,9 @@ namespace Selmelia.Utilities
 		public static bool IsGifExtension(string filePath)
 		{
 			AnimatedMediaType? mediaType = GetMediaType(filePath);
-			AnimatedMediaType? animatedMediaType = AnimatedMediaType.Gif;
 			if (mediaType.HasValue)
 			{
-				return mediaType.GetValueOrDefault() == animatedMediaType;
+				return mediaType.GetValueOrDefault() == AnimatedMediaType.Gif;
 			}
 			return false;
 		}
@@ -264,37 +263,37 @@ namespace Selmelia.Utilities
 				{
 					return false;
 				}
-				byte[] array = new byte[4];
-				fileStream.Read(array, 0, 4);
-				if (array[0] != 82 || array[1] != 73 || array[2] != 70 || array[3] != 70)
+				byte[] fourCc = new byte[4];
+				fileStream.Read(fourCc, 0, 4);
+				if (fourCc[0] != 82 || fourCc[1] != 73 || fourCc[2] != 70 || fourCc[3] != 70)
 				{
 					return false;
 				}
 				fileStream.Seek(4L, SeekOrigin.Current);
-				fileStream.Read(array, 0, 4);
-				if (array[0] != 87 || array[1] != 69 || array[2] != 66 || array[3] != 80)
+				fileStream.Read(fourCc, 0, 4);
+				if (fourCc[0] != 87 || fourCc[1] != 69 || fourCc[2] != 66 || fourCc[3] != 80)
 				{
 					return false;
 				}
-				byte[] array2 = new byte[8];
+				byte[] chunkHeader = new byte[8];
 				while (fileStream.Position + 8 <= fileStream.Length)
 				{
-					if (fileStream.Read(array2, 0, 8) < 8)
+					if (fileStream.Read(chunkHeader, 0, 8) < 8)
 					{
 						break;
 					}
-					string @string = Encoding.ASCII.GetString(array2, 0, 4);
-					uint num = BitConverter.ToUInt32(array2, 4);
-					if (@string == "ANIM")
+					string chunkId = Encoding.ASCII.GetString(chunkHeader, 0, 4);
+					uint chunkSize = BitConverter.ToUInt32(chunkHeader, 4);
+					if (chunkId == "ANIM")
 					{
 						return true;
 					}
-					long num2 = num + (num % 2);
-					if (fileStream.Position + num2 > fileStream.Length)
+					long paddedChunkSize = chunkSize + (chunkSize % 2);
+					if (fileStream.Position + paddedChunkSize > fileStream.Length)
 					{
 						break;
 					}
-					fileStream.Seek(num2, SeekOrigin.Current);
+					fileStream.Seek(paddedChunkSize, SeekOrigin.Current);
 				}
 			}
 			catch (Exception)

@@ -324,7 +324,7 @@ public class AnimatedMediaProcessor : IDisposable
             Directory.CreateDirectory(compositedDir);
 
         // Run face detection once on a few sample frames
-        bool? foregroundIsRight = null;
+        bool? hasFaces = null;
         if (needsBackgroundRemoval && totalFrames > 1 && FaceDetector.IsModelAvailable())
         {
             try
@@ -349,7 +349,7 @@ public class AnimatedMediaProcessor : IDisposable
                     }
                 }
 
-                foregroundIsRight = detected;
+                hasFaces = detected;
             }
             catch (Exception) { /* Face detection is optional */ }
         }
@@ -483,7 +483,7 @@ public class AnimatedMediaProcessor : IDisposable
                     }
 
                     // Run background removal
-                    bool applyRailwayQuality = useSmoothing && temporalSmoother != null;
+                    bool returnMask = useSmoothing && temporalSmoother != null;
                     var processResult = await _backgroundRemover!.ProcessImageAsync(
                         inputFramePath,
                         outputFramePath,
@@ -496,8 +496,8 @@ public class AnimatedMediaProcessor : IDisposable
                         cancellationToken: cancellationToken,
                         maxResolution: settings.MaxResolution,
                         comfortMode: settings.ComfortMode,
-                        returnMask: applyRailwayQuality,
-                        cachedHasFaces: foregroundIsRight);
+                        returnMask: returnMask,
+                        cachedHasFaces: hasFaces);
 
                     if (!processResult.Success)
                     {
@@ -602,7 +602,7 @@ public class AnimatedMediaProcessor : IDisposable
         if (outputExtension == ".gif")
         {
             string ditheringMode = settings.GifDithering;
-            bool skipQuantize = settings.BackgroundType == BackgroundCompositor.BackgroundType.Transparent;
+            bool hasTransparency = settings.BackgroundType == BackgroundCompositor.BackgroundType.Transparent;
             await _gifProcessor.StitchFramesAsync(
                 compositedDir,
                 outputPath,
@@ -610,7 +610,7 @@ public class AnimatedMediaProcessor : IDisposable
                 dithering: ditheringMode,
                 maxColors: settings.GifMaxColors,
                 loopCount: settings.GifLoopCount,
-                hasTransparency: skipQuantize,
+                hasTransparency: hasTransparency,
                 progress: stitchProgress,
                 cancellationToken);
         }

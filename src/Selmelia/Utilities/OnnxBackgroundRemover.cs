@@ -965,9 +965,9 @@ namespace Selmelia.Utilities
 
                             // Brighter mask values weight the fine-filtered data more
                             float colorFactor = origVal / 255.0f;
-                            float wideWeight = 0.6f + 0.4f * colorFactor;
-                            float fineWeight = 1.0f - wideWeight;
-                            float blendedVal = (blurFineData[index] * wideWeight) + (blurWideData[index] * fineWeight);
+                            float fineWeight = 0.6f + 0.4f * colorFactor;
+                            float wideWeight = 1.0f - fineWeight;
+                            float blendedVal = (blurFineData[index] * fineWeight) + (blurWideData[index] * wideWeight);
 
                             // Combine original AI confidence with refined smooth alpha
                             float finalVal = (origVal * (1.0f - blendFactor)) + (blendedVal * blendFactor);

@@ -438,10 +438,10 @@ namespace Selmelia.Utilities
                 cropH = Math.Max(1, Math.Min(cropH, DECODER_OUTPUT_SIZE - cropY));
 
                 // Clone and crop the processed 256x256 mask, then resize once
-                Image<L8> flippedMask;
+                Image<L8> resizedMask;
                 if (cropW > 0 && cropH > 0 && cropX >= 0 && cropY >= 0)
                 {
-                    flippedMask = maskImg.Clone(ctx =>
+                    resizedMask = maskImg.Clone(ctx =>
                     {
                         // Crop to remove padding
                         ctx.Crop(new Rectangle(cropX, cropY, cropW, cropH));
@@ -457,7 +457,7 @@ namespace Selmelia.Utilities
                 else
                 {
                     // Fallback: just resize the full mask
-                    flippedMask = maskImg.Clone(ctx =>
+                    resizedMask = maskImg.Clone(ctx =>
                     {
                         // Resize directly to original dimensions to prevent double interpolation
                         ctx.Resize(new ResizeOptions
@@ -472,7 +472,7 @@ namespace Selmelia.Utilities
                 return new MaskResult
                 {
                     Success = true,
-                    Mask = flippedMask,
+                    Mask = resizedMask,
                     Score = bestScore
                 };
             }

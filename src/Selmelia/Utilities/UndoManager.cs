@@ -67,12 +67,12 @@ namespace Selmelia.Utilities
                 if (_undoStack.Count > _maxHistorySize)
                 {
                     // Keep only the most recent states (ToArray returns newest first)
-                    var debugArray = _undoStack.ToArray();
+                    var newestFirst = _undoStack.ToArray();
                     _undoStack.Clear();
                     
                     for (int i = _maxHistorySize - 1; i >= 0; i--)
                     {
-                        _undoStack.Push(debugArray[i]);
+                        _undoStack.Push(newestFirst[i]);
                     }
                 }
             }
