@@ -356,8 +356,7 @@ public partial class RemoveBackgroundTab
         try
         {
             // Seek to the requested frame (auto-extracts if missing)
-            string frame = await _animatedMediaProcessor.ExtractPreviewFrameAsync(_animatedMediaInfo, frameIndex);
-            _previewFramePath = frame;
+            _previewFramePath = await _animatedMediaProcessor.ExtractPreviewFrameAsync(_animatedMediaInfo, frameIndex);
             _currentPreviewFrameIndex = frameIndex;
             _currentInputPath = _previewFramePath;
 

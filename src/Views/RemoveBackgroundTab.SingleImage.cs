@@ -164,7 +164,7 @@ namespace Selmelia.Views
             finally
             {
                 // Dispose the mask clone to free Image<L8> memory
-                ((IDisposable?)externalMask)?.Dispose();
+                externalMask?.Dispose();
                 
                 // Let the GC reclaim the disposed mask
                 GC.Collect(GC.MaxGeneration, GCCollectionMode.Optimized, blocking: false);

@@ -187,12 +187,11 @@ public partial class RemoveBackgroundTab : UserControl
                 else if (_touchUpOrigPixelBuffer != null)
                 {
                     // Restore: interpolate between current and original with strength as blend factor
-                    int srcPi = pi; // start of pixel BGRA in original buffer
                     for (int c = 0; c < 4; c++)
                     {
-                        byte origVal = _touchUpOrigPixelBuffer[srcPi + c];
-                        byte currVal = _touchUpPixelBuffer[srcPi + c];
-                        _touchUpPixelBuffer[srcPi + c] = (byte)(currVal + (origVal - currVal) * strength);
+                        byte origVal = _touchUpOrigPixelBuffer[pi + c];
+                        byte currVal = _touchUpPixelBuffer[pi + c];
+                        _touchUpPixelBuffer[pi + c] = (byte)(currVal + (origVal - currVal) * strength);
                     }
                 }
             }

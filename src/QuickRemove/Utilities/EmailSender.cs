@@ -447,11 +447,10 @@ namespace Selmelia.Utilities
         {
             try
             {
-                var version = Assembly.GetExecutingAssembly()
+                return Assembly.GetExecutingAssembly()
                     .GetCustomAttributes(typeof(AssemblyFileVersionAttribute), false)
                     .OfType<AssemblyFileVersionAttribute>()
                     .FirstOrDefault()?.Version ?? "Unknown";
-                return version;
             }
             catch
             {

@@ -675,7 +675,7 @@ public class AnimatedMediaProcessor : IDisposable
     private void ApplyEffectsToFrame(string framePath, string? originalFramePath, FrameProcessingSettings settings)
     {
         using var img = Image.Load<Rgba32>(framePath);
-        var result = (Image<Rgba32>)img;
+        var result = img;
         bool ownsResult = false;
 
         try
@@ -854,15 +854,13 @@ public class AnimatedMediaProcessor : IDisposable
         Font font;
         try
         {
-            var fontFamily = SystemFonts.CreateFont("Segoe UI", fontSize, FontStyle.Bold);
-            font = fontFamily;
+            font = SystemFonts.CreateFont("Segoe UI", fontSize, FontStyle.Bold);
         }
         catch
         {
             try
             {
-                var fontFamily = SystemFonts.CreateFont("Arial", fontSize, FontStyle.Bold);
-                font = fontFamily;
+                font = SystemFonts.CreateFont("Arial", fontSize, FontStyle.Bold);
             }
             catch
             {

@@ -190,8 +190,8 @@ namespace Selmelia.Utilities
                             // MODNet normalization: divide-by-127.5 then subtract 1
                             // This maps [0, 255] to [-1, 1]
                             inputData[idx] = row[x].R / 127.5f - 1.0f;
-                            inputData[262144 + idx] = row[x].G / 127.5f - 1.0f;
-                            inputData[2 * 262144 + idx] = row[x].B / 127.5f - 1.0f;
+                            inputData[INPUT_SIZE * INPUT_SIZE + idx] = row[x].G / 127.5f - 1.0f;
+                            inputData[2 * INPUT_SIZE * INPUT_SIZE + idx] = row[x].B / 127.5f - 1.0f;
                         }
                     }
                 });

@@ -123,8 +123,8 @@ namespace Selmelia.Utilities
             using var cropped = subject.Clone(ctx => ctx.Crop(new Rectangle(minX, minY, subjectW, subjectH)));
 
             // Scale subject to occupy fillTarget% of the canvas (maintaining aspect ratio)
-            double scaleW = (double)(targetW * fillTarget) / cropped.Width;
-            double scaleH = (double)(targetH * fillTarget) / cropped.Height;
+            double scaleW = targetW * fillTarget / cropped.Width;
+            double scaleH = targetH * fillTarget / cropped.Height;
             double scale = Math.Min(scaleW, scaleH);
 
             int scaledW = Math.Max(1, (int)(cropped.Width * scale));

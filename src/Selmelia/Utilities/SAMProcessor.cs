@@ -126,7 +126,7 @@ namespace Selmelia.Utilities
             {
                 StatusChanged?.Invoke(this, "Loading SAM encoder...");
                 
-                int backgroundedThreadCount = Math.Max(2, (int)(Environment.ProcessorCount / 2));
+                int backgroundedThreadCount = Math.Max(2, Environment.ProcessorCount / 2);
                 
                 // Load encoder
                 var encoderOptions = new SessionOptions();
@@ -430,8 +430,8 @@ namespace Selmelia.Utilities
                 // The cropped region is [0, y_scaled] x [0, x_scaled] - no offset
                 int cropX = 0;
                 int cropY = 0;
-                int cropW = (int)(scaledWidth * DECODER_OUTPUT_SIZE / SAM_INPUT_SIZE);
-                int cropH = (int)(scaledHeight * DECODER_OUTPUT_SIZE / SAM_INPUT_SIZE);
+                int cropW = scaledWidth * DECODER_OUTPUT_SIZE / SAM_INPUT_SIZE;
+                int cropH = scaledHeight * DECODER_OUTPUT_SIZE / SAM_INPUT_SIZE;
 
                 // Ensure dimensions are valid
                 cropW = Math.Max(1, Math.Min(cropW, DECODER_OUTPUT_SIZE - cropX));

@@ -921,7 +921,7 @@ public static class SmoothScrollBehavior
         state.CurrentVelocity *= Math.Pow(0.85, elapsedSeconds * 60.0);
 
         // Snap to target when close enough (prevents endless micro-scrolls)
-        if (Math.Abs(distance) < 0.5 && Math.Abs(state.CurrentVelocity) < 0.5)
+        if (Math.Abs(distance) < 0.5 && Math.Abs(state.CurrentVelocity) < VelocityThreshold)
         {
             scrollViewer.ScrollToVerticalOffset(targetOffset);
             StopAnimation(scrollViewer);
