@@ -7,7 +7,6 @@ namespace Selmelia.Utilities;
 
 /// <summary>
 /// Fast Guided Filter for edge-aware alpha refinement.
-/// Step 2 of BiRefNet V2 post-processing chain.
 /// 
 /// Based on the guided image filter; the coefficients are computed at a
 /// reduced resolution for speed and applied at full resolution.

@@ -541,7 +541,7 @@ namespace Selmelia.Views
                     int maxDim = Math.Max(img.Width, img.Height);
                     if (maxDim <= FreeResolutionCap) return;
 
-                    float scale = 1024f / maxDim;
+                    float scale = (float)FreeResolutionCap / maxDim;
                     int newW = Math.Max(1, (int)(img.Width * scale));
                     int newH = Math.Max(1, (int)(img.Height * scale));
 
@@ -735,7 +735,7 @@ namespace Selmelia.Views
                         LoadResultPreview(outputFrame, false);
                         btnSaveFrame.Visibility = Visibility.Visible;
                         btnSaveFrame.IsEnabled = true;
-                        _rawResultImage = _resultImage as BitmapSource ?? imgResult.Source as BitmapSource;
+                        _rawResultImage = _resultImage ?? imgResult.Source as BitmapSource;
                     }
                 }
 

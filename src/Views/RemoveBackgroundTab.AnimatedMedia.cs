@@ -238,7 +238,7 @@ namespace Selmelia.Views
                 var progress = new Progress<AnimatedMediaProcessor.FrameProgressInfo>(info =>
                 {
                     long now = Environment.TickCount64;
-                    if (now - lastAnimProgressTick < 100 && info.OverallPercent < 99)
+                    if (now - lastAnimProgressTick < ProgressThrottleMs && info.OverallPercent < 99)
                     {
                         return;
                     }
@@ -679,10 +679,8 @@ namespace Selmelia.Views
                 string loadPath = imagePath;
                 if (HeicConverter.IsHeicFormat(imagePath))
                 {
-                    string heicConvertPath = imagePath;
-                    string tempPng = await Task.Run(() =>
-                        HeicConverter.ConvertToTempPng(heicConvertPath));
-                    loadPath = tempPng;
+                    loadPath = await Task.Run(() =>
+                        HeicConverter.ConvertToTempPng(imagePath));
                     _tempHeicFiles.Add(loadPath);
                     _currentInputPath = loadPath;
                 }

@@ -145,7 +145,7 @@ namespace Selmelia.Views
                 // Ignore UI binding errors during restore
             }
 
-            bool skipAnim = !UserSettings.LoadSettings().ReduceMotion;
+            bool animate = !UserSettings.LoadSettings().ReduceMotion;
             if (string.IsNullOrEmpty(state.ResultImagePath))
             {
                 _currentOutputPath = null;
@@ -155,17 +155,17 @@ namespace Selmelia.Views
                 txtPreviewMode.Text = T("Original");
                 previewModeIndicator.Visibility = Visibility.Visible;
                 // Animated crossfade from result to original: fade the original in over the result
-                if (skipAnim && imgResult.Source != null)
+                if (animate && imgResult.Source != null)
                 {
                     imgOriginal.Visibility = Visibility.Visible;
                     imgOriginal.Opacity = 0;
-                    var fadeOut = new System.Windows.Media.Animation.DoubleAnimation
+                    var fadeIn = new System.Windows.Media.Animation.DoubleAnimation
                     {
                         From = 0, To = 1,
                         Duration = TimeSpan.FromMilliseconds(300),
                         EasingFunction = new System.Windows.Media.Animation.QuadraticEase { EasingMode = System.Windows.Media.Animation.EasingMode.EaseOut }
                     };
-                    fadeOut.Completed += (s, e) =>
+                    fadeIn.Completed += (s, e) =>
                     {
                         imgResult.Visibility = Visibility.Collapsed;
                         imgResult.Source = null;
@@ -173,7 +173,7 @@ namespace Selmelia.Views
                         imgOriginal.BeginAnimation(UIElement.OpacityProperty, null);
                         imgOriginal.Opacity = 1.0;
                     };
-                    imgOriginal.BeginAnimation(UIElement.OpacityProperty, fadeOut);
+                    imgOriginal.BeginAnimation(UIElement.OpacityProperty, fadeIn);
                 }
                 else
                 {
@@ -273,7 +273,7 @@ namespace Selmelia.Views
                 txtPreviewMode.Text = T("Result");
 
                 // Animate crossfade from original to result
-                if (skipAnim && _showingOriginal)
+                if (animate && _showingOriginal)
                 {
                     imgOriginal.Visibility = Visibility.Visible;
                     imgOriginal.Opacity = 1.0;
@@ -291,7 +291,7 @@ namespace Selmelia.Views
                     };
                     imgOriginal.BeginAnimation(UIElement.OpacityProperty, fadeOut);
                 }
-                else if (skipAnim && resultWasVisible)
+                else if (animate && resultWasVisible)
                 {
                     // If the result was already visible, animate the background transition via old snapshot
                     AnimateBackgroundChange_WithOldSource(oldSource);
@@ -435,14 +435,14 @@ namespace Selmelia.Views
                 imgResultTransition.Opacity = 0;
                 imgResultTransition.Visibility = Visibility.Visible;
 
-                var fadeOut = new DoubleAnimation
+                var fadeIn = new DoubleAnimation
                 {
                     From = 0,
                     To = 1,
                     Duration = TimeSpan.FromMilliseconds(300),
                     EasingFunction = new QuadraticEase { EasingMode = EasingMode.EaseOut }
                 };
-                fadeOut.Completed += (s, e) =>
+                fadeIn.Completed += (s, e) =>
                 {
                     imgResult.Source = newSource;
                     checkerboardBackground.Visibility = newCheckerState;
@@ -450,7 +450,7 @@ namespace Selmelia.Views
                     imgResultTransition.BeginAnimation(UIElement.OpacityProperty, null);
                     imgResultTransition.Source = null;
                 };
-                imgResultTransition.BeginAnimation(UIElement.OpacityProperty, fadeOut);
+                imgResultTransition.BeginAnimation(UIElement.OpacityProperty, fadeIn);
             }
             else
             {

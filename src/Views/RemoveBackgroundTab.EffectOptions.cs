@@ -11,7 +11,7 @@ using Selmelia.Views;
 using System.Windows.Controls.Primitives;
 using System.Windows.Threading;
 using System.Windows.Media.Animation;
-using PointInt = System.Windows.Point;
+using WpfPoint = System.Windows.Point;
 using SDPoint = System.Drawing.Point;
 using SDRectangle = System.Drawing.Rectangle;
 using SDColor = System.Drawing.Color;

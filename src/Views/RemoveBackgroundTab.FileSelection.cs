@@ -231,7 +231,7 @@ namespace Selmelia.Views
             }
         }
 
-        // ==== Per-Image Asset Edit (#51) ====
+        // ==== Per-Image Asset Edit ====
 
         /// <summary>
         /// Snapshot current sidebar slider/toggle values to an item's OverrideSettings.

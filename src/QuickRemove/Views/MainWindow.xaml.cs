@@ -1353,8 +1353,7 @@ public partial class MainWindow : Window, INotifyPropertyChanged
             return;
         }
 
-        Transform existingTransform = target.RenderTransform;
-        TranslateTransform transform = existingTransform as TranslateTransform;
+        TranslateTransform transform = target.RenderTransform as TranslateTransform;
         if (transform == null)
         {
             transform = new TranslateTransform();

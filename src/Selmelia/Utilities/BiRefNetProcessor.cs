@@ -487,7 +487,7 @@ namespace Selmelia.Utilities
 
             var maskImage = await Task.Run(async () =>
             {
-                // Pass 2M-A: Global context pass at model resolution
+                // Global context pass at model resolution
                 cancellationToken.ThrowIfCancellationRequested();
                 StatusChanged?.Invoke(this, "Analyzing scene (global pass)...");
 
@@ -588,11 +588,11 @@ namespace Selmelia.Utilities
                     }
                 }
 
-                // Pass 2M-B: Tiled detail pass at higher scale factor (2x vs 1.5x)
+                // Tiled detail pass at higher scale factor (2x)
                 cancellationToken.ThrowIfCancellationRequested();
                 StatusChanged?.Invoke(this, "Refining edges (tiled pass)...");
 
-                // Downscale to 2x model area (gives tiles more spatial coverage than 1.5x)
+                // Downscale to 2x model area (gives tiles more spatial coverage)
                 float detailScale = (float)(tileSize * 2) / Math.Max(originalWidth, originalHeight);
                 if (detailScale > 1.0f) detailScale = 1.0f;
 
@@ -763,7 +763,7 @@ namespace Selmelia.Utilities
                         cancellationToken.ThrowIfCancellationRequested();
                         StatusChanged?.Invoke(this, "Merging masks...");
 
-                        // Pass 2M-D: Merge global + tiled masks using proper coordinate alignment
+                        // Merge global + tiled masks using proper coordinate alignment
                         int edgeBand = Math.Max(16, Math.Min(originalWidth, originalHeight) / 30);
 
                         // Detect edges from the global mask (full-image coordinates)

@@ -13,8 +13,6 @@ using WpfColors = System.Windows.Media.Colors;
 using WpfColor = System.Windows.Media.Color;
 using WpfColorConverter = System.Windows.Media.ColorConverter;
 using WpfSolidColorBrush = System.Windows.Media.SolidColorBrush;
-using WpfColorDialog = System.Windows.Forms.ColorDialog;
-using WpfDialogResult = System.Windows.Forms.DialogResult;
 
 namespace Selmelia.Views.PopUpDialogs
 {
