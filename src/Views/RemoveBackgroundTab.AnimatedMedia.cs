@@ -682,7 +682,8 @@ namespace Selmelia.Views
                     loadPath = await Task.Run(() =>
                         HeicConverter.ConvertToTempPng(imagePath));
                     _tempHeicFiles.Add(loadPath);
-                    _currentInputPath = loadPath;
+                    if (_currentInputPath == imagePath)
+                        _currentInputPath = loadPath;
                 }
 
                 var bitmap = await Task.Run(() =>
