@@ -250,7 +250,6 @@ namespace Selmelia.Views.PopUpDialogs
                     ? settings.LastSaveDirectory
                     : Environment.GetFolderPath(Environment.SpecialFolder.Desktop);
             }
-            UpdateFullPath();
 
             var format = !string.IsNullOrEmpty(DefaultExtension)
                 ? DefaultExtension
@@ -259,6 +258,7 @@ namespace Selmelia.Views.PopUpDialogs
                 format = LockedFormat;
 
             SelectFormat(format);
+            UpdateFullPath();
 
             sliderQuality.Value = settings.LastSaveQuality;
             txtQualityValue.Text = settings.LastSaveQuality.ToString();
@@ -334,7 +334,7 @@ namespace Selmelia.Views.PopUpDialogs
             return "png";
         }
 
-        private void UpdateFullPath()
+        private void UpdateFullPath(bool rewriteFileName = true)
         {
             if (_suppressFileNameUpdate) return;
 
@@ -355,10 +355,13 @@ namespace Selmelia.Views.PopUpDialogs
                     string uniqueBase = Path.GetFileNameWithoutExtension(unique);
                     // Suppress the TextChanged → UpdateFullPath loop while writing the suffixed name back.
                     fullPath = unique;
-                    _suppressFileNameUpdate = true;
-                    txtFileName.Text = uniqueBase;
-                    txtFileName.CaretIndex = uniqueBase.Length;
-                    _suppressFileNameUpdate = false;
+                    if (rewriteFileName)
+                    {
+                        _suppressFileNameUpdate = true;
+                        txtFileName.Text = uniqueBase;
+                        txtFileName.CaretIndex = uniqueBase.Length;
+                        _suppressFileNameUpdate = false;
+                    }
                 }
             }
 
@@ -542,7 +545,8 @@ namespace Selmelia.Views.PopUpDialogs
 
         private void txtFileName_TextChanged(object sender, TextChangedEventArgs e)
         {
-            UpdateFullPath();
+            // While the user types, only the shown path takes the suffix; the typed name is left as it is.
+            UpdateFullPath(rewriteFileName: false);
         }
 
         private void cmbFormat_SelectionChanged(object sender, SelectionChangedEventArgs e)
